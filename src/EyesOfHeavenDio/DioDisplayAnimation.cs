@@ -1,0 +1,68 @@
+using System;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using HarmonyLib;
+using KinematicCharacterController;
+using MonoMod.RuntimeDetour;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
+using RoR2;
+using RoR2.Audio;
+using RoR2.ConVar;
+using RoR2.Networking;
+using RoR2.Skills;
+using RoR2.Orbs;
+using RoR2.Projectile;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Networking;
+using UnityEngine.Networking.NetworkSystem;
+
+namespace EyesOfHeavenDio;
+
+public sealed class DioDisplayAnimation : MonoBehaviour
+{
+    public bool HoverStand;
+    void Start()
+    {
+        gameObject.AddComponent<DioVisualDiagnostics>();
+        var animation=GetComponentInChildren<Animation>();
+        if (!animation)return;
+        foreach (AnimationState state in animation)
+        {
+            // Loops the first body or spirit idle it finds, with the spirit running at 0.65 speed.
+            if (!state.name.EndsWith("_bas_nut",StringComparison.Ordinal) && !state.name.EndsWith("_bas_s_nut",StringComparison.Ordinal))continue;
+            // Sampling poses the bones now, so the baked bounds below use the idle pose.
+            state.wrapMode=WrapMode.Loop;state.speed=HoverStand?.65f:1f;animation.Play(state.name);animation.Sample();break;
+        }
+        if (HoverStand)
+        {
+            var bounds = new Bounds();
+            var any=false;
+            foreach(var renderer in GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            {
+                var mesh=new Mesh();renderer.BakeMesh(mesh);
+                foreach(var point in mesh.vertices)
+                {
+                    // Baked vertices are measured in the parent's space, where the offset below is
+                    // applied.
+                    var local=transform.parent.InverseTransformPoint(renderer.transform.TransformPoint(point));
+                    if(!any){bounds=new Bounds(local,Vector3.zero);any=true;}else bounds.Encapsulate(local);
+                }
+                Destroy(mesh);
+            }
+            // Moves the bounds so their bottom sits 0.55 up, 0.7 right and 0.8 back from the
+            // parent's origin.
+            if (any) transform.localPosition += new Vector3(.7f,.55f+bounds.extents.y,-.8f)-bounds.center;
+            hoverOrigin=transform.localPosition;ready=true;
+        }
+    }
+    void LateUpdate()
+    {
+        // Bobs 0.08 up and down on unscaled time, so it keeps moving even when the time scale is
+        // 0.
+        if (HoverStand&&ready)transform.localPosition=hoverOrigin+Vector3.up*(.08f*Mathf.Sin(Time.unscaledTime*1.35f));
+    }
+    Vector3 hoverOrigin;bool ready;
+}
