@@ -117,7 +117,7 @@ public sealed class DioBarrageTargetMessage : INetMessage, ISerializableObject
         {
             if (relayed) return;
             relayed = true;
-            Send(NetworkDestination.Clients);
+            this.Send(NetworkDestination.Clients);
         }
         else if (!relayed)
         {

@@ -13,9 +13,7 @@ using System.Runtime.InteropServices;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.Networking.NetworkSystem;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.SceneManagement;
 
 namespace EyesOfHeavenDio;
 
@@ -157,102 +155,6 @@ public void ContinueWindow(float duration)=>chainUntil=Time.time+duration+.8f;
 public int Next(){if(Time.time>chainUntil)step=0;int value=step;step=(step+1)%5;return value;}
 }
 
-public sealed class DioPunch:BaseSkillState
-{
-private static readonly float[]ContactStart={.15f,.20f,.23f,.13f,.37f};
-private static readonly float[]ContactEnd={.25f,.30f,.34f,.30f,.47f};
-private static readonly float[]ChainPoint={.40f,.43f,.46f,.44f,.59f};
-private float duration;
-private int step;
-private bool fired;
-private float swingAge;
-private float pauseRemaining;
-private bool impactFeedback;
-private GameObject hitVolume;
-private OverlapAttack attack;
-public override void OnEnter()
-{
-base.OnEnter();
-var combo=GetComponent<DioComboTracker>();step=combo.Next();
-// Attack speed is capped by its square root at 1.25, so very fast builds shorten the combo only to
-// a limit; e.g. speed 4 gives sqrt 2, clamped to 1.25. The tracker is extended with the same
-// duration.
-duration=DioPlugin.MoveDuration(new[]{1f,1.05f,1.15f,1.2f,1.5f}[step],Mathf.Min(1.25f,Mathf.Sqrt(Mathf.Max(.1f,attackSpeedStat))));combo.ContinueWindow(duration);
-GetComponent<DioVisualDriver>()?.Action("_atk_l"+(step+1),duration,step>=2);
-if(step>=2)GetComponent<DioVisualDriver>()?.StandPunch(duration,step);
-StartAimMode(1f);
-if(isAuthority)
-{
-hitVolume=new GameObject("DioMeleeVolume");
-var group=hitVolume.AddComponent<HitBoxGroup>();group.groupName="DioPunch";group.hitBoxes=new[]{hitVolume.AddComponent<HitBox>()};
-// Only the authority builds the hit volume and OverlapAttack; FixedUpdate fires it only under
-// isAuthority, so hitVolume and attack stay null elsewhere.
-attack=new OverlapAttack{attacker=gameObject,inflictor=gameObject,teamIndex=GetTeam(),hitBoxGroup=group,damage=damageStat*(step==4?7f:2.8f),pushAwayForce=step==4?1400f:120f,forceVector=step==4?Vector3.up*500f:Vector3.zero,isCrit=RollCrit(),procCoefficient=1,hitEffectPrefab=DioContent.PunchImpact,attackerFiltering=AttackerFiltering.NeverHitSelf|AttackerFiltering.AlwaysHit,filterCallback=target=>{
-var health=target.healthComponent;
-// Targets behind world geometry are rejected by a line check between body centres, so punches do
-// not pass through walls.
-if(!health||!health.alive||health==characterBody.healthComponent||!health.body||!health.body.teamComponent||health.body.teamComponent.teamIndex==GetTeam())return false;
-Vector3 from=characterBody.corePosition,to=health.body.corePosition;
-return!Physics.Linecast(from,to,LayerIndex.world.mask,QueryTriggerInteraction.Ignore);
-}};
-}
-DioPlugin.Log.LogInfo($"M1 begin step={step+1} duration={duration} time={Time.time}");
-}
-public override void FixedUpdate()
-{
-base.FixedUpdate();
-// Hit-stop: the swing clock freezes while the pause runs, which delays both the contact window and
-// the exit.
-if(pauseRemaining>0)
-{
-pauseRemaining=Mathf.Max(0,pauseRemaining-Time.fixedDeltaTime);
-return;
-}
-swingAge+=Time.fixedDeltaTime;
-if(step>=2)
-{
-float normalized=swingAge/duration;
-// Stand strength eases in up to contact start, then eases out over 0.20 of the normalized swing
-// after contact end.
-float strength=normalized<ContactStart[step]?Mathf.SmoothStep(0,1,normalized/ContactStart[step]):1-Mathf.SmoothStep(0,1,(normalized-ContactEnd[step])/.20f);
-GetComponent<DioVisualDriver>()?.AimPunch(new Ray(characterBody.corePosition,GetAimRay().direction),strength);
-}
-if(isAuthority&&swingAge>=duration*ContactStart[step]&&swingAge<=duration*ContactEnd[step])
-{
-if(!fired){fired=true;DioFeedback.Sound(gameObject,step>=2?"stand-swing":"swing",.8f);GetComponent<DioAttackVoice>()?.Play(step==4);}
-Vector3 forward=GetAimRay().direction.normalized;
-float length=step>=2?7:6;
-hitVolume.transform.SetPositionAndRotation(characterBody.corePosition+forward*(length*.5f),Util.QuaternionSafeLookRotation(forward));
-hitVolume.transform.localScale=new Vector3(3,3,length);
-bool hit=attack.Fire();
-// Impact feedback and hit-stop apply once per swing even when Fire hits on several ticks.
-if(hit&&!impactFeedback)
-{
-impactFeedback=true;
-DioFeedback.Impact(characterBody.corePosition+forward*3f,step==4?1.5f:.8f,false);
-pauseRemaining=step==4?.18f:.09f;
-DioFeedback.Sound(gameObject,step==4?"impact-heavy":"impact",1);
-GetComponent<DioVisualDriver>()?.PauseAction(pauseRemaining);
-// The chain window is stretched by the pause so hit-stop does not use up the time to press the
-// next punch.
-GetComponent<DioComboTracker>()?.ContinueWindow(duration+pauseRemaining);AddRecoil(step==4?-4:-1.5f,step==4?-4:-1.5f,step==4?-4:-1.5f,step==4?1:0.5f);
-}
-if(hit)DioPlugin.Log.LogInfo($"M1 contact step={step+1} normalizedTime={swingAge/duration} time={Time.time}");
-}
-bool input=inputBank&&inputBank.skill1.down;
-// Holding attack leaves at the chain point to flow into the next step; otherwise the full duration
-// plays out.
-float exit=duration*(input?ChainPoint[step]:1f);
-if(isAuthority&&swingAge>=exit)outer.SetNextStateToMain();
-}
-public override void OnExit()
-{
-GetComponent<DioVisualDriver>()?.EndPunch();
-if(hitVolume)Destroy(hitVolume);
-base.OnExit();
-}
-public override InterruptPriority GetMinimumInterruptPriority()=>InterruptPriority.PrioritySkill;
-}
 public sealed class DioKnives:BaseSkillState
 {
 private float duration;

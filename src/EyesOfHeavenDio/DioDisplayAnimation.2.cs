@@ -62,34 +62,4 @@ namespace EyesOfHeavenDio
             if (HoverStand && ready) transform.localPosition=hoverOrigin+Vector3.up*(0.08f*Mathf.Sin(Time.unscaledTime*1.35f));
         }
     }
-
-    /// <summary>Logs what a displayed DIO model actually exposes to Unity.</summary>
-    public sealed class DioVisualDiagnostics : MonoBehaviour
-    {
-        private System.Collections.IEnumerator Start()
-        {
-            // Logs once, 12 s after the component starts.
-            yield return new WaitForSeconds(12f);
-            DioPlugin.Log.LogInfo("VISUAL " + name + " active=" + gameObject.activeInHierarchy + " position=" + transform.position + " scale=" + transform.lossyScale);
-            foreach (SkinnedMeshRenderer renderer in GetComponentsInChildren<SkinnedMeshRenderer>(true))
-            {
-                Mesh mesh = new Mesh();
-                renderer.BakeMesh(mesh);
-                // World-space vertices give the posed extent to set beside renderer.bounds.
-                Vector3[] vertices = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(mesh.vertices, v => renderer.transform.TransformPoint(v)));
-                // An empty mesh leaves default bounds at the origin.
-                Bounds actual = vertices.Length == 0 ? default : new Bounds(vertices[0], Vector3.zero);
-                foreach (Vector3 vertex in vertices) actual.Encapsulate(vertex);
-                DioPlugin.Log.LogInfo("RENDER " + renderer.name + " active=" + renderer.gameObject.activeInHierarchy + " enabled=" + renderer.enabled + " layer=" + renderer.gameObject.layer + " bounds=" + renderer.bounds + " actual=" + actual + " material=" + renderer.sharedMaterial?.name + " shader=" + renderer.sharedMaterial?.shader?.name + " supported=" + renderer.sharedMaterial?.shader?.isSupported);
-                UnityEngine.Object.Destroy(mesh);
-            }
-            foreach (Camera camera in Camera.allCameras) DioPlugin.Log.LogInfo("CAMERA " + camera.name + " mask=" + camera.cullingMask);
-            foreach (MeshRenderer renderer in GetComponentsInChildren<MeshRenderer>(true))
-                DioPlugin.Log.LogInfo("SURFACE " + renderer.transform.parent.name + "/" + renderer.name + " id=" + renderer.GetInstanceID() + " mesh=" + renderer.GetComponent<MeshFilter>().sharedMesh?.name + " materials=" + renderer.sharedMaterials.Length + " material=" + renderer.sharedMaterial?.name + " enabled=" + renderer.enabled + " bounds=" + renderer.bounds);
-            CharacterModel model = GetComponentInParent<CharacterModel>();
-            // These instance IDs can be matched against the SURFACE ids logged above.
-            if (model) foreach (CharacterModel.RendererInfo info in model.baseRendererInfos)
-                DioPlugin.Log.LogInfo("REGISTERED " + info.renderer?.GetInstanceID() + " material=" + info.defaultMaterial?.name);
-        }
-    }
 }

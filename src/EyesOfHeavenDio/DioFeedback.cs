@@ -51,15 +51,31 @@ namespace EyesOfHeavenDio {
             StopAtlas=bundle.LoadAsset<Texture2D>("Assets/Feedback/DioStopAtlas.png");
             ResumeAtlas=bundle.LoadAsset<Texture2D>("Assets/Feedback/DioResumeAtlas.png");
             DioPlugin.Log.LogInfo("Time overlay loaded: shader="+(TimeOverlayShader!=null)+" start="+(StopAtlas!=null)+" end="+(ResumeAtlas!=null)); }
+        internal static bool HasClip(string name)=>name!=null&&clips.ContainsKey(name);
         /// <summary>
-        /// Returns null when the clip is unknown or playback fails to start; the temporary object
-        /// is then destroyed.
+        /// Owner events start where the body has authority, server events only on the server; the
+        /// relay plays the local copy and sends the cue on. Null when nothing plays here.
         /// </summary>
-        internal static DioAudioPlayback Sound(GameObject owner,string name,float volume) { if(!clips.TryGetValue(name,out PcmClip clip)){DioPlugin.Log.LogWarning("Missing DIO audio: "+name);return null;}
-            var go=new GameObject("DioSound_"+name); var playback=go.AddComponent<DioAudioPlayback>();
-            // Final volume is the per-call volume times the user setting, clamped to 0..1.
-            if(playback.Begin(clip.Data,clip.Channels,clip.Rate,Mathf.Clamp01(volume*DioPlugin.SoundVolume.Value)))
-            { DioVoiceCaptions.Show(owner,playback,name,clip.Data.Length/(float)(clip.Channels*2*clip.Rate)); return playback; }
+        internal static DioAudioPlayback Sound(GameObject owner,string name,float volume=1f)=>Emit(owner,name,volume,false);
+        internal static DioAudioPlayback ServerSound(GameObject owner,string name,float volume)=>Emit(owner,name,volume,true);
+        private static DioAudioPlayback Emit(GameObject owner,string name,float volume,bool server) { if(!HasClip(name)){DioPlugin.Log.LogWarning("Missing DIO audio: "+name);return null;} return DioAudioRelay.Emit(owner,name,volume,server); }
+        /// <summary>
+        /// Plays a cue for this machine's listener: the nearest local player's body. Returns null
+        /// when the clip is unknown or playback fails to start; the temporary object is then destroyed.
+        /// </summary>
+        internal static DioAudioPlayback PlayLocal(GameObject owner,string cue,float gain) { if(cue==null||!clips.TryGetValue(cue,out PcmClip clip))return null;
+            RoR2.CharacterBody body=owner?owner.GetComponent<RoR2.CharacterBody>():null; bool own=DioInput.IsLocal(body),mate=false; float distance=float.NaN;
+            if(body) foreach(var user in RoR2.LocalUserManager.readOnlyLocalUsersList){ var listener=user.cachedBody; if(!listener)continue; float d=Vector3.Distance(listener.transform.position,body.transform.position);
+                if(float.IsNaN(distance)||d<distance){distance=d;mate=listener.teamComponent&&body.teamComponent&&listener.teamComponent.teamIndex==body.teamComponent.teamIndex;} }
+            // Listener gain (own body, teammate by distance, others silent) times the voice or
+            // effects level and the master volume, clamped to 0..1. Own cues play even when muted,
+            // since moves time themselves by their playback; silent cues of other bodies are skipped.
+            float volume=Mathf.Clamp01(gain*LocalModAudio.AudioMixRules.ListenerGain(own,mate,distance,DioPlugin.PartyVolume.Value)
+                *(LocalModAudio.AudioMixRules.Voice(cue)?DioPlugin.VoiceVolume.Value:DioPlugin.SfxVolume.Value)*DioPlugin.SoundVolume.Value);
+            if(volume<=0f&&!own)return null;
+            var go=new GameObject("DioSound_"+cue); var playback=go.AddComponent<DioAudioPlayback>();
+            if(playback.Begin(clip.Data,clip.Channels,clip.Rate,volume))
+            { DioVoiceCaptions.Show(owner,playback,cue,clip.Data.Length/(float)(clip.Channels*2*clip.Rate)); return playback; }
             UnityEngine.Object.Destroy(go); return null; }
         internal static void TimePulse(GameObject owner,Vector3 origin,bool local,bool playSound=true)
         { if(playSound)Sound(owner,"time-stop",1f); Rings(origin);

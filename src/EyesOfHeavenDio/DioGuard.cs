@@ -1,75 +1,10 @@
 using System;
 using HarmonyLib;
-using MonoMod.RuntimeDetour;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 
 namespace EyesOfHeavenDio {
-    /// <summary>
-    /// Input helpers used only for the body owned by a local user.
-    /// </summary>
-    static class DioInput {
-        internal static bool IsLocal(CharacterBody body) {
-            if (!body) return false;
-            foreach (LocalUser user in LocalUserManager.readOnlyLocalUsersList) if (user.cachedBody == body) return true;
-            return false;
-        }
-        internal static bool Allowed(CharacterBody body) {
-            // Blocks input while paused (time scale 0), when the window is unfocused or when
-            // skills are disabled.
-            if (!body || !Run.instance || !Application.isFocused || body.allSkillsDisabled || Time.timeScale == 0f) return false;
-            // A pause menu or a visible cursor also blocks input for that user.
-            foreach (LocalUser user in LocalUserManager.readOnlyLocalUsersList) if (user.cachedBody == body) return !user.pauseScreenController && !(user.eventSystem && user.eventSystem.isCursorVisible);
-            return false;
-        }
-        /// <summary>
-        /// The move index must follow the label order used when GamepadMoves is bound. The keyboard
-        /// key and the controller chord each trigger the move.
-        /// </summary>
-        internal static bool Pressed(KeyCode key, int move) { return ExtraGamepad.KeyDown(key) || ExtraGamepad.Pressed(DioPlugin.GamepadMoves[move].Value); }
-        internal static bool Held(KeyCode key, int move) { return ExtraGamepad.KeyHeld(key) || ExtraGamepad.Held(DioPlugin.GamepadMoves[move].Value); }
-    }
-
-    /// <summary>
-    /// The server owns the time-stop state. Clients only present it, and only for their own local
-    /// body.
-    /// </summary>
-    public sealed class DioNetworkPresentation : NetworkBehaviour {
-        CharacterBody body;
-        bool stopped, presented;
-        float ends;
-        void Awake() { body = GetComponent<CharacterBody>(); }
-        public void ServerTimeStop(bool active, float seconds = 0f) {
-            if (!NetworkServer.active) return;
-            // The duration is clamped to 0–15 s, and dirty bit 1 queues the state for sync.
-            stopped = active; ends = Time.time + Mathf.Clamp(seconds, 0f, 15f); SetDirtyBit(1);
-        }
-        /// <summary>
-        /// Sends the remaining seconds rather than the end time, because Time.time differs on each
-        /// machine.
-        /// </summary>
-        public override bool OnSerialize(NetworkWriter writer, bool initialState) { writer.Write(stopped); writer.Write(Mathf.Max(0f, ends - Time.time)); return true; }
-        public override void OnDeserialize(NetworkReader reader, bool initialState) {
-            // Both values are read before the host returns, so the stream stays in step.
-            bool value = reader.ReadBoolean(); float remaining = reader.ReadSingle(); if (NetworkServer.active) return;
-            stopped = value; ends = Time.time + Mathf.Clamp(remaining, 0f, 15f);
-            if (!body || !DioInput.IsLocal(body)) return;
-            // presented records that this client started the effect, so an end update with no
-            // start plays nothing.
-            if (value) { presented = true; DioFeedback.MainTimeTransition(false, true, remaining, false, body); }
-            else if (presented) { DioFeedback.MainTimeTransition(true, true, 15f, true); presented = false; }
-        }
-        void Update() {
-            if (NetworkServer.active || !presented) return;
-            if (!body || !body.healthComponent || !body.healthComponent.alive || !Run.instance) Finish();
-            else if (Time.time >= ends + 0.5f) Finish();
-        }
-        void Finish() { if (presented) DioFeedback.MainTimeTransition(true, true, 15f, true); presented = stopped = false; }
-        void OnDisable() { Finish(); }
-    }
-
     [BepInEx.BepInPlugin(Id, "Eyes of Heaven DIO — Prototype", "3.7.0")]
     [BepInEx.BepInDependency("com.bepis.r2api.networking")]
     public sealed class DioPlugin : BepInEx.BaseUnityPlugin {
@@ -142,5 +77,71 @@ namespace EyesOfHeavenDio {
         /// Undoes the subscription and hook installation made in Awake.
         /// </summary>
         void OnDestroy() { RoR2.ContentManagement.ContentManager.collectContentPackProviders -= Collect; DioGuardHooks.Dispose(); }
+    }
+
+    /// <summary>
+    /// On DIO's body: whether The World is guarding and the flat direction it guards.
+    /// </summary>
+    public sealed class DioStandGuard : MonoBehaviour {
+        public bool Blocking;
+        public Vector3 Facing = Vector3.forward;
+    }
+
+    /// <summary>
+    /// Held on the Weapon machine while the block key or pad row 5 is held.
+    /// </summary>
+    public sealed class DioStandBlock : EntityStates.BaseSkillState {
+        DioStandGuard guard;
+        DioVisualDriver visual;
+        public override void OnEnter() {
+            base.OnEnter();
+            guard = GetComponent<DioStandGuard>(); visual = GetComponent<DioVisualDriver>();
+            Face();
+            if (guard) guard.Blocking = true;
+            if (visual) visual.BeginGuard();
+        }
+        public override void FixedUpdate() {
+            base.FixedUpdate();
+            Face();
+            if (isAuthority && (!DioInput.Allowed(characterBody) || !DioInput.Held(DioPlugin.StandBlockKey.Value, 5))) outer.SetNextStateToMain();
+        }
+        public override void OnExit() {
+            if (guard) guard.Blocking = false;
+            if (visual) visual.EndGuard();
+            base.OnExit();
+        }
+        // Like DIO's other states: the combo, barrage and drain do not break a held guard; the
+        // other skills and the two specials do.
+        public override EntityStates.InterruptPriority GetMinimumInterruptPriority() => EntityStates.InterruptPriority.PrioritySkill;
+        void Face() {
+            Vector3 facing = Vector3.ProjectOnPlane(GetAimRay().direction, Vector3.up);
+            // Aiming straight up or down keeps the last facing.
+            if (guard && facing.sqrMagnitude > .001f) guard.Facing = facing.normalized;
+        }
+    }
+
+    /// <summary>
+    /// Frontal hits on a blocking body take DioGuardMath.DamageMultiplier of their damage; rear
+    /// hits, damage over time and unblockable damage pass whole.
+    /// </summary>
+    internal static class DioGuardHooks {
+        static Harmony harmony;
+        internal static void Install() {
+            if (harmony != null) return;
+            var method = AccessTools.Method(typeof(HealthComponent), nameof(HealthComponent.TakeDamage), new[] { typeof(DamageInfo) }) ?? throw new MissingMethodException("HealthComponent.TakeDamage(DamageInfo)");
+            var patcher = new Harmony(DioPlugin.Id + ".guard");
+            patcher.Patch(method, prefix: new HarmonyMethod(typeof(DioGuardHooks), nameof(Guard)));
+            harmony = patcher;
+        }
+        internal static void Dispose() { harmony?.UnpatchAll(harmony.Id); harmony = null; }
+        static void Guard(HealthComponent __instance, DamageInfo __0) {
+            CharacterBody body = __instance.body;
+            DioStandGuard guard = body ? body.GetComponent<DioStandGuard>() : null;
+            if (!guard || !guard.Blocking || __0 == null || (__0.damageType & (DamageType.DoT | DamageType.BypassBlock)) != 0) return;
+            Vector3 source = (__0.attacker ? __0.attacker.transform.position : __0.position) - body.corePosition;
+            if (!DioGuardMath.InFront(guard.Facing.x, guard.Facing.z, source.x, source.z)) return;
+            __0.damage *= DioGuardMath.DamageMultiplier;
+            DioStandParticles.Emit(__0.position, true);
+        }
     }
 }

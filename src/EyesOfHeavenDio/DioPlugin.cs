@@ -7,71 +7,13 @@ using BepInEx.Logging;
 using EntityStates;
 using KinematicCharacterController;
 using RoR2;
-using RoR2.Audio;
 using RoR2.ContentManagement;
-using RoR2.Navigation;
 using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 
 namespace EyesOfHeavenDio
 {
-    [BepInPlugin("local.eyesofheaven.dio", "Eyes of Heaven DIO — Prototype", "3.6.1")]
-    public sealed class DioPlugin : BaseUnityPlugin
-    {
-        public const string Id = "local.eyesofheaven.dio";
-        internal static ManualLogSource Log;
-        internal static ConfigEntry<bool> GamepadEnabled;
-        internal static ConfigEntry<bool> Subtitles;
-        internal static ConfigEntry<int> GamepadIndex;
-        internal static ConfigEntry<ushort>[] GamepadMoves;
-        internal static ConfigEntry<float> MoveSpeed;
-        internal static ConfigEntry<float> TimeSkipRange;
-        internal static ConfigEntry<float> TimeStopBassTime;
-        internal static ConfigEntry<float> TimeResumeTickTime;
-        internal static ConfigEntry<float> SoundVolume;
-        internal static ConfigEntry<KeyCode> BarrageKey, DrainKey, StandJumpKey, RoadRollerKey, ExKnivesKey, StandBlockKey;
-        /// <summary>
-        /// Divides by attack speed, floored at 0.1, times the configured speed: 1 second at attack
-        /// speed 2 and multiplier 1 becomes 0.5 seconds.
-        /// </summary>
-        internal static float MoveDuration(float seconds, float attackSpeed = 1f) => seconds / (Mathf.Max(.1f, attackSpeed) * MoveSpeed.Value);
-        void Awake()
-        {
-            Log = Logger;
-            GamepadEnabled = Config.Bind("Gamepad", "Enabled", true, "Enable XInput extra moves, including Steam Input Xbox emulation. Main skills use the game controller settings.");
-            GamepadIndex = Config.Bind("Gamepad", "ControllerIndex", 0, new ConfigDescription("XInput controller slot.", new AcceptableValueRange<int>(0, 3)));
-            string[] gamepadNames = { "Barrage", "BloodDrain", "StandJump", "RoadRoller", "ExKnives", "StandBlock" };
-            // Defaults follow the bit values in the description below; 192 is L3 plus R3 and 130
-            // is R3 plus Down.
-            ushort[] gamepadDefaults = { 4, 8, 2, 192, 1, 130 };
-            GamepadMoves = new ConfigEntry<ushort>[gamepadNames.Length];
-            for (int i = 0; i < gamepadNames.Length; i++) GamepadMoves[i] = Config.Bind("Gamepad", gamepadNames[i], gamepadDefaults[i], "XInput button mask. Up=1, Down=2, Left=4, Right=8, L3=64, R3=128. Add values for a chord; 0 disables.");
-            Subtitles = Config.Bind("Presentation", "EnglishSubtitles", true, "English captions for DIO voice clips. Unverified speech is marked as Japanese dialogue rather than an invented translation.");
-            gameObject.AddComponent<DioVoiceCaptions>();
-            MoveSpeed = Config.Bind("Combat", "MoveSpeedMultiplier", 1f, new ConfigDescription("Animation and attack timing speed. 1 uses the slower default timings; 0.75 is 25% slower; 1.25 is 25% faster. Cooldowns are unchanged.", new AcceptableValueRange<float>(.25f, 2f)));
-            TimeSkipRange = Config.Bind("Combat", "TimeSkipRange", 80f, new ConfigDescription("Maximum crosshair-aimed teleport distance in meters. Stops before solid terrain.", new AcceptableValueRange<float>(10f, 200f)));
-            BarrageKey = Config.Bind("Controls", "BarrageKey", KeyCode.V, "Stand barrage; 8 second cooldown.");
-            DrainKey = Config.Bind("Controls", "BloodDrainKey", KeyCode.B, "Blood drain; 12 second cooldown.");
-            StandJumpKey = Config.Bind("Controls", "StandJumpKey", KeyCode.C, "Grounded Stand jump; 8 second cooldown. Hold jump in the air afterward to hover indefinitely.");
-            RoadRollerKey = Config.Bind("Controls", "RoadRollerKey", KeyCode.G, "Road Roller ultimate; 45 second cooldown.");
-            ExKnivesKey = Config.Bind("Controls", "ExKnivesKey", KeyCode.X, "EX time-skip knife rush; 40 second cooldown. Does not pause the world or take over cameras.");
-            StandBlockKey = Config.Bind("Controls", "StandBlockKey", KeyCode.F, "Hold to guard with The World. Reduces frontal attack damage by 90%; rear attacks, damage over time and unblockable damage bypass guard.");
-            TimeStopBassTime = Config.Bind("Audio", "MainTimeStopSfxFreezeSeconds", .16f, new ConfigDescription("Seconds into the main time-stop clip when the first heavy bass impact triggers world suspension and the screen pulse. Independent of attack speed.", new AcceptableValueRange<float>(.1f, 3f)));
-            TimeResumeTickTime = Config.Bind("Audio", "MainTimeResumeTickSeconds", 1.9f, new ConfigDescription("Position of the clock-tick onset in the ending clip. The lead-in plays before the world resumes at this playback position.", new AcceptableValueRange<float>(.1f, 2.8f)));
-            SoundVolume = Config.Bind("Audio", "SoundVolume", .8f, new ConfigDescription("DIO custom sound volume (Windows output, separate from Wwise game volume). 0 mutes custom sounds.", new AcceptableValueRange<float>(0f, 1f)));
-            DioFeedback.LoadAudio();
-            DioGuardHooks.Install();
-            RoR2Application.isModded = true;
-            // Content is registered through the provider below; the handler is removed again in
-            // OnDestroy.
-            ContentManager.collectContentPackProviders += Collect;
-            Logger.LogInfo("DIO build 3.6.1: Stand Block, gold summon feedback and Heaven Ascension skins. Loaded from " + typeof(DioPlugin).Assembly.Location);
-        }
-        void Collect(ContentManager.AddContentPackProviderDelegate add) => add(new DioContent());
-        void OnDestroy() { ContentManager.collectContentPackProviders -= Collect; DioGuardHooks.Dispose(); }
-    }
-
     /// <summary>
     /// Builds the survivor by copying the Merc body and replacing its stats, components, skins and
     /// skills.

@@ -1,7 +1,6 @@
 using EntityStates;
 using LocalStandCombat;
 using RoR2;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 using BepInEx.Logging;

@@ -153,3 +153,24 @@ public sealed class DioRollerPose : MonoBehaviour
     private void OnDisable() => Restore();
     private void OnDestroy() => Restore();
 }
+
+/// <summary>Keeps a Stand copy made by MakeStand on DIO's visible root plus Offset. It runs after
+/// DioRollerPose has placed the root for the frame.</summary>
+[DefaultExecutionOrder(30)]
+public sealed class DioStandLegPose : MonoBehaviour
+{
+    public Vector3 Offset;
+    private Transform dioRoot;
+
+    public void Bind(Transform root)
+    {
+        dioRoot = root;
+        // Placed at once, so the copy never shows a frame at the prefab's own position.
+        LateUpdate();
+    }
+
+    private void LateUpdate()
+    {
+        if (dioRoot) transform.SetPositionAndRotation(dioRoot.position + Offset, dioRoot.rotation);
+    }
+}

@@ -1,5 +1,4 @@
 using RoR2;
-using RoR2.ConVar;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -290,7 +289,7 @@ public sealed class DioVisualDriver : MonoBehaviour
         if (DioPlugin.SmoothPoses.Value) animation.Play(clip);else animation.CrossFade(clip, 0.06f);
     }
 
-    public void Action(string suffix,float duration,bool summon,bool loop=false)
+    public void Action(string suffix,float duration,bool summon=false,bool loop=false)
     {
         RefreshSkin();
         independentClip=null;returnPose=false;

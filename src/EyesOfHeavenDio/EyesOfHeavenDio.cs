@@ -8,7 +8,6 @@ using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.ResourceManagement.ResourceLocations;
 
 namespace EyesOfHeavenDio
 {

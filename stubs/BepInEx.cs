@@ -1,0 +1,238 @@
+// Stand-in for the BepInEx plug-in loader: plug-in base class and attributes, paths, console logging, .cfg configuration
+// files and a chainloader that loads the plug-in assemblies of a folder and adds each [BepInPlugin] class to a GameObject.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Text;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+
+namespace BepInEx
+{
+    public static class Paths
+    {
+        static string gameRoot;
+        public static string GameRootPath { get => gameRoot ?? Directory.GetCurrentDirectory(); set => gameRoot = value; }
+        public static string ConfigPath => Path.Combine(GameRootPath, "BepInEx", "config");
+        public static string PluginPath => Path.Combine(GameRootPath, "BepInEx", "plugins");
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class BepInDependency : Attribute
+    {
+        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
+        public string DependencyGUID { get; }
+    }
+
+    public sealed class PluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public BaseUnityPlugin Instance { get; internal set; }
+        public string Location { get; internal set; }
+    }
+
+    public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
+            Logger = new ManualLogSource(metadata.Name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
+        }
+        protected ManualLogSource Logger { get; }
+        public ConfigFile Config { get; }
+    }
+}
+
+namespace BepInEx.Bootstrap
+{
+    public static class Chainloader
+    {
+        static readonly ManualLogSource log = new ManualLogSource("BepInEx");
+        static readonly List<string> files = new List<string>();
+        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        // An assembly the process cannot find by name (the plug-in, Harmony...) loads from the plug-in folders.
+        static Chainloader() => AssemblyLoadContext.Default.Resolving += (context, name) =>
+            files.FirstOrDefault(file => Path.GetFileNameWithoutExtension(file) == name.Name) is string path ? context.LoadFromAssemblyPath(path) : null;
+
+        public static void LoadPlugins(string folder)
+        {
+            List<Assembly> assemblies = new List<Assembly>();
+            foreach (string file in Directory.GetFiles(Path.GetFullPath(folder), "*.dll", SearchOption.AllDirectories))
+            {
+                AssemblyName name;
+                try { name = AssemblyName.GetAssemblyName(file); }
+                catch (BadImageFormatException) { continue; } // native libraries beside the plug-ins
+                files.Add(file);
+                // Loading by name returns an assembly the process already has (loaded or referenced) instead of a second copy.
+                assemblies.Add(AssemblyLoadContext.Default.LoadFromAssemblyName(new AssemblyName(name.Name)));
+            }
+            foreach (Assembly assembly in assemblies)
+            {
+                Type[] types;
+                try { types = assembly.GetTypes(); }
+                catch (ReflectionTypeLoadException partial) { types = partial.Types.Where(type => type != null).ToArray(); }
+                foreach (Type type in types)
+                {
+                    BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
+                    if (metadata == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
+                    if (PluginInfos.TryGetValue(metadata.GUID, out PluginInfo loaded) && loaded.Instance) continue;
+                    log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
+                    PluginInfo info = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                    PluginInfos[metadata.GUID] = info;
+                    try { info.Instance = (BaseUnityPlugin)new UnityEngine.GameObject(metadata.Name).AddComponent(type); }
+                    catch (Exception error) { log.LogError($"Error loading [{metadata.Name}]: {error}"); }
+                }
+            }
+        }
+    }
+}
+
+namespace BepInEx.Logging
+{
+    public sealed class ManualLogSource
+    {
+        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public string SourceName { get; }
+        public void LogInfo(object data) => Write("Info", data);
+        public void LogWarning(object data) => Write("Warning", data);
+        public void LogError(object data) => Write("Error", data);
+        public void LogDebug(object data) => Write("Debug", data);
+        void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+    }
+}
+
+namespace BepInEx.Configuration
+{
+    public sealed class ConfigDescription
+    {
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { Description = description; AcceptableValues = acceptableValues; }
+        public string Description { get; }
+        public AcceptableValueBase AcceptableValues { get; }
+    }
+
+    public abstract class AcceptableValueBase
+    {
+        internal abstract object Clamp(object value);
+        internal abstract string Describe();
+    }
+
+    public sealed class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    {
+        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
+        public T MinValue { get; }
+        public T MaxValue { get; }
+        internal override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+        internal override string Describe() => "# Acceptable value range: From " + ConfigFile.Write(MinValue) + " to " + ConfigFile.Write(MaxValue);
+    }
+
+    public abstract class ConfigEntryBase
+    {
+        internal ConfigFile File;
+        internal string Section, Key;
+        internal ConfigDescription Description;
+        internal abstract Type SettingType { get; }
+        internal abstract object Boxed { get; set; }
+        internal abstract object Default { get; }
+    }
+
+    public sealed class ConfigEntry<T> : ConfigEntryBase
+    {
+        T value;
+        internal ConfigEntry(T defaultValue) { DefaultValue = defaultValue; value = defaultValue; }
+        public T DefaultValue { get; }
+        public T Value
+        {
+            get => value;
+            set { Boxed = value; File.Save(); }
+        }
+        internal override Type SettingType => typeof(T);
+        internal override object Boxed { get => value; set => this.value = Description?.AcceptableValues is AcceptableValueBase range ? (T)range.Clamp(value) : (T)value; }
+        internal override object Default => DefaultValue;
+    }
+
+    public sealed class ConfigFile
+    {
+        readonly BepInPlugin owner;
+        readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
+        // Values read from the file, kept (and written back) until their setting is bound.
+        readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
+
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata = null)
+        {
+            ConfigFilePath = configPath;
+            owner = ownerMetadata;
+            if (!System.IO.File.Exists(configPath)) return;
+            string section = "";
+            foreach (string raw in System.IO.File.ReadAllLines(configPath))
+            {
+                string line = raw.Trim();
+                if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+                else if (line.Length > 0 && line[0] != '#' && line.IndexOf('=') is int split && split > 0)
+                    stored[(section, line.Substring(0, split).Trim())] = line.Substring(split + 1).Trim();
+            }
+        }
+
+        public string ConfigFilePath { get; }
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
+            Bind(section, key, defaultValue, new ConfigDescription(description));
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        {
+            if (entries.FirstOrDefault(entry => entry.Section == section && entry.Key == key) is ConfigEntryBase bound) return (ConfigEntry<T>)bound;
+            ConfigEntry<T> created = new ConfigEntry<T>(defaultValue) { File = this, Section = section, Key = key, Description = configDescription };
+            if (stored.Remove((section, key), out string text))
+            {
+                try { created.Boxed = Read(text, typeof(T)); }
+                catch (Exception bad) when (bad is FormatException || bad is ArgumentException || bad is OverflowException) { } // unreadable: default
+            }
+            entries.Add(created);
+            Save();
+            return created;
+        }
+
+        internal static string Write(object value) => value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
+
+        static object Read(string text, Type type) =>
+            type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+
+        internal void Save()
+        {
+            StringBuilder file = new StringBuilder();
+            if (owner != null) file.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n");
+            IEnumerable<string> sections = entries.Select(entry => entry.Section).Concat(stored.Keys.Select(key => key.Item1)).Distinct().OrderBy(name => name, StringComparer.Ordinal);
+            foreach (string section in sections)
+            {
+                file.Append($"\n[{section}]\n");
+                foreach (ConfigEntryBase entry in entries.Where(entry => entry.Section == section))
+                {
+                    file.Append('\n');
+                    if (!string.IsNullOrEmpty(entry.Description?.Description))
+                        foreach (string line in entry.Description.Description.Split('\n')) file.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
+                    file.Append($"# Setting type: {entry.SettingType.Name}\n# Default value: {Write(entry.Default)}\n");
+                    if (entry.Description?.AcceptableValues != null) file.Append(entry.Description.AcceptableValues.Describe()).Append('\n');
+                    file.Append($"{entry.Key} = {Write(entry.Boxed)}\n");
+                }
+                foreach (KeyValuePair<(string, string), string> unbound in stored.Where(item => item.Key.Item1 == section))
+                    file.Append($"\n{unbound.Key.Item2} = {unbound.Value}\n");
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+            System.IO.File.WriteAllText(ConfigFilePath, file.ToString());
+        }
+    }
+}

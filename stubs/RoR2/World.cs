@@ -1,0 +1,144 @@
+// Stand-in for the game's world around the bodies: Run (with its stopwatch), local users, the camera rig, HUD and menu
+// holders (RoR2.UI), InstanceTracker, the target Indicator, LegacyResourcesAPI, and small holders the plug-in only names.
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+namespace RoR2
+{
+    // The host adds one to a GameObject to start a run; its stopwatch counts physics time unless force-paused.
+    public class Run : MonoBehaviour
+    {
+        public static Run instance { get; private set; }
+        float stopwatch;
+        bool forcePaused;
+        public bool NetworkisRunStopwatchForcePaused => forcePaused;
+        public void SetForcePauseRunStopwatch(bool paused) => forcePaused = paused;
+        public float GetRunStopwatch() => stopwatch;
+        void Awake() => instance = this;
+        void OnDestroy() { if (instance == this) instance = null; }
+        void FixedUpdate() { if (!forcePaused) stopwatch += Time.fixedDeltaTime; }
+    }
+
+    // A player at this machine: the master it plays, whether its pause menu is open, and its menu event system.
+    public class LocalUser
+    {
+        public CharacterMaster cachedMaster;
+        public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
+        public UI.PauseScreenController pauseScreenController;
+        public UI.MPEventSystem eventSystem;
+    }
+
+    public static class LocalUserManager
+    {
+        static readonly List<LocalUser> users = new List<LocalUser>();
+        public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = users.AsReadOnly();
+        public static LocalUser AddUser(CharacterMaster master)
+        {
+            var user = new LocalUser { cachedMaster = master };
+            users.Add(user);
+            return user;
+        }
+        public static void ClearUsers() => users.Clear();
+    }
+
+    // Keeps its "Scene Camera" 6 m behind and 1.5 m above the target body, looking along the body's aim.
+    public class CameraRigController : MonoBehaviour
+    {
+        public CharacterBody targetBody;
+        public LocalUser localUserViewer;
+        public Camera sceneCam;
+        void Awake()
+        {
+            if (sceneCam) return;
+            var camera = new GameObject("Scene Camera");
+            camera.transform.SetParent(transform, false);
+            sceneCam = camera.AddComponent<Camera>();
+        }
+        void LateUpdate()
+        {
+            if (!targetBody || !sceneCam) return;
+            Vector3 aim = targetBody.inputBank ? targetBody.inputBank.aimDirection : targetBody.transform.forward;
+            sceneCam.transform.SetPositionAndRotation(targetBody.corePosition - aim * 6f + Vector3.up * 1.5f, Util.QuaternionSafeLookRotation(aim));
+        }
+    }
+
+    public static class RoR2Application
+    {
+        public static bool isModded;
+    }
+
+    public static class InstanceTracker
+    {
+        static class Store<T> { internal static readonly List<T> list = new List<T>(); }
+        public static List<T> GetInstancesList<T>() => Store<T>.list;
+        public static void Add<T>(T instance) => Store<T>.list.Add(instance);
+        public static void Remove<T>(T instance) => Store<T>.list.Remove(instance);
+    }
+
+    // Shows a copy of the visualizer prefab on the target transform while active.
+    public class Indicator
+    {
+        readonly GameObject prefab;
+        GameObject instance;
+        Transform target;
+        bool shown;
+        public Indicator(GameObject owner, GameObject visualizerPrefab) { prefab = visualizerPrefab; }
+        public Transform targetTransform { get => target; set { target = value; Refresh(); } }
+        public bool active { get => shown; set { shown = value; Refresh(); } }
+        void Refresh()
+        {
+            if (!shown || !target || !prefab)
+            {
+                if (instance) Object.Destroy(instance);
+                instance = null;
+                return;
+            }
+            if (!instance) instance = Object.Instantiate(prefab);
+            if (instance.transform.parent != target) instance.transform.SetParent(target, false);
+        }
+    }
+
+    public static class LegacyResourcesAPI
+    {
+        public static T Load<T>(string path) where T : Object => Addressables.LoadAssetAsync<T>(path).Result;
+    }
+
+    // Holders the plug-in only names: it pauses directors and rigidbody motors and swaps in an empty item display set.
+    public class CombatDirector : MonoBehaviour { }
+    public class RigidbodyMotor : MonoBehaviour { }
+    public class ItemDisplayRuleSet : ScriptableObject
+    {
+        public struct KeyAssetRuleGroup { }
+        public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
+    }
+}
+
+namespace RoR2.UI
+{
+    public class HUD : MonoBehaviour
+    {
+        static readonly List<HUD> instances = new List<HUD>();
+        public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = instances.AsReadOnly();
+        public GameObject targetBodyObject;
+        public HealthBar healthBar;
+        public BuffDisplay buffDisplay;
+        void OnEnable() => instances.Add(this);
+        void OnDisable() => instances.Remove(this);
+    }
+    public class HealthBar : MonoBehaviour { }
+    public class BuffDisplay : MonoBehaviour { }
+    public class PauseScreenController : MonoBehaviour { }
+
+    public class MPEventSystem : MonoBehaviour
+    {
+        public bool isCursorVisible;
+    }
+
+    public static class MPEventSystemManager
+    {
+        public static MPEventSystem kbmEventSystem;
+    }
+}
+
