@@ -94,8 +94,7 @@ namespace BepInEx.Bootstrap
                     log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
                     PluginInfo info = new PluginInfo { Metadata = metadata, Location = assembly.Location };
                     PluginInfos[metadata.GUID] = info;
-                    try { info.Instance = (BaseUnityPlugin)new UnityEngine.GameObject(metadata.Name).AddComponent(type); }
-                    catch (Exception error) { log.LogError($"Error loading [{metadata.Name}]: {error}"); }
+                    info.Instance = (BaseUnityPlugin)new UnityEngine.GameObject(metadata.Name).AddComponent(type);
                 }
             }
         }

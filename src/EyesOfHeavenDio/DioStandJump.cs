@@ -9,7 +9,8 @@ namespace EyesOfHeavenDio;
 /// </summary>
 public sealed class DioStandJump : MonoBehaviour
 {
-    const float LaunchSpeed = 32f;
+    // Rises about 9.6 m at a gravity of 30 m/s².
+    const float LaunchSpeed = 24f;
     CharacterBody body;
     DioExtraMoves moves;
     bool airborne, hovering;

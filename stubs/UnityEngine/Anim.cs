@@ -76,8 +76,9 @@ namespace UnityEngine
         internal void Sync()
         {
             float delta = Time.time - advancedAt;
+            if (delta <= 0f) return;
             advancedAt = Time.time;
-            if (delta > 0f && isActiveAndEnabled) foreach (AnimationState state in states) state.Advance(delta);
+            if (isActiveAndEnabled) foreach (AnimationState state in states) state.Advance(delta);
         }
         public void AddClip(AnimationClip clip, string newName)
         {
@@ -263,8 +264,9 @@ namespace UnityEngine
             // The renderer comes with the system; AddComponent wakes only scripts, so the system's first call adds it.
             if (!GetComponent<ParticleSystemRenderer>()) gameObject.AddComponent<ParticleSystemRenderer>();
             float delta = Time.time - syncedAt;
+            if (delta <= 0f) return;
             syncedAt = Time.time;
-            if (!playing || paused || delta <= 0f) return;
+            if (!playing || paused) return;
             playTime += delta;
             for (int i = particles.Count - 1; i >= 0; i--)
             {

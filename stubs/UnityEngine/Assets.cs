@@ -10,10 +10,10 @@
 //   <name> [< <parent name>] [@ x,y,z] [: <Component> <Component> ...]
 // The parent (an earlier node of the line) defaults to the root, and the name "." stands for the root itself.
 // x,y,z is the local position. Components are found by type name in the loaded assemblies. A Renderer gets a blank
-// material (<name>_mat: a blank _MainTex on a shader declaring _MainTex _Color _BumpMap); a SkinnedMeshRenderer an
-// empty mesh whose bones are the prefab's objects without a renderer (the first is the root bone); a MeshFilter an
-// empty mesh. The clips (name and length, no keyframes) go into the prefab's Animation, which is added to the root
-// when no node lists one.
+// material (<name>_mat: a blank _MainTex on a shader declaring _MainTex _Color _BumpMap). A SkinnedMeshRenderer's
+// bones are the prefab's objects without a renderer (the first is the root bone); its mesh has no triangles, just one
+// vertex at each bone skinned to it, so posing and baking show the rig. A MeshFilter gets an empty mesh. The clips
+// (name and length, no keyframes) go into the prefab's Animation, which is added to the root when no node lists one.
 // LoadAsset takes the full asset path or the file name without extension. Prefabs live under an inactive holder
 // object, so they never run scripts themselves; Instantiate makes live copies.
 using System;
@@ -119,7 +119,16 @@ namespace UnityEngine
                 }
             }
             Transform[] bones = nodes.Values.Where(n => n != root && !n.GetComponent<Renderer>()).Select(n => n.transform).ToArray();
-            foreach (SkinnedMeshRenderer skin in skinned) { skin.bones = bones; skin.rootBone = bones.FirstOrDefault(); }
+            foreach (SkinnedMeshRenderer skin in skinned)
+            {
+                skin.bones = bones; skin.rootBone = bones.FirstOrDefault();
+                // One vertex at each bone, fully weighted to it; the bind pose takes the mesh's space to the bone's.
+                Transform space = skin.transform;
+                skin.sharedMesh.vertices = bones.Select(bone => space.InverseTransformPoint(bone.position)).ToArray();
+                skin.sharedMesh.boneWeights = bones.Select((bone, i) => new BoneWeight { boneIndex0 = i, weight0 = 1f }).ToArray();
+                skin.sharedMesh.bindposes = bones.Select(bone => Inverse(bone) * Matrix4x4.TRS(space.position, space.rotation, space.lossyScale)).ToArray();
+                skin.sharedMesh.RecalculateBounds();
+            }
             if (clips.Count > 0)
             {
                 Animation animation = root.GetComponentInChildren<Animation>(true) ?? root.AddComponent<Animation>();
@@ -127,6 +136,10 @@ namespace UnityEngine
             }
             return root;
         }
+
+        private static Matrix4x4 Inverse(Transform t) =>
+            Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1f / t.lossyScale.x, 1f / t.lossyScale.y, 1f / t.lossyScale.z)) *
+            Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(t.rotation), Vector3.one) * Matrix4x4.TRS(-t.position, Quaternion.identity, Vector3.one);
 
         private static Type FindType(string name) =>
             AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
@@ -137,15 +150,11 @@ namespace UnityEngine
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
-    public enum AsyncOperationStatus { None, Succeeded, Failed }
-
-    // Loads finish at once; yielding the handle in a coroutine resumes on the next step.
+    // Loads finish at once: yielding the handle waits for nothing.
     public struct AsyncOperationHandle<TObject> : IEnumerator
     {
         internal AsyncOperationHandle(TObject result) { Result = result; }
         public TObject Result { get; }
-        public bool IsDone => true;
-        public AsyncOperationStatus Status => Result != null ? AsyncOperationStatus.Succeeded : AsyncOperationStatus.Failed;
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => false;
         void IEnumerator.Reset() { }
@@ -176,7 +185,7 @@ namespace UnityEngine.AddressableAssets
             string name = Path.GetFileNameWithoutExtension(key);
             if (key.EndsWith(".mat", StringComparison.Ordinal))
             {
-                if (!gameShader) gameShader = new Shader { name = "RoR2/Standard", properties = new[] { "_MainTex", "_Color", "_EmColor", "_EmTex", "_NormalTex" } };
+                if (!gameShader) gameShader = new Shader { name = "Placeholder/Game", properties = new[] { "_MainTex", "_Color", "_EmColor", "_EmTex", "_NormalTex" } };
                 return new Material(gameShader) { name = name };
             }
             if (key.EndsWith("Body.prefab", StringComparison.Ordinal)) return RoR2.BodyFactory.Create(key);

@@ -23,28 +23,20 @@ namespace UnityEngine.Networking
         public static GameObject FindLocalObject(NetworkInstanceId netId) => NetworkIdentity.Find(netId);
     }
 
-    public struct NetworkInstanceId : IEquatable<NetworkInstanceId>
+    public struct NetworkInstanceId
     {
         public NetworkInstanceId(uint value) { Value = value; }
         public uint Value { get; }
         public bool IsEmpty() => Value == 0;
-        public bool Equals(NetworkInstanceId other) => Value == other.Value;
-        public override bool Equals(object obj) => obj is NetworkInstanceId other && Equals(other);
-        public override int GetHashCode() => (int)Value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
         public override string ToString() => Value.ToString();
     }
 
     // A 128-bit asset id, written as 32 hex digits.
-    public struct NetworkHash128 : IEquatable<NetworkHash128>
+    public struct NetworkHash128
     {
         private ulong high, low;
         public static NetworkHash128 Parse(string text) =>
             new NetworkHash128 { high = Convert.ToUInt64(text.Substring(0, 16), 16), low = Convert.ToUInt64(text.Substring(16, 16), 16) };
-        public bool Equals(NetworkHash128 other) => high == other.high && low == other.low;
-        public override bool Equals(object obj) => obj is NetworkHash128 other && Equals(other);
-        public override int GetHashCode() => (high ^ low).GetHashCode();
         public override string ToString() => high.ToString("x16") + low.ToString("x16");
     }
 
@@ -69,15 +61,10 @@ namespace UnityEngine.Networking
             spawned.TryGetValue(netId.Value, out NetworkIdentity identity) && identity ? identity.gameObject : null;
     }
 
+    // State that changed is marked with SetDirtyBit; OnSerialize/OnDeserialize carry it to the clients.
     public class NetworkBehaviour : MonoBehaviour
     {
-        private NetworkIdentity identity;
-        public NetworkIdentity netIdentity => identity ? identity : identity = GetComponent<NetworkIdentity>();
         public uint syncVarDirtyBits { get; private set; }
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool hasAuthority => netIdentity ? netIdentity.hasAuthority : NetworkServer.active;
-        public NetworkInstanceId netId => netIdentity ? netIdentity.netId : default;
         public void SetDirtyBit(uint dirtyBit) => syncVarDirtyBits |= dirtyBit;
         public virtual bool OnSerialize(NetworkWriter writer, bool initialState) => false;
         public virtual void OnDeserialize(NetworkReader reader, bool initialState) { }
@@ -91,7 +78,6 @@ namespace UnityEngine.Networking
         public byte[] ToArray() { writer.Flush(); return stream.ToArray(); }
         public void Write(bool value) => writer.Write(value);
         public void Write(byte value) => writer.Write(value);
-        public void Write(ushort value) => writer.Write(value);
         public void Write(int value) => writer.Write(value);
         public void Write(uint value) => writer.Write(value);
         public void Write(float value) => writer.Write(value);
@@ -118,7 +104,6 @@ namespace UnityEngine.Networking
         public NetworkReader(byte[] buffer) { reader = new BinaryReader(new MemoryStream(buffer), Encoding.UTF8); }
         public bool ReadBoolean() => reader.ReadBoolean();
         public byte ReadByte() => reader.ReadByte();
-        public ushort ReadUInt16() => reader.ReadUInt16();
         public int ReadInt32() => reader.ReadInt32();
         public uint ReadUInt32() => reader.ReadUInt32();
         public float ReadSingle() => reader.ReadSingle();

@@ -13,7 +13,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4 }
+    public enum TextureFormat { RGBA32 = 4 }
 
     public class Shader : Object
     {
@@ -63,7 +63,7 @@ namespace UnityEngine
             }
         }
         public void SetPixel(int x, int y, Color color) => (pixels ??= new Color[width * height])[y * width + x] = color;
-        // There is no GPU copy to upload to: the pixels are read straight from the CPU copy.
+        // There is no GPU copy for Apply to upload to.
         public void Apply() { }
     }
 
@@ -76,10 +76,8 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture ? texture.name : "" };
+            new Sprite { texture = texture, rect = rect, name = texture ? texture.name : "" };
     }
 
     public struct BoneWeight
@@ -88,7 +86,7 @@ namespace UnityEngine
         public float weight0, weight1, weight2, weight3;
     }
 
-    // Each setter stores a fresh array, so a copy made by Instantiate never shares data that later changes.
+    // Each setter stores a fresh array, so a copy made by Instantiate never shares data that changes later.
     public class Mesh : Object
     {
         private Vector3[] m_Vertices = Array.Empty<Vector3>(), m_Normals = Array.Empty<Vector3>();
@@ -98,10 +96,9 @@ namespace UnityEngine
         public BoneWeight[] boneWeights = Array.Empty<BoneWeight>();
         public Matrix4x4[] bindposes = Array.Empty<Matrix4x4>();
         public Bounds bounds;
-        public bool isDynamic { get; private set; }
-        public void MarkDynamic() => isDynamic = true;
+        // A hint for the GPU upload; there is none here.
+        public void MarkDynamic() { }
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])value.Clone(); }
         public int subMeshCount
         {
             get => m_SubMeshes.Length;
@@ -198,7 +195,6 @@ namespace UnityEngine
         // keeps its rest pose.
         public void BakeMesh(Mesh target)
         {
-            if (!sharedMesh) { target.subMeshCount = 1; target.SetTriangles(Array.Empty<int>(), 0); target.SetVertices(new List<Vector3>()); return; }
             Vector3[] source = sharedMesh.vertexArray, normals = sharedMesh.normalArray;
             Vector4[] tangents = sharedMesh.tangentArray;
             var positions = (Vector3[])source.Clone();
@@ -208,7 +204,7 @@ namespace UnityEngine
             if (weights.Length == source.Length && bones.Length > 0 && sharedMesh.bindposes.Length >= bones.Length)
             {
                 var skin = new Matrix4x4[bones.Length];
-                for (int b = 0; b < bones.Length; b++) skin[b] = bones[b] ? Matrix4x4.TRS(bones[b].position, bones[b].rotation, bones[b].lossyScale) * sharedMesh.bindposes[b] : Matrix4x4.identity;
+                for (int b = 0; b < bones.Length; b++) skin[b] = Matrix4x4.TRS(bones[b].position, bones[b].rotation, bones[b].lossyScale) * sharedMesh.bindposes[b];
                 for (int v = 0; v < source.Length; v++)
                 {
                     BoneWeight w = weights[v];
@@ -252,13 +248,12 @@ namespace UnityEngine
         public float fieldOfView = 60f;
         // Enabled cameras on active objects.
         public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.enabled && c.gameObject.activeInHierarchy).ToArray();
-        public float aspect => Screen.width / (float)Mathf.Max(1, Screen.height);
         // Pixels from the bottom left, z = distance in front of the camera.
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
             Vector3 p = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             float half = Mathf.Tan(fieldOfView * .5f * Mathf.Deg2Rad) * p.z;
-            return new Vector3((p.x / (half * aspect) + 1f) * .5f * Screen.width, (p.y / half + 1f) * .5f * Screen.height, p.z);
+            return new Vector3((p.x / (half * Screen.width / Screen.height) + 1f) * .5f * Screen.width, (p.y / half + 1f) * .5f * Screen.height, p.z);
         }
     }
 
