@@ -1,0 +1,54 @@
+using System.Linq;
+using EyesOfHeavenDio;
+using LocalStandCombat;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+public class MovesTests
+{
+    static EntityStateMachine Weapon => Host.Player.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon");
+    static string Cooldown(string move) => FrameRecord.Gui.SkipWhile(l => !l.Contains(move)).Skip(1).First();
+
+    [Fact]
+    public void BarragePunchesWhileHeldAndCoolsDownFromRelease()
+    {
+        Game.Begin();
+        var enemy = Host.Enemies[0].healthComponent;
+        Game.Run("down V", "wait 1");
+        float early = enemy.health;
+        Assert.IsType<DioBarrage>(Weapon.state);
+        Assert.True(Vector3.Distance(StandPrimaryController.Of(Host.Player.gameObject).Position, enemy.body.corePosition) < 2f);
+        Game.Run("wait 8");
+        Assert.True(enemy.health < early - 500f);
+        Game.Run("up V", "wait 0.5");
+        float after = enemy.health;
+        Assert.IsNotType<DioBarrage>(Weapon.state);
+        Assert.Contains("\"8s\"", Cooldown("MUDA barrage"));
+        Game.Run("press V", "wait 7");
+        Assert.Equal(after, enemy.health);
+        Assert.Contains("\"1s\"", Cooldown("MUDA barrage"));
+    }
+
+    [Fact]
+    public void BloodDrainMissesNothingThenHoldsTheEnemyAheadSixTicksAndHealsDio()
+    {
+        Game.Begin();
+        Game.Run("aim 0 0 -1", "press B", "wait 1");
+        Assert.IsType<DioBloodDrain>(Weapon.state);
+        Game.Run("wait 0.15");
+        Assert.IsNotType<DioBloodDrain>(Weapon.state);
+        Assert.Contains("\"11s\"", Cooldown("Blood drain"));
+        Game.Run("wait 10.9");
+        Assert.Contains("READY", Cooldown("Blood drain"));
+        var victim = Host.Spawn(0f, 2.5f);
+        Game.Run("aim 0 0 1", "hurt 60", "press B", "wait 0.5");
+        Assert.NotNull(victim.GetComponent<DioGrabHold>());
+        Assert.True(Vector3.Distance(victim.corePosition, Host.Player.corePosition) < 2f);
+        Game.Run("wait 1.5");
+        Assert.Equal(2000f - 6 * Host.Player.damage, victim.healthComponent.health);
+        Assert.Equal(Host.Player.healthComponent.fullHealth, Host.Player.healthComponent.health);
+        Assert.IsNotType<DioBloodDrain>(Weapon.state);
+        Assert.Contains("\"10s\"", Cooldown("Blood drain"));
+    }
+}
