@@ -99,7 +99,7 @@ public static bool RecentlyUsed{get{Poll();return Time.unscaledTime-lastUse<10;}
 /// Builds names in a fixed order, e.g. 64|4096 gives "L3+A". Masks with no named bit print as hex,
 /// and 0 prints "Off".
 /// </summary>
-public static string Label(ushort mask)=>(((mask&64)!=0)?"L3+":"")+(((mask&128)!=0)?"R3+":"")+(((mask&1)!=0)?"Up":"")+(((mask&2)!=0)?"Down":"")+(((mask&4)!=0)?"Left":"")+(((mask&8)!=0)?"Right":"")+(((mask&256)!=0)?"LB":"")+(((mask&4096)!=0)?"A":"")is string s&&s.Length>0?s.TrimEnd('+'):(mask==0?"Off":"0x"+mask.ToString("X"));
+public static string Label(ushort mask)=>(((mask&64)!=0)?"L3+":"")+(((mask&128)!=0)?"R3+":"")+(((mask&1)!=0)?"Up":"")+(((mask&2)!=0)?"Down":"")+(((mask&4)!=0)?"Left":"")+(((mask&8)!=0)?"Right":"")+(((mask&256)!=0)?"LB":"")+(((mask&512)!=0)?"RB":"")+(((mask&1024)!=0)?"LT":"")+(((mask&2048)!=0)?"RT":"")+(((mask&4096)!=0)?"A":"")is string s&&s.Length>0?s.TrimEnd('+'):(mask==0?"Off":"0x"+mask.ToString("X"));
 private static int frame=-1;
 public static void PollFrame()=>Poll();
 private static void Poll()
@@ -113,8 +113,8 @@ try
 {
 State state;
 uint result=legacy?ReadLegacy((uint)DioPlugin.GamepadIndex.Value,out state):Read((uint)DioPlugin.GamepadIndex.Value,out state);
-// A nonzero result leaves current at 0, so a disconnected pad reads as nothing held.
-if(result==0)current=state.pad.buttons;
+// A nonzero result leaves current at 0, so a disconnected pad reads as nothing held; triggers past XInput's 30 set LT/RT.
+if(result==0)current=(ushort)(state.pad.buttons|(state.pad.leftTrigger>30?1024:0)|(state.pad.rightTrigger>30?2048:0));
 if(current!=0&&current!=previous)lastUse=Time.unscaledTime;
 }
 catch(DllNotFoundException)
