@@ -24,6 +24,7 @@ public static class Host
     public static CharacterBody Player;
     public static LocalUser User;
     public static GameObject Display;
+    static int skin;
     public static readonly System.Collections.Generic.List<CharacterBody> Enemies = new();
     static readonly System.Collections.Generic.List<GameObject> stage = new();
     [DllImport("xinput1_4.dll")] static extern void StandInSetPad(ushort buttons, byte leftTrigger, byte rightTrigger);
@@ -40,6 +41,7 @@ public static class Host
     // The game's part of a stage: ground, run, the local player's DIO with the chosen skin, camera rig and one enemy 10 m ahead.
     public static void StartRun(int skin)
     {
+        Host.skin = skin;
         var ground = Keep(new GameObject("Ground") { layer = LayerIndex.world.intVal });
         ground.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
         ground.transform.position = new Vector3(0f, -0.5f, 0f);
@@ -126,10 +128,10 @@ public static class Host
         Console.WriteLine($"hurt: DIO health {before:0.#} -> {Player.healthComponent.health:0.#}");
     }
 
-    // The character-select screen's part: the survivor's display prefab on a stage of its own.
+    // The character-select screen's part: the survivor's display prefab, in the chosen skin, on a stage of its own.
     public static void Select()
     {
-        if (!Display) Display = Keep(UnityEngine.Object.Instantiate(Survivor.displayPrefab, new Vector3(0f, 0f, -100f), Quaternion.identity));
+        if (!Display) (Display = Keep(UnityEngine.Object.Instantiate(Survivor.displayPrefab, new Vector3(0f, 0f, -100f), Quaternion.identity))).GetComponent<ModelSkinController>().ApplySkin(skin);
         foreach (Transform t in Display.GetComponentsInChildren<Transform>(true))
             if (t.parent == Display.transform || t.name == "TheWorldVisual" || t.name == "DioVisual")
                 Console.WriteLine($"select: {PathOf(t)} active={t.gameObject.activeInHierarchy} local={t.localPosition}");

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -7,14 +8,24 @@ using Xunit;
 
 public class JobTests
 {
+    // The example's lines, with what the plug-in logged meanwhile.
+    static string Logged(params string[] lines)
+    {
+        var log = new StringWriter(); TextWriter console = Console.Out;
+        Console.SetOut(log);
+        try { Game.Run(lines); } finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
     [Fact]
-    public void LoadWritesEverySettingToTheConfigFile()
+    public void LoadWritesEverySettingWithItsDescriptionAndMigratesOnce()
     {
         Game.Begin();
-        string cfg = File.ReadAllText(Path.Combine(Paths.ConfigPath, DioPlugin.Id + ".cfg"));
-        foreach (string key in new[] { "SmoothPoseTransitions", "VoiceVolume", "SfxVolume", "OtherPlayerVolume", "Enabled", "ControllerIndex", "Barrage", "StandBlock", "TriggerChordRevision", "EnglishSubtitles", "MoveSpeedMultiplier", "TimeSkipRange", "BarrageKey", "StandBlockKey", "MainTimeStopSfxFreezeSeconds", "MainTimeResumeTickSeconds", "SoundVolume" })
-            Assert.Contains(key + " = ", cfg);
-        Assert.Equal(1, DioPlugin.GamepadMoves.Length == 6 ? 1 : 0);
+        string[] cfg = File.ReadAllLines(Path.Combine(Paths.ConfigPath, DioPlugin.Id + ".cfg"));
+        Assert.Equal(25, cfg.Count(l => l.Length > 0 && char.IsLetter(l[0]) && l.Contains(" = ")));
+        Assert.Equal(25 + 2, cfg.Count(l => l.StartsWith("## ")));
+        Assert.Contains("TriggerChordRevision = 1", cfg);
+        Assert.Equal(new ushort[] { 2176, 1152, 320, 576, 640, 384 }, DioPlugin.GamepadMoves.Select(m => m.Value));
     }
 
     [Fact]
@@ -30,12 +41,14 @@ public class JobTests
     }
 
     [Fact]
-    public void ComboStrikesTheEnemyAhead()
+    public void ComboChainsStrikesIntoTheEnemyAhead()
     {
         Game.Begin();
         var enemy = Host.Enemies[0];
         float before = enemy.healthComponent.health;
-        Game.Run("down Mouse0", "wait 3", "up Mouse0");
+        string log = Logged("down Mouse0", "wait 3", "up Mouse0");
+        Assert.Contains("M1 begin step=4", log);
+        Assert.Contains("M1 contact step=4", log);
         Assert.True(enemy.healthComponent.health < before);
     }
 }
