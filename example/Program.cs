@@ -79,6 +79,7 @@ public static class Host
     {
         foreach (GameObject o in stage) if (o) UnityEngine.Object.Destroy(o);
         stage.Clear(); Enemies.Clear(); LocalUserManager.ClearUsers(); StandInSetPad(0, 0, 0);
+        foreach (KeyCode key in Enum.GetValues(typeof(KeyCode))) if (Input.GetKey(key)) Input.SetKey(key, false);
         Steps(Frame, false);
     }
 
