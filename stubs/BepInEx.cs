@@ -65,9 +65,15 @@ namespace BepInEx.Bootstrap
         static readonly List<string> files = new List<string>();
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        // An assembly the process cannot find by name (the plug-in, Harmony...) loads from the plug-in folders.
-        static Chainloader() => AssemblyLoadContext.Default.Resolving += (context, name) =>
-            files.FirstOrDefault(file => Path.GetFileNameWithoutExtension(file) == name.Name) is string path ? context.LoadFromAssemblyPath(path) : null;
+        // An assembly the process cannot find by name (the plug-in, Harmony...) loads from the plug-in folders; a native library a
+        // plug-in imports (winmm, xinput: Windows system DLLs) loads from the device stand-ins beside the host program.
+        static Chainloader()
+        {
+            AssemblyLoadContext.Default.Resolving += (context, name) =>
+                files.FirstOrDefault(file => Path.GetFileNameWithoutExtension(file) == name.Name) is string path ? context.LoadFromAssemblyPath(path) : null;
+            AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) =>
+                File.Exists(Path.Combine(AppContext.BaseDirectory, name)) ? System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, name)) : IntPtr.Zero;
+        }
 
         public static void LoadPlugins(string folder)
         {
