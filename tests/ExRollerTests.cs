@@ -8,9 +8,6 @@ using Xunit;
 
 public class ExRollerTests
 {
-    static EntityStateMachine Weapon => Host.Player.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon");
-    static string Cooldown(string move) => FrameRecord.Gui.SkipWhile(l => !l.Contains(move)).Skip(1).First();
-    static string Logged(params string[] lines) { var was = Console.Out; var log = new StringWriter(); Console.SetOut(log); try { Game.Run(lines); } finally { Console.SetOut(was); } return log.ToString(); }
 
     [Fact]
     public void ExKnivesRushTheEnemyAheadWithThirtyKnivesAndBackOffWithoutOne()
@@ -18,20 +15,20 @@ public class ExRollerTests
         Game.Begin();
         var enemy = Host.Enemies[0].healthComponent;
         Game.Run("press X", "wait 1");
-        Assert.IsType<DioExKnives>(Weapon.state);
+        Assert.IsType<DioExKnives>(Game.Weapon().state);
         Assert.True(Vector3.Distance(Host.Player.transform.position, enemy.body.transform.position) < 6f);
         Game.Run("press G", "press V", "press B", "wait 4");
-        Assert.IsNotType<DioExKnives>(Weapon.state);
+        Assert.IsNotType<DioExKnives>(Game.Weapon().state);
         Assert.True(2000f - enemy.health >= 30 * 1.8f * Host.Player.damage - 1f);
-        Assert.Contains("\"35s\"", Cooldown("EX knives"));
-        Assert.All(new[] { "Road Roller", "MUDA barrage", "Blood drain" }, m => Assert.Contains("READY", Cooldown(m)));
+        Assert.Contains("\"35s\"", Game.Cooldown("EX knives"));
+        Assert.All(new[] { "Road Roller", "MUDA barrage", "Blood drain" }, m => Assert.Contains("READY", Game.Cooldown(m)));
         Game.Begin();
         Game.Run("aim 0 0 -1", "press X", "wait 0.1");
-        Assert.Contains("\"3s\"", Cooldown("EX knives"));
+        Assert.Contains("\"3s\"", Game.Cooldown("EX knives"));
         Game.Run("aim 0 0 1", "wait 2.5", "press X", "wait 0.1");
-        Assert.IsNotType<DioExKnives>(Weapon.state);
+        Assert.IsNotType<DioExKnives>(Game.Weapon().state);
         Game.Run("wait 0.5", "press X", "wait 0.1");
-        Assert.IsType<DioExKnives>(Weapon.state);
+        Assert.IsType<DioExKnives>(Game.Weapon().state);
     }
 
     [Fact]
@@ -40,10 +37,10 @@ public class ExRollerTests
         Game.Begin();
         var enemy = Host.Enemies[0].healthComponent;
         var model = Host.Player.modelLocator.modelTransform.GetComponent<CharacterModel>();
-        string log = Logged("press G", "wait 0.5");
+        string log = Game.Logged("press G", "wait 0.5");
         Assert.Contains("Road Roller host protection enabled", log);
         Assert.True(model.invisibilityCount > 0 && Host.Player.transform.position.y > 5f);
-        Assert.Contains("\"45s\"", Cooldown("Road Roller"));
+        Assert.Contains("\"45s\"", Game.Cooldown("Road Roller"));
         Game.Run("down W", "wait 1", "up W");
         Assert.True(Host.Player.transform.position.z > 15f);
         Host.Hurt(50f);
@@ -52,10 +49,10 @@ public class ExRollerTests
         Assert.Equal(140f, Host.Player.healthComponent.health);
         float slammed = enemy.health;
         Assert.True(slammed < 2000f);
-        log = Logged("wait 13");
+        log = Game.Logged("wait 13");
         Assert.True(enemy.health < slammed - 40 * .8f * Host.Player.damage - 35 * Host.Player.damage);
         Assert.Contains("Road Roller host protection released.", log);
-        Assert.IsNotType<DioRoadRoller>(Weapon.state);
+        Assert.IsNotType<DioRoadRoller>(Game.Weapon().state);
         Assert.Equal(0, model.invisibilityCount);
     }
 

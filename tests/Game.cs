@@ -26,4 +26,18 @@ static class Game
     }
 
     public static void Run(params string[] lines) { foreach (string line in lines) Host.Do(line, false); }
+
+    // The example's lines, with what the plug-in logged meanwhile.
+    public static string Logged(params string[] lines)
+    {
+        var log = new StringWriter(); TextWriter console = Console.Out;
+        Console.SetOut(log);
+        try { Run(lines); } finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
+    public static RoR2.EntityStateMachine Weapon(RoR2.CharacterBody body = null) => System.Linq.Enumerable.First((body ?? Host.Player).GetComponents<RoR2.EntityStateMachine>(), m => m.customName == "Weapon");
+
+    // The move panel's cooldown cell of a row: the label after the row's name.
+    public static string Cooldown(string move) => System.Linq.Enumerable.First(System.Linq.Enumerable.Skip(System.Linq.Enumerable.SkipWhile(UnityEngine.FrameRecord.Gui, l => !l.Contains(move)), 1));
 }

@@ -8,15 +8,6 @@ using Xunit;
 
 public class JobTests
 {
-    // The example's lines, with what the plug-in logged meanwhile.
-    static string Logged(params string[] lines)
-    {
-        var log = new StringWriter(); TextWriter console = Console.Out;
-        Console.SetOut(log);
-        try { Game.Run(lines); } finally { Console.SetOut(console); }
-        return log.ToString();
-    }
-
     [Fact]
     public void LoadWritesEverySettingWithItsDescriptionAndMigratesOnce()
     {
@@ -46,7 +37,7 @@ public class JobTests
         Game.Begin();
         var enemy = Host.Enemies[0];
         float before = enemy.healthComponent.health;
-        string log = Logged("down Mouse0", "wait 3", "up Mouse0");
+        string log = Game.Logged("down Mouse0", "wait 3", "up Mouse0");
         Assert.Contains("M1 begin step=4", log);
         Assert.Contains("M1 contact step=4", log);
         Assert.True(enemy.healthComponent.health < before);

@@ -7,7 +7,6 @@ public class JumpGuardTests
 {
     static float Y => Host.Player.transform.position.y;
     static string Row(string name) => string.Join(" ", UnityEngine.FrameRecord.Gui.SkipWhile(l => !l.Contains(name)).Take(2));
-    static string Weapon => Host.Player.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon").state.GetType().Name;
     static float Hit(CharacterBody from, DamageType type = DamageType.Generic)
     {
         float before = Host.Player.healthComponent.health;
@@ -39,11 +38,11 @@ public class JumpGuardTests
     {
         Game.Begin();
         Game.Run("level 20", "down F", "wait 0.3");
-        Assert.Equal("DioStandBlock", Weapon);
+        Assert.Equal("DioStandBlock", Game.Weapon().state.GetType().Name);
         Assert.Contains("GUARD", Row("Stand block"));
         Assert.Equal(10f, Hit(Host.Enemies[0]), 2);
         Game.Run("up F", "wait 0.3");
-        Assert.Equal("Idle", Weapon);
+        Assert.Equal("Idle", Game.Weapon().state.GetType().Name);
         Assert.Contains("HOLD", Row("Stand block"));
         Assert.Equal(100f, Hit(Host.Enemies[0]), 2);
     }

@@ -7,8 +7,6 @@ using Xunit;
 
 public class MovesTests
 {
-    static EntityStateMachine Weapon => Host.Player.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon");
-    static string Cooldown(string move) => FrameRecord.Gui.SkipWhile(l => !l.Contains(move)).Skip(1).First();
 
     [Fact]
     public void BarragePunchesWhileHeldAndCoolsDownFromRelease()
@@ -17,17 +15,17 @@ public class MovesTests
         var enemy = Host.Enemies[0].healthComponent;
         Game.Run("down V", "wait 1");
         float early = enemy.health;
-        Assert.IsType<DioBarrage>(Weapon.state);
+        Assert.IsType<DioBarrage>(Game.Weapon().state);
         Assert.True(Vector3.Distance(StandPrimaryController.Of(Host.Player.gameObject).Position, enemy.body.corePosition) < 2f);
         Game.Run("wait 8");
         Assert.True(enemy.health < early - 500f);
         Game.Run("up V", "wait 0.5");
         float after = enemy.health;
-        Assert.IsNotType<DioBarrage>(Weapon.state);
-        Assert.Contains("\"8s\"", Cooldown("MUDA barrage"));
+        Assert.IsNotType<DioBarrage>(Game.Weapon().state);
+        Assert.Contains("\"8s\"", Game.Cooldown("MUDA barrage"));
         Game.Run("press V", "wait 7");
         Assert.Equal(after, enemy.health);
-        Assert.Contains("\"1s\"", Cooldown("MUDA barrage"));
+        Assert.Contains("\"1s\"", Game.Cooldown("MUDA barrage"));
     }
 
     [Fact]
@@ -35,12 +33,12 @@ public class MovesTests
     {
         Game.Begin();
         Game.Run("aim 0 0 -1", "press B", "wait 1");
-        Assert.IsType<DioBloodDrain>(Weapon.state);
+        Assert.IsType<DioBloodDrain>(Game.Weapon().state);
         Game.Run("wait 0.15");
-        Assert.IsNotType<DioBloodDrain>(Weapon.state);
-        Assert.Contains("\"11s\"", Cooldown("Blood drain"));
+        Assert.IsNotType<DioBloodDrain>(Game.Weapon().state);
+        Assert.Contains("\"11s\"", Game.Cooldown("Blood drain"));
         Game.Run("wait 10.9");
-        Assert.Contains("READY", Cooldown("Blood drain"));
+        Assert.Contains("READY", Game.Cooldown("Blood drain"));
         var victim = Host.Spawn(0f, 2.5f);
         Game.Run("aim 0 0 1", "hurt 60", "press B", "wait 0.5");
         Assert.NotNull(victim.GetComponent<DioGrabHold>());
@@ -48,7 +46,7 @@ public class MovesTests
         Game.Run("wait 1.5");
         Assert.Equal(2000f - 6 * Host.Player.damage, victim.healthComponent.health);
         Assert.Equal(Host.Player.healthComponent.fullHealth, Host.Player.healthComponent.health);
-        Assert.IsNotType<DioBloodDrain>(Weapon.state);
-        Assert.Contains("\"10s\"", Cooldown("Blood drain"));
+        Assert.IsNotType<DioBloodDrain>(Game.Weapon().state);
+        Assert.Contains("\"10s\"", Game.Cooldown("Blood drain"));
     }
 }

@@ -6,17 +6,16 @@ using Xunit;
 
 public class PadTests
 {
-    static string Weapon() => Host.Player.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon").state?.GetType().Name;
 
     [Fact]
     public void BarrageChordStartsTheBarrageAndNoCombo()
     {
         Game.Begin();
         Game.Run("pad 2176", "wait 1");
-        Assert.Equal("DioBarrage", Weapon());
+        Assert.Equal("DioBarrage", Game.Weapon().state?.GetType().Name);
         Assert.Contains(FrameRecord.Gui, l => l.Contains("\"R3+RT  MUDA barrage\""));
         Game.Run("pad 0", "wait 0.3");
-        Assert.Equal("Idle", Weapon());
+        Assert.Equal("Idle", Game.Weapon().state?.GetType().Name);
     }
 
     [Fact]

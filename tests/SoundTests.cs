@@ -31,6 +31,14 @@ static class SoundClips
         if (Directory.Exists(Output)) Directory.Delete(Output, true);
     }
 
+    // The clips leave with each test, so the other tests run without sound, as the start does without an Audio folder.
+    public static void Unload()
+    {
+        ((System.Collections.IDictionary)typeof(DioFeedback).GetField("clips", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        if (Directory.Exists(Audio)) Directory.Delete(Audio, true);
+        made = false;
+    }
+
     public static byte[] Tone(int samples) => Enumerable.Range(0, samples).SelectMany(i => BitConverter.GetBytes((short)(i / 40 % 2 == 0 ? 10000 : -10000))).ToArray();
     // 8 kHz RIFF WAVE; ext > 0 adds that many fmt extension bytes and an odd-sized LIST chunk before the data.
     public static byte[] Wav(int format, int ch, int bits, byte[] data, int ext = 0)
@@ -47,8 +55,10 @@ static class SoundClips
     public static (int, int)[] Played() => Directory.GetFiles(Output).Select(File.ReadAllBytes).Select(b => ((b.Length - 44) / 2, Enumerable.Range(22, b.Length / 2 - 22).Max(i => Math.Abs((int)BitConverter.ToInt16(b, 2 * i))))).ToArray();
 }
 
-public class SoundTests
+public class SoundTests : IDisposable
 {
+    public void Dispose() => Unload();
+
     [Fact]
     public void SwingVoiceAndDeathVoicePlayAtTheSetVolumes()
     {

@@ -6,7 +6,6 @@ using Xunit;
 public class StartTests
 {
     // The line drawn just after the move's name: its cooldown or READY.
-    static string Cooldown(string name) => FrameRecord.Gui.SkipWhile(l => !l.Contains("\"" + name + "\"")).ElementAt(1);
 
     [Fact]
     public void MovePanelCountsTheCooldownDownToReady()
@@ -16,11 +15,11 @@ public class StartTests
         string[] rows = { "V  MUDA barrage", "B  Blood drain", "C  Stand jump", "G  Ultimate: Road Roller", "X  EX knives", "F  Stand block" };
         Assert.All(rows, row => Assert.Contains(FrameRecord.Gui, l => l.Contains("\"" + row + "\"")));
         Assert.Equal(6, FrameRecord.Gui.Count(l => l.StartsWith("Texture [23 ")));
-        Assert.Contains("\"12s\"", Cooldown("B  Blood drain"));
+        Assert.Contains("\"12s\"", Game.Cooldown("B  Blood drain"));
         Game.Run("wait 6");
-        Assert.Contains("\"6s\"", Cooldown("B  Blood drain"));
+        Assert.Contains("\"6s\"", Game.Cooldown("B  Blood drain"));
         Game.Run("wait 6");
-        Assert.Contains("\"READY\"", Cooldown("B  Blood drain"));
+        Assert.Contains("\"READY\"", Game.Cooldown("B  Blood drain"));
     }
 
     [Theory]

@@ -9,13 +9,6 @@ using Xunit;
 
 public class WorldTests
 {
-    static string Logged(params string[] lines)
-    {
-        var was = Console.Out; var log = new StringWriter(); Console.SetOut(log);
-        try { Game.Run(lines); } finally { Console.SetOut(was); }
-        return log.ToString();
-    }
-
     static DioKnife[] Knives() => UnityEngine.Object.FindObjectsOfType<DioKnife>();
 
     // Presses Mouse1 and steps frame by frame until the volley leaves.
@@ -26,7 +19,6 @@ public class WorldTests
         return Knives();
     }
 
-    static EntityStateMachine Weapon(CharacterBody body) => body.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon");
 
     [Fact]
     public void KnifeVolleyLeavesAtFortyFivePercentHitsAndDespawns()
@@ -34,13 +26,13 @@ public class WorldTests
         Game.Begin();
         Host.Player.baseCrit = 0f;
         Assert.Equal(15, Throw().Length);
-        Assert.InRange(Weapon(Host.Player).state.fixedAge / DioPlugin.MoveDuration(.75f, Host.Player.attackSpeed), .45f, .5f);
+        Assert.InRange(Game.Weapon(Host.Player).state.fixedAge / DioPlugin.MoveDuration(.75f, Host.Player.attackSpeed), .45f, .5f);
         Game.Run("wait 1");
         Assert.Empty(Knives());
         Assert.Equal(2000f - 15 * 1.8f * Host.Player.damage, Host.Enemies[0].healthComponent.health, 2);
     }
 
-    static string Skip(params string[] lines) { Game.Begin(); return Logged(lines.Concat(new[] { "press LeftShift", "wait 1.2" }).ToArray()); }
+    static string Skip(params string[] lines) { Game.Begin(); return Game.Logged(lines.Concat(new[] { "press LeftShift", "wait 1.2" }).ToArray()); }
 
     [Fact]
     public void TimeSkipStopsShortOfEnemyOrTerrainAndPunches()
@@ -58,7 +50,7 @@ public class WorldTests
         {
             wall.AddComponent<BoxCollider>().size = new Vector3(1f, 10f, 10f);
             wall.transform.position = new Vector3(20f, 0f, 0f);
-            Logged("aim 1 0 0", "press LeftShift", "wait 1.2");
+            Game.Logged("aim 1 0 0", "press LeftShift", "wait 1.2");
             Assert.InRange(Host.Player.transform.position.x, 18f, 19.5f);
         }
         finally { UnityEngine.Object.Destroy(wall); }
@@ -70,8 +62,8 @@ public class WorldTests
         Game.Begin();
         Host.Player.baseCrit = 0f;
         var enemy = Host.Enemies[0];
-        string log = Logged("level 4", "press R", "wait 0.5");
-        Assert.True(log.IndexOf("Main time stop bass cue") > log.IndexOf("Time stop started: 8s"));
+        string log = Game.Logged("level 4", "press R", "wait 0.5");
+        Assert.True(log.IndexOf("Main time stop bass cue") > log.IndexOf("Time stop started: 8s"), log);
         var paused = enemy.GetComponents<MonoBehaviour>().Where(b => b is EntityStateMachine || b is CharacterMotor).Append(enemy.master.GetComponent<BaseAI>()).ToArray();
         Assert.Equal(4, paused.Count(b => !b.enabled));
         Vector3 held = enemy.transform.position;
@@ -89,7 +81,7 @@ public class WorldTests
         Assert.Equal(2000f, enemy.healthComponent.health);
         Assert.Equal("Scene Camera", UnityEngine.Object.FindObjectsOfType<DioScreenPulse>().Single().name);
         Assert.Contains(FrameRecord.Camera, l => l.StartsWith("Blit") && l.Contains("DioTimeOverlay") && l.Contains("_Stopped=1"));
-        Assert.Contains("Time resumed; restored", Logged("wait 6"));
+        Assert.Contains("Time resumed; restored", Game.Logged("wait 6"));
         Assert.All(paused, b => Assert.True(b.enabled));
         Assert.NotEqual(held, enemy.transform.position);
         Assert.Equal(2000f - 15 * 1.8f * Host.Player.damage, enemy.healthComponent.health, 2);
