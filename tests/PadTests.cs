@@ -6,7 +6,6 @@ using Xunit;
 
 public class PadTests
 {
-
     [Fact]
     public void BarrageChordStartsTheBarrageAndNoCombo()
     {
@@ -16,6 +15,8 @@ public class PadTests
         Assert.Contains(FrameRecord.Gui, l => l.Contains("\"R3+RT  MUDA barrage\""));
         Game.Run("pad 0", "wait 0.3");
         Assert.Equal("Idle", Game.Weapon().state?.GetType().Name);
+        Game.Run("wait 10");   // the panel names the keys again ten seconds after the pad was last used
+        Assert.Contains(FrameRecord.Gui, l => l.Contains("\"V  MUDA barrage\""));
     }
 
     [Fact]

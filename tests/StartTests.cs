@@ -5,8 +5,6 @@ using Xunit;
 
 public class StartTests
 {
-    // The line drawn just after the move's name: its cooldown or READY.
-
     [Fact]
     public void MovePanelCountsTheCooldownDownToReady()
     {
