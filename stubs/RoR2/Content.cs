@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using EntityStates;
-using RoR2.ContentManagement;
 using UnityEngine;
 using UnityEngine.Networking;
 

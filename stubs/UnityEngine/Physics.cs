@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine's physics queries: sphere, capsule and box colliders with layers, exact ray hits, sweeps by
 // conservative stepping on signed distance, overlaps; RaycastHit, LayerMask, Rigidbody (a holder; no dynamics).
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
