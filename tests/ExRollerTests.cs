@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using EyesOfHeavenDio;
@@ -8,7 +7,6 @@ using Xunit;
 
 public class ExRollerTests
 {
-
     [Fact]
     public void ExKnivesRushTheEnemyAheadWithThirtyKnivesAndBackOffWithoutOne()
     {

@@ -1,13 +1,10 @@
-using System.Linq;
 using EyesOfHeavenDio;
 using LocalStandCombat;
-using RoR2;
 using UnityEngine;
 using Xunit;
 
 public class MovesTests
 {
-
     [Fact]
     public void BarragePunchesWhileHeldAndCoolsDownFromRelease()
     {

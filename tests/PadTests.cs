@@ -1,6 +1,4 @@
-using System.Linq;
 using EyesOfHeavenDio;
-using RoR2;
 using UnityEngine;
 using Xunit;
 

@@ -1,5 +1,4 @@
 using EyesOfHeavenDio;
-using LocalModAudio;
 using LocalStandCombat;
 using Xunit;
 
