@@ -22,7 +22,6 @@ public static class Host
     public const float Frame = 1f / 60f;
     public static SurvivorDef Survivor;
     public static CharacterBody Player;
-    public static LocalUser User;
     public static GameObject Display;
     static int skin;
     public static readonly System.Collections.Generic.List<CharacterBody> Enemies = new();
@@ -49,13 +48,13 @@ public static class Host
         var master = Keep(new GameObject("PlayerMaster")).AddComponent<CharacterMaster>();
         master.bodyPrefab = Survivor.bodyPrefab; master.teamIndex = TeamIndex.Player;
         master.gameObject.AddComponent<PlayerCharacterMasterController>();
-        User = LocalUserManager.AddUser(master);
+        LocalUser user = LocalUserManager.AddUser(master);
         Player = master.SpawnBody(new Vector3(0f, 1f, 0f), Quaternion.identity);
         Keep(Player.gameObject);
         Player.modelLocator.modelTransform.GetComponent<ModelSkinController>().ApplySkin(skin);
         Player.inputBank.aimDirection = Vector3.forward;
         var rig = Keep(new GameObject("CameraRig")).AddComponent<CameraRigController>();
-        rig.targetBody = Player; rig.localUserViewer = User;
+        rig.targetBody = Player; rig.localUserViewer = user;
         Spawn(0f, 10f);
         Steps(0.1f, false);
     }
@@ -68,7 +67,7 @@ public static class Host
         master.gameObject.AddComponent<BaseAI>();
         var body = master.SpawnBody(new Vector3(x, 1f, z), Quaternion.LookRotation(-Vector3.forward));
         body.baseMaxHealth = 2000f;
-        Enemies.Add(Keep(body.gameObject).GetComponent<CharacterBody>());
+        Keep(body.gameObject); Enemies.Add(body);
         return body;
     }
 
@@ -100,7 +99,7 @@ public static class Host
     public static bool Do(string line, bool paced)
     {
         string[] w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (w.Length == 0 || w[0].StartsWith("#")) return true;
+        if (w.Length == 0) return true;
         switch (w[0])
         {
             case "down": Input.SetKey(Key(w[1]), true); Steps(Frame, paced); break;
@@ -152,7 +151,7 @@ public static class Host
     {
         int skin = args.Length > 1 && args[0] == "--skin" ? int.Parse(args[1]) : 0;
         string root = Directory.GetCurrentDirectory();
-        try { Load(root, Path.Combine(Paths.PluginPath, "EyesOfHeavenDio")); }
+        try { Load(root, Path.Combine(root, "BepInEx", "plugins", "EyesOfHeavenDio")); }
         catch (Exception e) { Console.WriteLine("Content loading failed: " + (e is System.Reflection.TargetInvocationException ? e.InnerException : e).Message); return 1; }
         StartRun(skin);
         var lines = new BlockingCollection<string>();

@@ -15,33 +15,23 @@ namespace BepInEx
 {
     public static class Paths
     {
-        static string gameRoot;
-        public static string GameRootPath { get => gameRoot ?? Directory.GetCurrentDirectory(); set => gameRoot = value; }
+        public static string GameRootPath { get; set; }
         public static string ConfigPath => Path.Combine(GameRootPath, "BepInEx", "config");
-        public static string PluginPath => Path.Combine(GameRootPath, "BepInEx", "plugins");
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
+        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
     {
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
-        public string DependencyGUID { get; }
-    }
-
-    public sealed class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -62,47 +52,24 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         static readonly ManualLogSource log = new ManualLogSource("BepInEx");
-        static readonly List<string> files = new List<string>();
-        public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-
-        // An assembly the process cannot find by name (the plug-in, Harmony...) loads from the plug-in folders; a system library
-        // (winmm.dll, xinput1_4.dll) a plug-in imports loads from beside the host, as Windows finds them on its system path.
-        static Chainloader()
-        {
-            AssemblyLoadContext.Default.Resolving += (context, name) =>
-                files.FirstOrDefault(file => Path.GetFileNameWithoutExtension(file) == name.Name) is string path ? context.LoadFromAssemblyPath(path) : null;
-            AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) =>
-                File.Exists(Path.Combine(AppContext.BaseDirectory, name)) ? System.Runtime.InteropServices.NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, name)) : IntPtr.Zero;
-        }
 
         public static void LoadPlugins(string folder)
         {
-            List<Assembly> assemblies = new List<Assembly>();
-            foreach (string file in Directory.GetFiles(Path.GetFullPath(folder), "*.dll", SearchOption.AllDirectories))
-            {
-                AssemblyName name;
-                try { name = AssemblyName.GetAssemblyName(file); }
-                catch (BadImageFormatException) { continue; } // native libraries beside the plug-ins
-                files.Add(file);
+            // An assembly the process cannot find by name (the plug-in) loads from the plug-in folder; a system library
+            // (winmm.dll, xinput1_4.dll) a plug-in imports loads from beside the host, as Windows finds them on its system path.
+            AssemblyLoadContext.Default.Resolving += (context, name) =>
+                Path.Combine(folder, name.Name + ".dll") is string path && File.Exists(path) ? context.LoadFromAssemblyPath(path) : null;
+            AssemblyLoadContext.Default.ResolvingUnmanagedDll += (assembly, name) =>
+                Path.Combine(AppContext.BaseDirectory, name) is string path && File.Exists(path) ? System.Runtime.InteropServices.NativeLibrary.Load(path) : IntPtr.Zero;
+            foreach (string file in Directory.GetFiles(folder, "*.dll"))
                 // Loading by name returns an assembly the process already has (loaded or referenced) instead of a second copy.
-                assemblies.Add(AssemblyLoadContext.Default.LoadFromAssemblyName(new AssemblyName(name.Name)));
-            }
-            foreach (Assembly assembly in assemblies)
-            {
-                Type[] types;
-                try { types = assembly.GetTypes(); }
-                catch (ReflectionTypeLoadException partial) { types = partial.Types.Where(type => type != null).ToArray(); }
-                foreach (Type type in types)
+                foreach (Type type in AssemblyLoadContext.Default.LoadFromAssemblyName(new AssemblyName(Path.GetFileNameWithoutExtension(file))).GetTypes())
                 {
                     BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                    if (metadata == null || type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) continue;
-                    if (PluginInfos.TryGetValue(metadata.GUID, out PluginInfo loaded) && loaded.Instance) continue;
+                    if (metadata == null) continue;
                     log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-                    PluginInfo info = new PluginInfo { Metadata = metadata, Location = assembly.Location };
-                    PluginInfos[metadata.GUID] = info;
-                    info.Instance = (BaseUnityPlugin)new UnityEngine.GameObject(metadata.Name).AddComponent(type);
+                    new UnityEngine.GameObject(metadata.Name).AddComponent(type);
                 }
-            }
         }
     }
 }
@@ -111,13 +78,12 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; }
+        readonly string source;
+        public ManualLogSource(string sourceName) { source = sourceName; }
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
-        void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        void Write(string level, object data) => Console.WriteLine($"[{level,-7}:{source,10}] {data}");
     }
 }
 
@@ -166,7 +132,7 @@ namespace BepInEx.Configuration
             set { Boxed = value; File.Save(); }
         }
         internal override Type SettingType => typeof(T);
-        internal override object Boxed { get => value; set => this.value = Description?.AcceptableValues is AcceptableValueBase range ? (T)range.Clamp(value) : (T)value; }
+        internal override object Boxed { get => value; set => this.value = Description.AcceptableValues is AcceptableValueBase range ? (T)range.Clamp(value) : (T)value; }
         internal override object Default => DefaultValue;
     }
 
@@ -174,10 +140,10 @@ namespace BepInEx.Configuration
     {
         readonly BepInPlugin owner;
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        // Values read from the file, kept (and written back) until their setting is bound.
+        // Values read from the file, for their settings to take when bound.
         readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
 
-        public ConfigFile(string configPath, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
             owner = ownerMetadata;
@@ -197,9 +163,8 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (entries.FirstOrDefault(entry => entry.Section == section && entry.Key == key) is ConfigEntryBase bound) return (ConfigEntry<T>)bound;
             ConfigEntry<T> created = new ConfigEntry<T>(defaultValue) { File = this, Section = section, Key = key, Description = configDescription };
             if (stored.Remove((section, key), out string text))
             {
@@ -219,24 +184,18 @@ namespace BepInEx.Configuration
         internal void Save()
         {
             StringBuilder file = new StringBuilder();
-            if (owner != null) file.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n");
-            IEnumerable<string> sections = entries.Select(entry => entry.Section).Concat(stored.Keys.Select(key => key.Item1)).Distinct().OrderBy(name => name, StringComparer.Ordinal);
-            foreach (string section in sections)
+            file.Append($"## Settings file was created by plugin {owner.Name} v{owner.Version}\n## Plugin GUID: {owner.GUID}\n");
+            foreach (IGrouping<string, ConfigEntryBase> section in entries.GroupBy(entry => entry.Section).OrderBy(group => group.Key, StringComparer.Ordinal))
             {
-                file.Append($"\n[{section}]\n");
-                foreach (ConfigEntryBase entry in entries.Where(entry => entry.Section == section))
+                file.Append($"\n[{section.Key}]\n");
+                foreach (ConfigEntryBase entry in section)
                 {
-                    file.Append('\n');
-                    if (!string.IsNullOrEmpty(entry.Description?.Description))
-                        foreach (string line in entry.Description.Description.Split('\n')) file.Append("## ").Append(line.TrimEnd('\r')).Append('\n');
-                    file.Append($"# Setting type: {entry.SettingType.Name}\n# Default value: {Write(entry.Default)}\n");
-                    if (entry.Description?.AcceptableValues != null) file.Append(entry.Description.AcceptableValues.Describe()).Append('\n');
+                    file.Append($"\n## {entry.Description.Description}\n# Setting type: {entry.SettingType.Name}\n# Default value: {Write(entry.Default)}\n");
+                    if (entry.Description.AcceptableValues != null) file.Append(entry.Description.AcceptableValues.Describe()).Append('\n');
                     file.Append($"{entry.Key} = {Write(entry.Boxed)}\n");
                 }
-                foreach (KeyValuePair<(string, string), string> unbound in stored.Where(item => item.Key.Item1 == section))
-                    file.Append($"\n{unbound.Key.Item2} = {unbound.Value}\n");
             }
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             System.IO.File.WriteAllText(ConfigFilePath, file.ToString());
         }
     }

@@ -1,6 +1,6 @@
-/* Stand-in for Windows winmm.dll waveOut output: no sound card; a device plays its queued buffers against a
-   monotonic clock (paused time excluded), reports the position, sets WHDR_DONE once a buffer's time has passed,
-   and, when DIO_WAVEOUT_DIR names a folder, writes every buffer written as a .wav file there.
+/* Stand-in for Windows winmm.dll waveOut output: no sound card; a device plays the one buffer DioAudioPlayback writes
+   to it against a monotonic clock (paused time excluded), reports the position in samples, sets WHDR_DONE once the
+   buffer's time has passed, and, when DIO_WAVEOUT_DIR names a folder, writes the buffer as a .wav file there.
    Structures as DioAudioPlayback passes them (64-bit WAVEHDR, 18-byte WAVEFORMATEX, MMTIME). */
 #include <pthread.h>
 #include <stdint.h>
@@ -22,19 +22,16 @@ typedef struct WaveHeader {
     struct WaveHeader *next;
     uintptr_t reserved;
 } WaveHeader;
-typedef struct { uint32_t type; union { uint32_t ms, sample, cb; uint8_t smpte[8]; } u; } MmTime;
+typedef struct { uint32_t type, sample; } MmTime;  /* asked for in samples (TIME_SAMPLES) */
 
-enum { DONE = 1, PREPARED = 2, INQUEUE = 0x10 };
-enum { TIME_MS = 1, TIME_SAMPLES = 2, TIME_BYTES = 4 };
-enum { NOERROR = 0, BADFORMAT = 32, STILLPLAYING = 33, UNPREPARED = 34 };
+enum { DONE = 1, NOERROR = 0 };
 
 typedef struct {
     WaveFormat format;
     pthread_mutex_t lock;
     pthread_t ticker;
-    WaveHeader *first, *last;  /* queue, linked through each header's next */
-    double played, queuedEnd;  /* bytes played and end of the last queued buffer, counted since open/reset */
-    double firstStart;         /* byte offset where the first queued buffer starts */
+    WaveHeader *playing;       /* the buffer written and not yet done */
+    double played;             /* bytes of it played */
     double clock;              /* monotonic seconds at the last advance */
     int paused, closing;
 } Device;
@@ -47,22 +44,18 @@ static double Now(void) {
     return now.tv_sec + now.tv_nsec / 1e9;
 }
 
-/* Moves the play position on by the running time since the last call and retires the buffers it passed. */
+/* Moves the play position on by the running time since the last call and retires the buffer once it has passed. */
 static void Advance(Device *device) {
     double now = Now();
-    if (!device->paused && device->first) {
+    if (!device->paused && device->playing) {
         device->played += (now - device->clock) * device->format.bytesPerSecond;
-        if (device->played > device->queuedEnd) device->played = device->queuedEnd;
+        if (device->played >= device->playing->length) {
+            device->played = device->playing->length;
+            device->playing->flags |= DONE;
+            device->playing = NULL;
+        }
     }
     device->clock = now;
-    while (device->first && device->firstStart + device->first->length <= device->played) {
-        WaveHeader *done = device->first;
-        device->firstStart += done->length;
-        device->first = done->next;
-        if (!device->first) device->last = NULL;
-        done->next = NULL;
-        done->flags = (done->flags & ~INQUEUE) | DONE;
-    }
 }
 
 static void *Tick(void *argument) {
@@ -87,7 +80,7 @@ static void SaveWave(const WaveFormat *format, const WaveHeader *header) {
     localtime_r(&wall.tv_sec, &local);
     char path[4096], stamp[32];
     strftime(stamp, sizeof stamp, "%Y%m%d-%H%M%S", &local);
-    snprintf(path, sizeof path, "%s/%04u-%s.%03ld.wav", folder, __atomic_add_fetch(&fileNumber, 1, __ATOMIC_RELAXED),
+    snprintf(path, sizeof path, "%s/%04u-%s.%03ld.wav", folder, ++fileNumber,
              stamp, wall.tv_nsec / 1000000);
     FILE *file = fopen(path, "wb");
     if (!file) return;
@@ -100,7 +93,6 @@ static void SaveWave(const WaveFormat *format, const WaveHeader *header) {
 }
 
 uint32_t waveOutOpen(Device **result, uint32_t id, const WaveFormat *format, uintptr_t callback, uintptr_t instance, uint32_t flags) {
-    if (format->tag != 1 || !format->channels || !format->rate || !format->bytesPerSecond || !format->alignment) return BADFORMAT;
     Device *device = calloc(1, sizeof *device);
     device->format = *format;
     device->clock = Now();
@@ -110,21 +102,13 @@ uint32_t waveOutOpen(Device **result, uint32_t id, const WaveFormat *format, uin
     return NOERROR;
 }
 
-uint32_t waveOutPrepareHeader(Device *device, WaveHeader *header, uint32_t size) {
-    header->flags = (header->flags & ~DONE) | PREPARED;
-    return NOERROR;
-}
+uint32_t waveOutPrepareHeader(Device *device, WaveHeader *header, uint32_t size) { return NOERROR; }
 
 uint32_t waveOutWrite(Device *device, WaveHeader *header, uint32_t size) {
-    if (!(header->flags & PREPARED)) return UNPREPARED;
     SaveWave(&device->format, header);
     pthread_mutex_lock(&device->lock);
     Advance(device);
-    header->flags = (header->flags & ~DONE) | INQUEUE;
-    header->next = NULL;
-    if (device->last) device->last->next = header; else device->first = header;
-    device->last = header;
-    device->queuedEnd += header->length;
+    device->playing = header;
     pthread_mutex_unlock(&device->lock);
     return NOERROR;
 }
@@ -132,11 +116,8 @@ uint32_t waveOutWrite(Device *device, WaveHeader *header, uint32_t size) {
 uint32_t waveOutGetPosition(Device *device, MmTime *time, uint32_t size) {
     pthread_mutex_lock(&device->lock);
     Advance(device);
-    uint32_t bytes = (uint32_t)device->played - (uint32_t)device->played % device->format.alignment;
+    time->sample = (uint32_t)device->played / device->format.alignment;
     pthread_mutex_unlock(&device->lock);
-    if (time->type == TIME_SAMPLES) time->u.sample = bytes / device->format.alignment;
-    else if (time->type == TIME_MS) time->u.ms = (uint32_t)(bytes * 1000.0 / device->format.bytesPerSecond);
-    else { time->type = TIME_BYTES; time->u.cb = bytes; }
     return NOERROR;
 }
 
@@ -153,31 +134,18 @@ uint32_t waveOutRestart(Device *device) { return SetPaused(device, 0); }
 
 uint32_t waveOutReset(Device *device) {
     pthread_mutex_lock(&device->lock);
-    for (WaveHeader *header = device->first, *next; header; header = next) {
-        next = header->next;
-        header->next = NULL;
-        header->flags = (header->flags & ~INQUEUE) | DONE;
-    }
-    device->first = device->last = NULL;
-    device->played = device->queuedEnd = device->firstStart = 0;
-    device->paused = 0;
-    device->clock = Now();
+    if (device->playing) device->playing->flags |= DONE;
+    device->playing = NULL;
     pthread_mutex_unlock(&device->lock);
     return NOERROR;
 }
 
-uint32_t waveOutUnprepareHeader(Device *device, WaveHeader *header, uint32_t size) {
-    if (header->flags & INQUEUE) return STILLPLAYING;
-    header->flags &= ~PREPARED;
-    return NOERROR;
-}
+uint32_t waveOutUnprepareHeader(Device *device, WaveHeader *header, uint32_t size) { return NOERROR; }
 
 uint32_t waveOutClose(Device *device) {
     pthread_mutex_lock(&device->lock);
-    int playing = device->first != NULL;
-    device->closing = !playing;
+    device->closing = 1;
     pthread_mutex_unlock(&device->lock);
-    if (playing) return STILLPLAYING;
     pthread_join(device->ticker, NULL);
     pthread_mutex_destroy(&device->lock);
     free(device);
