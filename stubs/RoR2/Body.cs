@@ -1,5 +1,5 @@
 // Stand-in for the game's characters: CharacterBody (stats from base and level, buffs, parts), HealthComponent (damage, crit,
-// armor, death event, heal), teams, hurtboxes and their network reference, buffs, CharacterMaster, the player's input
+// death event, heal), teams, hurtboxes and their network reference, buffs, CharacterMaster, the player's input
 // controller (keys and pad 0 into the body's InputBankTest) and a plain enemy AI.
 using System;
 using System.Collections.Generic;
@@ -19,19 +19,19 @@ namespace RoR2
         public Texture portraitIcon;
         public Color bodyColor = Color.white;
         public float baseMaxHealth = 100f, levelMaxHealth = 30f, baseDamage = 12f, levelDamage = 2.4f, baseMoveSpeed = 7f,
-            sprintingSpeedMultiplier = 1.45f, baseAttackSpeed = 1f, baseCrit = 1f, baseArmor;
+            sprintingSpeedMultiplier = 1.45f, baseCrit = 1f;
         public float level = 1f;
         public bool allSkillsDisabled;
         public CharacterMaster master;
+        public HurtBox mainHurtBox;
         List<BuffDef> buffs = new List<BuffDef>();
 
-        // Health and damage grow per level above 1; the other stats are their base values.
+        // Health and damage grow per level above 1; the other stats are their base values, attack speed is 1.
         public float maxHealth => baseMaxHealth + levelMaxHealth * (level - 1f);
         public float damage => baseDamage + levelDamage * (level - 1f);
         public float moveSpeed => baseMoveSpeed;
-        public float attackSpeed => baseAttackSpeed;
+        public float attackSpeed => 1f;
         public float crit => baseCrit;
-        public float armor => baseArmor;
 
         public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
@@ -40,19 +40,9 @@ namespace RoR2
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public HurtBoxGroup hurtBoxGroup => modelLocator && modelLocator.modelTransform ? modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : GetComponentInChildren<HurtBoxGroup>();
-        public HurtBox mainHurtBox
-        {
-            get
-            {
-                var group = hurtBoxGroup;
-                if (group) return group.mainHurtBox ? group.mainHurtBox : group.hurtBoxes != null && group.hurtBoxes.Length > 0 ? group.hurtBoxes[0] : null;
-                return GetComponentInChildren<HurtBox>();
-            }
-        }
 
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
-        public bool hasEffectiveAuthority { get { var identity = GetComponent<NetworkIdentity>(); return identity ? identity.hasAuthority : NetworkServer.active; } }
+        public bool hasEffectiveAuthority => GetComponent<NetworkIdentity>().hasAuthority;
 
         // The body's transform is its centre; the feet are at the bottom of its capsule.
         public Vector3 corePosition => transform.position;
@@ -61,10 +51,10 @@ namespace RoR2
             get
             {
                 var capsule = GetComponent<CapsuleCollider>();
-                return capsule ? capsule.transform.TransformPoint(capsule.center) - Vector3.up * (capsule.height * .5f * capsule.transform.lossyScale.y) : transform.position - Vector3.up;
+                return transform.TransformPoint(capsule.center) - Vector3.up * (capsule.height * .5f * transform.lossyScale.y);
             }
         }
-        public float radius { get { var capsule = GetComponent<CapsuleCollider>(); var s = transform.lossyScale; return capsule ? capsule.radius * Mathf.Max(s.x, s.z) : 1f; } }
+        public float radius { get { var s = transform.lossyScale; return GetComponent<CapsuleCollider>().radius * Mathf.Max(s.x, s.z); } }
 
         // One entry per stack.
         public void AddBuff(BuffDef buff) => buffs.Add(buff);
@@ -85,29 +75,18 @@ namespace RoR2
         public float health => dead ? 0f : Mathf.Max(0f, fullHealth - missing);
         public bool alive => !dead;
 
-        // Server only: crit doubles, armor scales, HiddenInvincibility blocks; reaching zero raises the death event once.
+        // Server only: crit doubles, HiddenInvincibility blocks; reaching zero raises the death event once.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TakeDamage(DamageInfo damageInfo)
         {
-            if (!NetworkServer.active || dead) return;
-            var victim = body;
-            if (victim && victim.HasBuff(RoR2Content.Buffs.HiddenInvincibility)) return;
-            float armor = victim ? victim.armor : 0f;
-            float amount = damageInfo.damage * (damageInfo.crit ? 2f : 1f) * (armor >= 0f ? 100f / (100f + armor) : 2f - 100f / (100f - armor));
-            float dealt = Mathf.Min(Mathf.Max(0f, amount), health);
-            missing += dealt;
+            if (!NetworkServer.active || dead || body.HasBuff(RoR2Content.Buffs.HiddenInvincibility)) return;
+            missing += Mathf.Min(damageInfo.damage * (damageInfo.crit ? 2f : 1f), health);
             if (health > 0f) return;
             dead = true;
-            GlobalEventManager.RaiseDeath(new DamageReport(damageInfo, this, dealt));
+            GlobalEventManager.RaiseDeath(new DamageReport(this));
         }
 
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
-        {
-            if (dead || amount <= 0f) return 0f;
-            float healed = Mathf.Min(amount, fullHealth - health);
-            missing -= healed;
-            return healed;
-        }
+        public void Heal(float amount, ProcChainMask procChainMask, bool nonRegen) => missing -= Mathf.Min(amount, fullHealth - health);
     }
 
     public struct ProcChainMask { }
@@ -129,47 +108,31 @@ namespace RoR2
         int mask;
         public static TeamMask all => new TeamMask { mask = (1 << (int)TeamIndex.Count) - 1 };
         public bool HasTeam(TeamIndex team) => team >= 0 && (mask & (1 << (int)team)) != 0;
-        public void RemoveTeam(TeamIndex team) { if (team >= 0) mask &= ~(1 << (int)team); }
+        public void RemoveTeam(TeamIndex team) => mask &= ~(1 << (int)team);
     }
 
     public class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
     }
 
-    public class HurtBoxGroup : MonoBehaviour
-    {
-        public HurtBox[] hurtBoxes = new HurtBox[0];
-        public HurtBox mainHurtBox;
-    }
-
-    // A hurtbox named by its body's object and its index in the body's group, so it can travel over the network.
+    // A hurtbox named by its body's object, so it can travel over the network; every body has one hurtbox, its main one.
     public struct HurtBoxReference
     {
         public GameObject rootObject;
-        public byte hurtBoxIndexPlusOne;
-        public static HurtBoxReference FromHurtBox(HurtBox hurtBox)
-        {
-            if (!hurtBox || !hurtBox.healthComponent) return default;
-            var group = hurtBox.hurtBoxGroup ? hurtBox.hurtBoxGroup : hurtBox.healthComponent.body ? hurtBox.healthComponent.body.hurtBoxGroup : null;
-            int index = group ? Array.IndexOf(group.hurtBoxes, hurtBox) : -1;
-            return new HurtBoxReference { rootObject = hurtBox.healthComponent.gameObject, hurtBoxIndexPlusOne = (byte)(index + 1) };
-        }
+        public static HurtBoxReference FromHurtBox(HurtBox hurtBox) =>
+            hurtBox && hurtBox.healthComponent ? new HurtBoxReference { rootObject = hurtBox.healthComponent.gameObject } : default;
         public HurtBox ResolveHurtBox()
         {
             var body = rootObject ? rootObject.GetComponent<CharacterBody>() : null;
-            if (!body) return null;
-            var group = body.hurtBoxGroup;
-            return hurtBoxIndexPlusOne > 0 && group && hurtBoxIndexPlusOne <= group.hurtBoxes.Length ? group.hurtBoxes[hurtBoxIndexPlusOne - 1] : body.mainHurtBox;
+            return body ? body.mainHurtBox : null;
         }
     }
 
     public static class HurtBoxReferenceNetworkExtensions
     {
-        public static void Write(this NetworkWriter writer, HurtBoxReference value) { writer.Write(value.rootObject); writer.Write(value.hurtBoxIndexPlusOne); }
-        public static HurtBoxReference ReadHurtBoxReference(this NetworkReader reader) =>
-            new HurtBoxReference { rootObject = reader.ReadGameObject(), hurtBoxIndexPlusOne = reader.ReadByte() };
+        public static void Write(this NetworkWriter writer, HurtBoxReference value) => writer.Write(value.rootObject);
+        public static HurtBoxReference ReadHurtBoxReference(this NetworkReader reader) => new HurtBoxReference { rootObject = reader.ReadGameObject() };
     }
 
     public class BuffDef : ScriptableObject { }
@@ -179,8 +142,7 @@ namespace RoR2
         public static class Buffs
         {
             // Damage taken while this is on is ignored.
-            public static readonly BuffDef HiddenInvincibility = Make("bdHiddenInvincibility");
-            static BuffDef Make(string name) { var buff = ScriptableObject.CreateInstance<BuffDef>(); buff.name = name; return buff; }
+            public static readonly BuffDef HiddenInvincibility = ScriptableObject.CreateInstance<BuffDef>();
         }
     }
 
@@ -198,11 +160,8 @@ namespace RoR2
             var instance = Instantiate(bodyPrefab, position, rotation);
             body = instance.GetComponent<CharacterBody>();
             body.master = this;
-            var team = instance.GetComponent<TeamComponent>();
-            if (!team) team = instance.AddComponent<TeamComponent>();
-            team.teamIndex = teamIndex;
-            var identity = instance.GetComponent<NetworkIdentity>();
-            if (identity) identity.localPlayerAuthority = playerCharacterMasterController;
+            instance.GetComponent<TeamComponent>().teamIndex = teamIndex;
+            instance.GetComponent<NetworkIdentity>().localPlayerAuthority = playerCharacterMasterController;
             return body;
         }
     }

@@ -1,4 +1,4 @@
-// Stand-in for the game's combat: DamageInfo/DamageType/DamageReport and the death event, BulletAttack (ray or sphere casts),
+// Stand-in for the game's combat: DamageInfo/DamageType/DamageReport and the death event, BulletAttack (sphere casts),
 // BlastAttack (sphere overlap), OverlapAttack (hitbox boxes), BullseyeSearch, effects, DestroyOnTimer, projectiles, Util,
 // TeleportHelper and LayerIndex. Attacks hit the hurtboxes (entityPrecise layer) of living bodies on other teams, never the attacker.
 using System;
@@ -13,7 +13,7 @@ namespace RoR2
     public class DamageInfo
     {
         public GameObject attacker, inflictor;
-        public float damage, procCoefficient = 1f;
+        public float damage, procCoefficient;
         public bool crit;
         public Vector3 position;
         public DamageType damageType;
@@ -21,16 +21,8 @@ namespace RoR2
 
     public class DamageReport
     {
-        public readonly DamageInfo damageInfo;
-        public readonly CharacterBody victimBody, attackerBody;
-        public readonly float damageDealt;
-        public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt)
-        {
-            this.damageInfo = damageInfo;
-            this.damageDealt = damageDealt;
-            victimBody = victim ? victim.body : null;
-            attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
-        }
+        public readonly CharacterBody victimBody;
+        public DamageReport(HealthComponent victim) => victimBody = victim.body;
     }
 
     public static class GlobalEventManager
@@ -39,17 +31,13 @@ namespace RoR2
         internal static void RaiseDeath(DamageReport report) => onCharacterDeathServer?.Invoke(report);
     }
 
-    [Flags] public enum AttackerFiltering { Default = 0, AlwaysHit = 1, NeverHitSelf = 2 }
+    [Flags] public enum AttackerFiltering { AlwaysHit = 1, NeverHitSelf = 2 }
 
     static class AttackRules
     {
-        // A living victim that is not the attacker and not on the attacker's team (a body without a team can be hit).
-        internal static bool CanHit(HealthComponent victim, GameObject attacker, TeamIndex team)
-        {
-            if (!victim || !victim.alive || attacker && victim.gameObject == attacker) return false;
-            var victimTeam = TeamComponent.GetObjectTeam(victim.gameObject);
-            return victimTeam == TeamIndex.None || victimTeam != team;
-        }
+        // A living victim that is not the attacker and not on the attacker's team.
+        internal static bool CanHit(HealthComponent victim, GameObject attacker, TeamIndex team) =>
+            victim && victim.alive && victim.gameObject != attacker && TeamComponent.GetObjectTeam(victim.gameObject) != team;
         internal static HealthComponent Health(Collider collider)
         {
             var hurtBox = collider ? collider.GetComponent<HurtBox>() : null;
@@ -59,94 +47,76 @@ namespace RoR2
 
     public class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet }
+        public enum FalloffModel { None }
         public struct BulletHit
         {
-            public Vector3 direction, point, surfaceNormal;
-            public float distance;
+            public Vector3 point;
             public Collider collider;
             public HurtBox hitHurtBox;
-            public GameObject entityObject;
         }
         // Returns true to stop the bullet at this hit.
         public delegate bool HitCallback(BulletAttack bulletAttack, ref BulletHit hitInfo);
 
         public GameObject owner, weapon, hitEffectPrefab;
         public Vector3 origin, aimVector;
-        public float maxDistance = 200f, radius, damage = 1f, force, procCoefficient = 1f;
+        public float maxDistance, radius, damage, force, procCoefficient;
         public bool isCrit, smartCollision;
-        public uint bulletCount = 1;
+        public uint bulletCount;
         public LayerMask stopperMask = LayerIndex.world.mask | LayerIndex.entityPrecise.mask;
-        public FalloffModel falloffModel = FalloffModel.DefaultBullet;
-        public HitCallback hitCallback = defaultHitCallback;
+        public FalloffModel falloffModel;
+        public HitCallback hitCallback;
 
-        // Damages a hittable hurtbox (DefaultBullet falls from full at 25 m to half at 60 m) and stops on a stopper layer.
+        // Damages a hittable hurtbox and stops on a stopper layer.
         public static readonly HitCallback defaultHitCallback = (BulletAttack bullet, ref BulletHit hit) =>
         {
             var victim = hit.hitHurtBox ? hit.hitHurtBox.healthComponent : null;
             if (AttackRules.CanHit(victim, bullet.owner, TeamComponent.GetObjectTeam(bullet.owner)))
-            {
-                float falloff = bullet.falloffModel == FalloffModel.DefaultBullet ? .5f + .5f * Mathf.Clamp01(Mathf.InverseLerp(60f, 25f, hit.distance)) : 1f;
-                victim.TakeDamage(new DamageInfo { attacker = bullet.owner, inflictor = bullet.weapon, damage = bullet.damage * falloff, crit = bullet.isCrit, procCoefficient = bullet.procCoefficient, position = hit.point });
-                if (bullet.hitEffectPrefab) EffectManager.SimpleEffect(bullet.hitEffectPrefab, hit.point, Util.QuaternionSafeLookRotation(hit.surfaceNormal));
-            }
-            return hit.collider && (bullet.stopperMask.value & (1 << hit.collider.gameObject.layer)) != 0;
+                victim.TakeDamage(new DamageInfo { attacker = bullet.owner, damage = bullet.damage, crit = bullet.isCrit, position = hit.point });
+            return (bullet.stopperMask.value & (1 << hit.collider.gameObject.layer)) != 0;
         };
 
-        // Each bullet casts along aimVector over hurtboxes and stopper layers; the owner's hurtboxes are skipped, each body is
-        // met once, and the bullet ends where the callback says so or on a stopper layer.
+        // One bullet casts a sphere along aimVector over hurtboxes and stopper layers; the owner's hurtboxes are skipped, each
+        // body is met once, and the bullet ends where the callback says so or on a stopper layer.
         public void Fire()
         {
             var self = owner ? owner.GetComponent<HealthComponent>() : null;
-            Vector3 direction = aimVector.normalized;
-            var ray = new Ray(origin, direction);
-            int mask = stopperMask.value | LayerIndex.entityPrecise.mask.value;
-            for (uint n = 0; n < bulletCount; n++)
+            var met = new HashSet<HealthComponent>();
+            var ray = new Ray(origin, aimVector.normalized);
+            foreach (var cast in Physics.SphereCastAll(ray, radius, maxDistance, stopperMask.value | LayerIndex.entityPrecise.mask.value, QueryTriggerInteraction.Collide).OrderBy(h => h.distance))
             {
-                var met = new HashSet<HealthComponent>();
-                var hits = radius > 0f ? Physics.SphereCastAll(ray, radius, maxDistance, mask, QueryTriggerInteraction.Collide) : Physics.RaycastAll(ray, maxDistance, mask, QueryTriggerInteraction.Collide);
-                foreach (var cast in hits.OrderBy(h => h.distance))
-                {
-                    var hurtBox = cast.collider.GetComponent<HurtBox>();
-                    bool stopper = (stopperMask.value & (1 << cast.collider.gameObject.layer)) != 0;
-                    if (hurtBox && hurtBox.healthComponent && (hurtBox.healthComponent == self || !met.Add(hurtBox.healthComponent)) || !hurtBox && !stopper) continue;
-                    var hit = new BulletHit
-                    {
-                        direction = direction, distance = cast.distance, collider = cast.collider, hitHurtBox = hurtBox, surfaceNormal = cast.normal,
-                        point = cast.distance > 0f ? cast.point : cast.collider.ClosestPoint(origin),
-                        entityObject = hurtBox && hurtBox.healthComponent ? hurtBox.healthComponent.gameObject : cast.collider.gameObject,
-                    };
-                    if (hitCallback(this, ref hit) || stopper) break;
-                }
+                var hurtBox = cast.collider.GetComponent<HurtBox>();
+                bool stopper = (stopperMask.value & (1 << cast.collider.gameObject.layer)) != 0;
+                if (hurtBox && hurtBox.healthComponent && (hurtBox.healthComponent == self || !met.Add(hurtBox.healthComponent)) || !hurtBox && !stopper) continue;
+                var hit = new BulletHit { collider = cast.collider, hitHurtBox = hurtBox, point = cast.distance > 0f ? cast.point : cast.collider.ClosestPoint(origin) };
+                if (hitCallback(this, ref hit) || stopper) break;
             }
         }
     }
 
     public class BlastAttack
     {
-        public enum FalloffModel { None, Linear }
+        public enum FalloffModel { None }
         public struct Result { public int hitCount; }
         public GameObject attacker, inflictor;
         public TeamIndex teamIndex;
         public Vector3 position, bonusForce;
-        public float radius, baseDamage, baseForce, procCoefficient = 1f;
+        public float radius, baseDamage, baseForce, procCoefficient;
         public bool crit;
         public EffectIndex impactEffect = EffectIndex.Invalid;
-        public FalloffModel falloffModel = FalloffModel.Linear;
+        public FalloffModel falloffModel;
         public AttackerFiltering attackerFiltering;
 
-        // Damages every hittable body with a hurtbox inside the sphere once; Linear falls to nothing at the edge.
+        // Damages every hittable body with a hurtbox inside the sphere once.
         public Result Fire()
         {
             var done = new HashSet<HealthComponent>();
+            var effect = EffectCatalog.GetEffectPrefab(impactEffect);
             foreach (var collider in Physics.OverlapSphere(position, radius, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
             {
                 var victim = AttackRules.Health(collider);
                 if (!AttackRules.CanHit(victim, attacker, teamIndex) || !done.Add(victim)) continue;
                 Vector3 point = collider.ClosestPoint(position);
-                float falloff = falloffModel == FalloffModel.Linear ? 1f - Mathf.Clamp01(Vector3.Distance(point, position) / Mathf.Max(radius, 1e-4f)) : 1f;
-                victim.TakeDamage(new DamageInfo { attacker = attacker, inflictor = inflictor, damage = baseDamage * falloff, crit = crit, procCoefficient = procCoefficient, position = point });
-                var effect = EffectCatalog.GetEffectPrefab(impactEffect);
+                victim.TakeDamage(new DamageInfo { attacker = attacker, damage = baseDamage, crit = crit, position = point });
                 if (effect) EffectManager.SimpleEffect(effect, point, Util.QuaternionSafeLookRotation(point - position));
             }
             return new Result { hitCount = done.Count };
@@ -159,7 +129,7 @@ namespace RoR2
     public class HitBoxGroup : MonoBehaviour
     {
         public string groupName;
-        public HitBox[] hitBoxes = new HitBox[0];
+        public HitBox[] hitBoxes;
     }
 
     public class OverlapAttack
@@ -168,7 +138,7 @@ namespace RoR2
         public GameObject attacker, inflictor, hitEffectPrefab;
         public TeamIndex teamIndex;
         public HitBoxGroup hitBoxGroup;
-        public float damage, pushAwayForce, procCoefficient = 1f;
+        public float damage, pushAwayForce, procCoefficient;
         public Vector3 forceVector;
         public bool isCrit;
         public AttackerFiltering attackerFiltering;
@@ -179,19 +149,19 @@ namespace RoR2
         public bool Fire()
         {
             bool hit = false;
-            foreach (var box in hitBoxGroup ? hitBoxGroup.hitBoxes : new HitBox[0])
+            foreach (var box in hitBoxGroup.hitBoxes)
             {
-                if (!box || !box.gameObject.activeInHierarchy) continue;
+                if (!box.gameObject.activeInHierarchy) continue;
                 Transform t = box.transform;
                 Vector3 half = t.lossyScale * .5f;
                 foreach (var collider in Physics.OverlapSphere(t.position, half.magnitude, LayerIndex.entityPrecise.mask, QueryTriggerInteraction.Collide))
                 {
                     var victim = AttackRules.Health(collider);
                     if (!AttackRules.CanHit(victim, attacker, teamIndex) || ignored.Contains(victim) || !Touches(collider, t.position, t.rotation, half, out Vector3 point)) continue;
-                    if (filterCallback != null && !filterCallback(new OverlapAttackFilterStruct { healthComponent = victim })) continue;
+                    if (!filterCallback(new OverlapAttackFilterStruct { healthComponent = victim })) continue;
                     ignored.Add(victim);
                     hit = true;
-                    victim.TakeDamage(new DamageInfo { attacker = attacker, inflictor = inflictor, damage = damage, crit = isCrit, procCoefficient = procCoefficient, position = point });
+                    victim.TakeDamage(new DamageInfo { attacker = attacker, damage = damage, crit = isCrit, position = point });
                     if (hitEffectPrefab) EffectManager.SimpleEffect(hitEffectPrefab, point, t.rotation);
                 }
             }
@@ -213,16 +183,17 @@ namespace RoR2
         }
     }
 
-    // Finds the main hurtboxes of living bodies on the filtered teams within distance and angle of a direction, optionally in sight.
+    // Finds the main hurtboxes of living bodies on the filtered teams within distance and angle of a direction, optionally in
+    // sight, nearest angle first.
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle }
-        public TeamMask teamMaskFilter = TeamMask.all;
-        public bool filterByLoS = true;
+        public enum SortMode { Angle }
+        public TeamMask teamMaskFilter;
+        public bool filterByLoS;
         public Vector3 searchOrigin, searchDirection;
-        public SortMode sortMode = SortMode.Distance;
-        public float maxDistanceFilter = float.PositiveInfinity, maxAngleFilter = 180f;
-        readonly List<(HurtBox hurtBox, float distance, float angle)> candidates = new List<(HurtBox, float, float)>();
+        public SortMode sortMode;
+        public float maxDistanceFilter, maxAngleFilter;
+        readonly List<(HurtBox hurtBox, float angle)> candidates = new List<(HurtBox, float)>();
 
         public void RefreshCandidates()
         {
@@ -235,10 +206,9 @@ namespace RoR2
                 float distance = to.magnitude, angle = searchDirection.sqrMagnitude > 0f && distance > 0f ? Vector3.Angle(searchDirection, to) : 0f;
                 if (distance > maxDistanceFilter || angle > maxAngleFilter) continue;
                 if (filterByLoS && Physics.Linecast(searchOrigin, hurtBox.transform.position, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
-                candidates.Add((hurtBox, distance, angle));
+                candidates.Add((hurtBox, angle));
             }
-            if (sortMode == SortMode.Distance) candidates.Sort((a, b) => a.distance.CompareTo(b.distance));
-            else if (sortMode == SortMode.Angle) candidates.Sort((a, b) => a.angle.CompareTo(b.angle));
+            candidates.Sort((a, b) => a.angle.CompareTo(b.angle));
         }
         public void FilterOutGameObject(GameObject gameObject) => candidates.RemoveAll(c => c.hurtBox.healthComponent && c.hurtBox.healthComponent.gameObject == gameObject);
         public IEnumerable<HurtBox> GetResults() => candidates.Select(c => c.hurtBox).ToArray();
@@ -262,23 +232,20 @@ namespace RoR2
 
     public static class EffectManager
     {
-        // A copy of the effect at the point, removed after two seconds unless it has its own timer.
-        public static void SimpleEffect(GameObject prefab, Vector3 position, Quaternion rotation)
-        {
-            var effect = UnityEngine.Object.Instantiate(prefab, position, rotation);
-            if (!effect.GetComponent<DestroyOnTimer>()) effect.AddComponent<DestroyOnTimer>().duration = 2f;
-        }
+        // A copy of the effect at the point, with a timer.
+        public static void SimpleEffect(GameObject prefab, Vector3 position, Quaternion rotation) =>
+            UnityEngine.Object.Instantiate(prefab, position, rotation).AddComponent<DestroyOnTimer>();
     }
 
+    // Removes its object after two seconds.
     public class DestroyOnTimer : MonoBehaviour
     {
-        public float duration = 1f;
         private float age;
         public float GetAge() => age;
         void FixedUpdate()
         {
             age += Time.fixedDeltaTime;
-            if (age >= duration) Destroy(gameObject);
+            if (age >= 2f) Destroy(gameObject);
         }
     }
 
@@ -289,13 +256,7 @@ namespace RoR2
 
     public static class TeleportHelper
     {
-        // Moves the object, through its character motor when it has one.
-        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition)
-        {
-            var motor = gameObject.GetComponent<CharacterMotor>();
-            if (motor && motor.Motor) motor.Motor.SetPosition(newPosition);
-            gameObject.transform.position = newPosition;
-        }
+        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition) => gameObject.transform.position = newPosition;
     }
 
     public struct LayerIndex
@@ -309,21 +270,12 @@ namespace RoR2
 
 namespace RoR2.Projectile
 {
-    // Every enabled projectile is listed in InstanceTracker; owner is who fired it, ghost its visual.
+    // Owner is who fired it, ghost its visual; nothing here fires one.
     public class ProjectileController : MonoBehaviour
     {
         public GameObject owner;
         public ProjectileGhostController ghost;
-        void OnEnable() => InstanceTracker.Add(this);
-        void OnDisable() => InstanceTracker.Remove(this);
     }
 
     public class ProjectileGhostController : MonoBehaviour { }
-
-    // Flies the projectile straight ahead.
-    public class ProjectileSimple : MonoBehaviour
-    {
-        public float desiredForwardSpeed = 20f;
-        void FixedUpdate() => transform.position += transform.forward * desiredForwardSpeed * Time.fixedDeltaTime;
-    }
 }

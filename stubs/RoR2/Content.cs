@@ -14,37 +14,29 @@ namespace RoR2.ContentManagement
     {
         readonly List<T> items = new List<T>();
         public void Add(T[] assets) => items.AddRange(assets);
-        public int Length => items.Count;
-        public T this[int index] => items[index];
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ContentPack
     {
-        public string identifier;
         public readonly NamedAssetCollection<GameObject> bodyPrefabs = new();
         public readonly NamedAssetCollection<SurvivorDef> survivorDefs = new();
         public readonly NamedAssetCollection<Skills.SkillDef> skillDefs = new();
         public readonly NamedAssetCollection<Skills.SkillFamily> skillFamilies = new();
         public readonly NamedAssetCollection<Type> entityStateTypes = new();
-        public static void Copy(ContentPack src, ContentPack dest)
-        {
-            dest.bodyPrefabs.Add(src.bodyPrefabs.ToArray()); dest.survivorDefs.Add(src.survivorDefs.ToArray());
-            dest.skillDefs.Add(src.skillDefs.ToArray()); dest.skillFamilies.Add(src.skillFamilies.ToArray());
-            dest.entityStateTypes.Add(src.entityStateTypes.ToArray());
-        }
+        // Only the survivors are read back (ContentManager.survivorDefs).
+        public static void Copy(ContentPack src, ContentPack dest) => dest.survivorDefs.Add(src.survivorDefs.ToArray());
     }
 
     public interface IContentPackProvider
     {
-        string identifier { get; }
         IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
         IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
 
-    public class ContentLoadArgs { public float progress; public void ReportProgress(float fraction) => progress = fraction; }
+    public class ContentLoadArgs { public void ReportProgress(float fraction) { } }
     public class LoadStaticContentAsyncArgs : ContentLoadArgs { }
     public class GetContentPackAsyncArgs : ContentLoadArgs { public ContentPack output; }
     public class FinalizeAsyncArgs : ContentLoadArgs { }
@@ -55,7 +47,6 @@ namespace RoR2.ContentManagement
         public static event Action<AddContentPackProviderDelegate> collectContentPackProviders;
         public static readonly List<ContentPack> loadedContentPacks = new List<ContentPack>();
         public static SurvivorDef[] survivorDefs => loadedContentPacks.SelectMany(p => p.survivorDefs).ToArray();
-        public static GameObject[] bodyPrefabs => loadedContentPacks.SelectMany(p => p.bodyPrefabs).ToArray();
 
         // The host's loading call: every phase of every provider runs to its end before the next phase; exceptions propagate.
         public static void LoadContent()
@@ -66,7 +57,7 @@ namespace RoR2.ContentManagement
             foreach (var provider in providers) Run(provider.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
             foreach (var provider in providers)
             {
-                var args = new GetContentPackAsyncArgs { output = new ContentPack { identifier = provider.identifier } };
+                var args = new GetContentPackAsyncArgs { output = new ContentPack() };
                 Run(provider.GenerateContentPackAsync(args));
                 loadedContentPacks.Add(args.output);
             }
@@ -107,7 +98,6 @@ namespace RoR2
             body.transform.SetParent(holder.transform, false);
             body.AddComponent<NetworkIdentity>();
             var stats = body.AddComponent<CharacterBody>();
-            stats.baseNameToken = name;
             var health = body.AddComponent<HealthComponent>();
             body.AddComponent<TeamComponent>();
             body.AddComponent<InputBankTest>();
@@ -119,9 +109,9 @@ namespace RoR2
             skills.primary = body.AddComponent<GenericSkill>(); skills.secondary = body.AddComponent<GenericSkill>();
             skills.utility = body.AddComponent<GenericSkill>(); skills.special = body.AddComponent<GenericSkill>();
             var main = body.AddComponent<EntityStateMachine>();
-            main.customName = "Body"; main.initialStateType = main.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+            main.customName = "Body"; main.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
             var weapon = body.AddComponent<EntityStateMachine>();
-            weapon.customName = "Weapon"; weapon.initialStateType = weapon.mainStateType = new SerializableEntityStateType(typeof(Idle));
+            weapon.customName = "Weapon"; weapon.mainStateType = new SerializableEntityStateType(typeof(Idle));
 
             // The model's origin is at the feet, one metre below the body's centre.
             var model = new GameObject("mdl" + (name.EndsWith("Body") ? name.Substring(0, name.Length - 4) : name));
@@ -130,18 +120,14 @@ namespace RoR2
             body.AddComponent<ModelLocator>().modelTransform = model.transform;
             body.AddComponent<CharacterDirection>().targetTransform = model.transform;
             model.AddComponent<CharacterModel>();
-            model.AddComponent<ModelSkinController>();
-            model.AddComponent<ChildLocator>();
-            var group = model.AddComponent<HurtBoxGroup>();
             var box = new GameObject("HurtBox");
             box.layer = LayerIndex.entityPrecise.intVal;
             box.transform.SetParent(model.transform, false);
             box.transform.localPosition = new Vector3(0f, 1f, 0f);
             var shape = box.AddComponent<CapsuleCollider>();
             shape.radius = .5f; shape.height = 2f;
-            var hurtBox = box.AddComponent<HurtBox>();
-            hurtBox.healthComponent = health; hurtBox.hurtBoxGroup = group;
-            group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = hurtBox;
+            stats.mainHurtBox = box.AddComponent<HurtBox>();
+            stats.mainHurtBox.healthComponent = health;
             return body;
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the game's character model parts: ModelLocator, CharacterModel (renderer infos, invisibility),
-// ModelSkinController and SkinDef/SkinDefParams (skins baked to paths under the model, applied by index), ChildLocator.
+// ModelSkinController and SkinDef/SkinDefParams (skins baked to paths under the model, applied by index).
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,11 +9,6 @@ namespace RoR2
     public class ModelLocator : MonoBehaviour
     {
         public Transform modelTransform;
-    }
-
-    public class ChildLocator : MonoBehaviour
-    {
-        public Transform FindChild(string childName) { foreach (var t in GetComponentsInChildren<Transform>(true)) if (t.name == childName) return t; return null; }
     }
 
     public class CharacterModel : MonoBehaviour
@@ -48,21 +43,18 @@ namespace RoR2
 
     public class ModelSkinController : MonoBehaviour
     {
-        public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex = -1;
+        public SkinDef[] skins;
         public void ApplySkin(int skinIndex)
         {
-            if (skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
-            currentSkinIndex = skinIndex;
-            skins[skinIndex].Apply(gameObject);
+            if (skinIndex >= 0 && skinIndex < skins.Length) skins[skinIndex].Apply(gameObject);
         }
     }
 
     public class SkinDefParams : ScriptableObject
     {
         public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-        public CharacterModel.RendererInfo[] rendererInfos = new CharacterModel.RendererInfo[0];
-        public GameObjectActivation[] gameObjectActivations = new GameObjectActivation[0];
+        public CharacterModel.RendererInfo[] rendererInfos;
+        public GameObjectActivation[] gameObjectActivations;
     }
 
     public class SkinDef : ScriptableObject
@@ -79,11 +71,8 @@ namespace RoR2
         {
             activations = new List<(int[], bool)>();
             renderers = new List<(int[], CharacterModel.RendererInfo)>();
-            if (skinDefParams)
-            {
-                foreach (var a in skinDefParams.gameObjectActivations) if (a.gameObject && PathTo(a.gameObject.transform) is { } path) activations.Add((path, a.shouldActivate));
-                foreach (var r in skinDefParams.rendererInfos) if (r.renderer && PathTo(r.renderer.transform) is { } path) renderers.Add((path, r));
-            }
+            foreach (var a in skinDefParams.gameObjectActivations) if (a.gameObject && PathTo(a.gameObject.transform) is { } path) activations.Add((path, a.shouldActivate));
+            foreach (var r in skinDefParams.rendererInfos) if (r.renderer && PathTo(r.renderer.transform) is { } path) renderers.Add((path, r));
             yield break;
         }
         int[] PathTo(Transform target)
@@ -102,9 +91,9 @@ namespace RoR2
             foreach (int i in path) { if (i >= root.childCount) return null; root = root.GetChild(i); }
             return root;
         }
+        // The skin must be baked first.
         public void Apply(GameObject model)
         {
-            if (activations == null) { var bake = BakeAsync(); while (bake.MoveNext()) { } }
             foreach (var (path, active) in activations) Follow(model.transform, path)?.gameObject.SetActive(active);
             var infos = new List<CharacterModel.RendererInfo>();
             foreach (var (path, baked) in renderers)

@@ -6,7 +6,7 @@ namespace KinematicCharacterController
 {
     public class KinematicCharacterMotor : MonoBehaviour
     {
-        public void SetPosition(Vector3 position, bool bypassInterpolation = true) => transform.position = position;
+        public void SetPosition(Vector3 position) => transform.position = position;
     }
 }
 
@@ -14,21 +14,18 @@ namespace RoR2
 {
     public class CharacterMotor : MonoBehaviour
     {
-        public Vector3 velocity, moveDirection, gravity = new Vector3(0f, -30f, 0f);
-        public float jumpSpeed = 16f;
+        public Vector3 velocity, moveDirection;
         public bool isGrounded;
         public KinematicCharacterController.KinematicCharacterMotor Motor => GetComponent<KinematicCharacterController.KinematicCharacterMotor>();
 
-        public void Jump() { velocity.y = jumpSpeed; isGrounded = false; }
-        // Height of the transform above the feet: the bottom of the body's capsule.
-        float FootOffset() { var capsule = GetComponent<CapsuleCollider>(); return capsule ? (capsule.height * .5f - capsule.center.y) * transform.lossyScale.y : 0f; }
+        public void Jump() { velocity.y = 16f; isGrounded = false; }
 
         void FixedUpdate()
         {
-            var motor = Motor;
-            if (motor && !motor.enabled) return;
-            float dt = Time.fixedDeltaTime, foot = FootOffset();
-            if (!isGrounded) velocity += gravity * dt;
+            if (!Motor.enabled) return;
+            float dt = Time.fixedDeltaTime, foot = transform.position.y - GetComponent<CharacterBody>().footPosition.y;
+            // Gravity is 30 m/s².
+            if (!isGrounded) velocity.y -= 30f * dt;
             Vector3 from = transform.position, to = from + (velocity + moveDirection) * dt;
             bool wasGrounded = isGrounded;
             isGrounded = false;
@@ -44,7 +41,7 @@ namespace RoR2
                     isGrounded = true;
                 }
             }
-            if (motor) motor.SetPosition(to); else transform.position = to;
+            transform.position = to;
         }
     }
 
@@ -52,22 +49,15 @@ namespace RoR2
     {
         public Transform targetTransform;
         public Vector3 moveVector;
-        public float turnSpeed = 720f;
         internal float aimUntil;
-        Transform Target => targetTransform ? targetTransform : transform;
-        public Vector3 forward
-        {
-            get => Target.forward;
-            set { value.y = 0f; if (value.sqrMagnitude > 1e-6f) Target.rotation = Quaternion.LookRotation(value.normalized, Vector3.up); }
-        }
-        // Turns toward the aim while an aim mode runs, otherwise toward the movement.
+        public Vector3 forward => targetTransform.forward;
+        // Turns toward the aim while an aim mode runs, otherwise toward the movement, at 720 degrees a second.
         void FixedUpdate()
         {
-            var bank = GetComponent<InputBankTest>();
-            Vector3 want = Time.time < aimUntil && bank ? bank.aimDirection : moveVector;
+            Vector3 want = Time.time < aimUntil ? GetComponent<InputBankTest>().aimDirection : moveVector;
             want.y = 0f;
             if (want.sqrMagnitude < 1e-6f) return;
-            Target.rotation = Quaternion.RotateTowards(Target.rotation, Quaternion.LookRotation(want.normalized, Vector3.up), turnSpeed * Time.fixedDeltaTime);
+            targetTransform.rotation = Quaternion.RotateTowards(targetTransform.rotation, Quaternion.LookRotation(want.normalized, Vector3.up), 720f * Time.fixedDeltaTime);
         }
     }
 
@@ -78,14 +68,13 @@ namespace RoR2
             public bool down;
             bool wasDown;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { wasDown = down; down = newState; }
         }
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint;
+        public ButtonState skill1, skill2, skill3, skill4, jump;
         public Vector3 moveVector;
         Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set { if (value.sqrMagnitude > 1e-8f) aim = value.normalized; } }
-        public Vector3 aimOrigin { get { var body = GetComponent<CharacterBody>(); return body ? body.corePosition : transform.position; } }
+        public Vector3 aimOrigin => transform.position;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }
 }

@@ -12,17 +12,16 @@ namespace RoR2.Skills
         public string[] keywordTokens;
         public Sprite icon;
         public SerializableEntityStateType activationState;
-        public InterruptPriority interruptPriority = InterruptPriority.Any;
-        public float baseRechargeInterval = 1f;
-        public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
-        public bool fullRestockOnAssign = true, cancelSprintingOnActivation = true, isCombatSkill = true, mustKeyPress;
+        public InterruptPriority interruptPriority;
+        public float baseRechargeInterval;
+        public int baseMaxStock, rechargeStock, requiredStock, stockToConsume;
+        public bool fullRestockOnAssign, cancelSprintingOnActivation, isCombatSkill, mustKeyPress;
     }
 
     public class SkillFamily : ScriptableObject
     {
         public struct Variant { public SkillDef skillDef; }
-        public Variant[] variants = new Variant[0];
-        public SkillDef defaultSkillDef => variants.Length > 0 ? variants[0].skillDef : null;
+        public Variant[] variants;
     }
 }
 
@@ -39,18 +38,16 @@ namespace RoR2
         SkillDef assigned;
         public int stock;
         public float rechargeStopwatch;
-        public SkillFamily skillFamily => _skillFamily;
-        // The family's default variant; a newly assigned def restocks (fullRestockOnAssign) and restarts the cooldown.
+        // The family's default (first) variant; a newly assigned def restocks and restarts the cooldown.
         public SkillDef skillDef
         {
             get
             {
-                var def = _skillFamily ? _skillFamily.defaultSkillDef : null;
-                if (def != assigned) { assigned = def; stock = def && def.fullRestockOnAssign ? def.baseMaxStock : 0; rechargeStopwatch = 0f; }
+                var def = _skillFamily ? _skillFamily.variants[0].skillDef : null;
+                if (def != assigned) { assigned = def; stock = def ? def.baseMaxStock : 0; rechargeStopwatch = 0f; }
                 return def;
             }
         }
-        public float cooldownRemaining { get { var def = skillDef; return def && stock < def.baseMaxStock ? Mathf.Max(0f, def.baseRechargeInterval - rechargeStopwatch) : 0f; } }
 
         void FixedUpdate()
         {
@@ -61,24 +58,19 @@ namespace RoR2
             rechargeStopwatch = 0f;
             stock = Mathf.Min(def.baseMaxStock, stock + def.rechargeStock);
         }
-        EntityStateMachine Machine(SkillDef def)
-        {
-            foreach (var machine in GetComponents<EntityStateMachine>()) if (machine.customName == def.activationStateMachineName) return machine;
-            return null;
-        }
-        public bool CanExecute()
+        // With stock, and when the named machine's state allows the interrupt, queues the def's state there and takes the stock.
+        public void ExecuteIfReady()
         {
             var def = skillDef;
-            var machine = def ? Machine(def) : null;
-            return machine && stock >= def.requiredStock && machine.CanInterrupt(def.interruptPriority);
-        }
-        public bool ExecuteIfReady()
-        {
-            if (!CanExecute()) return false;
-            var def = skillDef;
-            if (!Machine(def).SetInterruptState(EntityStateMachine.Create(def.activationState), def.interruptPriority)) return false;
-            stock -= def.stockToConsume;
-            return true;
+            if (!def || stock < def.requiredStock) return;
+            foreach (var machine in GetComponents<EntityStateMachine>())
+            {
+                if (machine.customName != def.activationStateMachineName) continue;
+                if (!machine.CanInterrupt(def.interruptPriority)) return;
+                machine.SetNextState(EntityStateMachine.Create(def.activationState));
+                stock -= def.stockToConsume;
+                return;
+            }
         }
     }
 }

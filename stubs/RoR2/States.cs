@@ -10,12 +10,11 @@ namespace RoR2
     public class EntityStateMachine : MonoBehaviour
     {
         public string customName;
-        public EntityStates.SerializableEntityStateType initialStateType, mainStateType;
+        public EntityStates.SerializableEntityStateType mainStateType;
         public EntityStates.EntityState state { get; private set; }
         EntityStates.EntityState nextState;
 
-        internal static EntityStates.EntityState Create(EntityStates.SerializableEntityStateType type) =>
-            type.stateType != null ? (EntityStates.EntityState)Activator.CreateInstance(type.stateType) : new EntityStates.Idle();
+        internal static EntityStates.EntityState Create(EntityStates.SerializableEntityStateType type) => (EntityStates.EntityState)Activator.CreateInstance(type.stateType);
         public void SetNextState(EntityStates.EntityState newState) => nextState = newState;
         public void SetNextStateToMain() => SetNextState(Create(mainStateType));
         internal bool CanInterrupt(EntityStates.InterruptPriority priority)
@@ -29,7 +28,7 @@ namespace RoR2
             SetNextState(newState);
             return true;
         }
-        public void SetState(EntityStates.EntityState newState)
+        void SetState(EntityStates.EntityState newState)
         {
             nextState = null;
             newState.outer = this;
@@ -37,7 +36,7 @@ namespace RoR2
             state = newState;
             newState.OnEnter();
         }
-        void Start() { if (state == null) SetState(Create(initialStateType.stateType != null ? initialStateType : mainStateType)); }
+        void Start() { if (state == null) SetState(Create(mainStateType)); }
         void FixedUpdate() { if (nextState != null) SetState(nextState); state?.FixedUpdate(); }
         void Update() { if (nextState != null) SetState(nextState); state?.Update(); }
         void OnDestroy() { var last = state; state = null; last?.OnExit(); }
@@ -46,7 +45,7 @@ namespace RoR2
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Death }
 
     public struct SerializableEntityStateType
     {
@@ -57,22 +56,20 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float fixedAge, age;
+        public float fixedAge;
         public GameObject gameObject => outer.gameObject;
         public Transform transform => outer.transform;
         public T GetComponent<T>() => outer.GetComponent<T>();
         public CharacterBody characterBody => GetComponent<CharacterBody>();
-        public HealthComponent healthComponent => GetComponent<HealthComponent>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
-        public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public bool isAuthority { get { var body = characterBody; return !body || body.hasEffectiveAuthority; } }
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() => fixedAge += Time.fixedDeltaTime;
-        public virtual void Update() => age += Time.deltaTime;
+        public virtual void Update() { }
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
@@ -84,22 +81,15 @@ namespace EntityStates
     public class BaseState : EntityState
     {
         protected float damageStat, attackSpeedStat, critStat, moveSpeedStat;
-        protected bool isGrounded => characterMotor && characterMotor.isGrounded;
         public override void OnEnter()
         {
             base.OnEnter();
             var body = characterBody;
             if (body) { damageStat = body.damage; attackSpeedStat = body.attackSpeed; critStat = body.crit; moveSpeedStat = body.moveSpeed; }
         }
-        public Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
-        // Turns the character to face the aim for the given time; snap turns it at once.
-        protected void StartAimMode(float duration = 2f, bool snap = false)
-        {
-            var direction = characterDirection;
-            if (!direction) return;
-            direction.aimUntil = Mathf.Max(direction.aimUntil, Time.time + duration);
-            if (snap) direction.forward = GetAimRay().direction;
-        }
+        public Ray GetAimRay() => inputBank.GetAimRay();
+        // Turns the character to face the aim for the given time.
+        protected void StartAimMode(float duration, bool snap = false) => characterDirection.aimUntil = Mathf.Max(characterDirection.aimUntil, Time.time + duration);
         protected bool RollCrit() => UnityEngine.Random.value * 100f < critStat;
         public TeamIndex GetTeam() => characterBody && characterBody.teamComponent ? characterBody.teamComponent.teamIndex : default;
         // Kicks the aim by a random pitch and yaw in degrees (negative pitch is up).
@@ -141,8 +131,7 @@ namespace EntityStates
             if (!isAuthority || !bank || !motor) return;
             Vector3 move = Vector3.ClampMagnitude(Vector3.ProjectOnPlane(bank.moveVector, Vector3.up), 1f);
             var body = characterBody;
-            float speed = body ? body.moveSpeed * (bank.sprint.down ? body.sprintingSpeedMultiplier : 1f) : 0f;
-            motor.moveDirection = move * speed;
+            motor.moveDirection = move * (body ? body.moveSpeed : 0f);
             if (jumpQueued && motor.isGrounded) motor.Jump();
             jumpQueued = false;
             if (characterDirection) characterDirection.moveVector = move;

@@ -7,18 +7,14 @@ using UnityEngine.AddressableAssets;
 
 namespace RoR2
 {
-    // The host adds one to a GameObject to start a run; its stopwatch counts physics time unless force-paused.
+    // The host adds one to a GameObject to start a run; the plug-in sets and reads its stopwatch pause.
     public class Run : MonoBehaviour
     {
         public static Run instance { get; private set; }
-        float stopwatch;
-        bool forcePaused;
-        public bool NetworkisRunStopwatchForcePaused => forcePaused;
-        public void SetForcePauseRunStopwatch(bool paused) => forcePaused = paused;
-        public float GetRunStopwatch() => stopwatch;
+        public bool NetworkisRunStopwatchForcePaused { get; private set; }
+        public void SetForcePauseRunStopwatch(bool paused) => NetworkisRunStopwatchForcePaused = paused;
         void Awake() => instance = this;
         void OnDestroy() { if (instance == this) instance = null; }
-        void FixedUpdate() { if (!forcePaused) stopwatch += Time.fixedDeltaTime; }
     }
 
     // A player at this machine: the master it plays, whether its pause menu is open, and its menu event system.
@@ -51,15 +47,14 @@ namespace RoR2
         public Camera sceneCam;
         void Awake()
         {
-            if (sceneCam) return;
             var camera = new GameObject("Scene Camera");
             camera.transform.SetParent(transform, false);
             sceneCam = camera.AddComponent<Camera>();
         }
         void LateUpdate()
         {
-            if (!targetBody || !sceneCam) return;
-            Vector3 aim = targetBody.inputBank ? targetBody.inputBank.aimDirection : targetBody.transform.forward;
+            if (!targetBody) return;
+            Vector3 aim = targetBody.inputBank.aimDirection;
             sceneCam.transform.SetPositionAndRotation(targetBody.corePosition - aim * 6f + Vector3.up * 1.5f, Util.QuaternionSafeLookRotation(aim));
         }
     }
@@ -69,12 +64,10 @@ namespace RoR2
         public static bool isModded;
     }
 
+    // Nothing here registers instances, so every list is empty.
     public static class InstanceTracker
     {
-        static class Store<T> { internal static readonly List<T> list = new List<T>(); }
-        public static List<T> GetInstancesList<T>() => Store<T>.list;
-        public static void Add<T>(T instance) => Store<T>.list.Add(instance);
-        public static void Remove<T>(T instance) => Store<T>.list.Remove(instance);
+        public static List<T> GetInstancesList<T>() => new List<T>();
     }
 
     // Shows a copy of the visualizer prefab on the target transform while active.
@@ -85,11 +78,11 @@ namespace RoR2
         Transform target;
         bool shown;
         public Indicator(GameObject owner, GameObject visualizerPrefab) { prefab = visualizerPrefab; }
-        public Transform targetTransform { get => target; set { target = value; Refresh(); } }
-        public bool active { get => shown; set { shown = value; Refresh(); } }
+        public Transform targetTransform { set { target = value; Refresh(); } }
+        public bool active { set { shown = value; Refresh(); } }
         void Refresh()
         {
-            if (!shown || !target || !prefab)
+            if (!shown || !target)
             {
                 if (instance) Object.Destroy(instance);
                 instance = null;
@@ -111,21 +104,19 @@ namespace RoR2
     public class ItemDisplayRuleSet : ScriptableObject
     {
         public struct KeyAssetRuleGroup { }
-        public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
+        public KeyAssetRuleGroup[] keyAssetRuleGroups;
     }
 }
 
 namespace RoR2.UI
 {
+    // Nothing here makes one, so the list stays empty.
     public class HUD : MonoBehaviour
     {
-        static readonly List<HUD> instances = new List<HUD>();
-        public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = instances.AsReadOnly();
+        public static readonly ReadOnlyCollection<HUD> readOnlyInstanceList = new List<HUD>().AsReadOnly();
         public GameObject targetBodyObject;
         public HealthBar healthBar;
         public BuffDisplay buffDisplay;
-        void OnEnable() => instances.Add(this);
-        void OnDisable() => instances.Remove(this);
     }
     public class HealthBar : MonoBehaviour { }
     public class BuffDisplay : MonoBehaviour { }
