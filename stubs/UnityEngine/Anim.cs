@@ -1,5 +1,5 @@
 // Stand-in for Unity's animation and effects: the legacy Animation component with its AnimationStates (time, speed,
-// weight, wrap, cross-fades), AnimationClip, Animator, a small particle simulation (ParticleSystem with its modules),
+// wrap, cross-fades), AnimationClip, Animator, a small particle simulation (ParticleSystem and its settings),
 // VisualEffect and PlayableDirector.
 // Placeholder clips carry a name and a length but no keyframes, so sampling one leaves the bones where they are.
 using System;
@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum WrapMode { Default = 0, Once = 1, Loop = 2, ClampForever = 8 }
+    public enum WrapMode { Once = 1, Loop = 2, ClampForever = 8 }
 
     public class AnimationClip : Object
     {
@@ -27,12 +27,9 @@ namespace UnityEngine
         public string name { get; internal set; }
         public float time { get { owner.Sync(); return m_Time; } set { owner.Sync(); m_Time = value; } }
         public float speed { get { owner.Sync(); return m_Speed; } set { owner.Sync(); m_Speed = value; } }
-        public float weight { get { owner.Sync(); return m_Weight; } set { owner.Sync(); m_Weight = value; } }
-        public bool enabled { get { owner.Sync(); return m_Enabled; } set { owner.Sync(); m_Enabled = value; } }
+        public bool enabled { get { owner.Sync(); return m_Enabled; } }
         public WrapMode wrapMode;
         public float length => clip ? clip.length : 0f;
-        // Where the clip is sampled for the current time.
-        internal float SampleTime => wrapMode == WrapMode.Loop ? (length > 0f ? Mathf.Repeat(m_Time, length) : 0f) : Mathf.Min(m_Time, length);
         // Moves the state on by `delta` seconds of game time.
         internal void Advance(float delta)
         {
@@ -44,7 +41,7 @@ namespace UnityEngine
                 if (m_Weight == fadeTo) { m_Enabled = fadeTo > 0f; fadeTo = -1f; }
             }
             // A clip that plays once stops at its end and rewinds.
-            if ((wrapMode == WrapMode.Once || wrapMode == WrapMode.Default) && m_Time >= length) { m_Enabled = false; m_Time = 0f; }
+            if (wrapMode == WrapMode.Once && m_Time >= length) { m_Enabled = false; m_Time = 0f; }
         }
     }
 
@@ -53,7 +50,6 @@ namespace UnityEngine
     public class Animation : Behaviour, IEnumerable
     {
         [SerializeField] private AnimationClip[] m_Clips = Array.Empty<AnimationClip>();
-        [SerializeField] private string[] m_Names = Array.Empty<string>();
         private List<AnimationState> states;
         private int statesOwner;
         private float advancedAt;
@@ -66,8 +62,7 @@ namespace UnityEngine
                 {
                     statesOwner = GetInstanceID();
                     advancedAt = Time.time;
-                    states = new List<AnimationState>();
-                    for (int i = 0; i < m_Clips.Length; i++) states.Add(new AnimationState { owner = this, clip = m_Clips[i], name = m_Names[i] });
+                    states = m_Clips.Select(clip => new AnimationState { owner = this, clip = clip, name = clip.name }).ToList();
                 }
                 Sync();
                 return states;
@@ -80,12 +75,8 @@ namespace UnityEngine
             advancedAt = Time.time;
             if (isActiveAndEnabled) foreach (AnimationState state in states) state.Advance(delta);
         }
-        public void AddClip(AnimationClip clip, string newName)
-        {
-            States.Add(new AnimationState { owner = this, clip = clip, name = newName });
-            m_Clips = m_Clips.Append(clip).ToArray();
-            m_Names = m_Names.Append(newName).ToArray();
-        }
+        // Each state is named after its clip. Clips are added while a prefab is built, before its states are used.
+        public void AddClip(AnimationClip clip) { m_Clips = m_Clips.Append(clip).ToArray(); states = null; }
         public AnimationState this[string name] => States.Find(state => state.name == name);
         public int GetClipCount() => m_Clips.Length;
         public IEnumerator GetEnumerator() => States.ToList().GetEnumerator();
@@ -111,12 +102,8 @@ namespace UnityEngine
                 state.fadeRate = 1f / fadeLength;
             }
         }
-        // Poses the bones from every playing state, heaviest last.
-        public void Sample()
-        {
-            foreach (AnimationState state in States.Where(s => s.m_Enabled && s.m_Weight > 0f).OrderBy(s => s.m_Weight).ToList())
-                state.clip.SampleAnimation(gameObject, state.SampleTime);
-        }
+        // The placeholder clips have no keyframes, so there is no pose to sample.
+        public void Sample() { }
     }
 
     public class Animator : Behaviour
@@ -124,28 +111,25 @@ namespace UnityEngine
         public float speed = 1f;
     }
 
-    public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch }
+    public enum ParticleSystemSimulationSpace { World = 1 }
+    public enum ParticleSystemShapeType { Sphere }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemRenderMode { Stretch = 1 }
 
+    // Colours are not simulated: gradients and their keys are accepted and dropped.
     public struct GradientColorKey
     {
-        public Color color; public float time;
-        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+        public GradientColorKey(Color color, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha, time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys = Array.Empty<GradientColorKey>();
-        public GradientAlphaKey[] alphaKeys = Array.Empty<GradientAlphaKey>();
-        public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas) { colorKeys = colors; alphaKeys = alphas; }
+        public void SetKeys(GradientColorKey[] colors, GradientAlphaKey[] alphas) { }
     }
 
     public class ParticleSystemRenderer : Renderer
@@ -155,6 +139,7 @@ namespace UnityEngine
     }
 
     // Particles are simulated lazily: every call first advances them by the time that passed since the last call.
+    // They are emitted on a sphere in world space; size, colour and the emission rate are not simulated.
     public class ParticleSystem : Component
     {
         public struct MinMaxCurve
@@ -167,95 +152,53 @@ namespace UnityEngine
 
         public struct MinMaxGradient
         {
-            public Color colorMin, colorMax;
-            public Gradient gradient;
-            public MinMaxGradient(Color min, Color max) { colorMin = min; colorMax = max; gradient = null; }
-            public MinMaxGradient(Gradient gradient) { colorMin = colorMax = Color.white; this.gradient = gradient; }
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+            public MinMaxGradient(Color min, Color max) { }
+            public static implicit operator MinMaxGradient(Gradient gradient) => default;
         }
 
-        public struct MainModule
+        // What main, emission, shape and colorOverLifetime set: one object here.
+        public class Settings
         {
-            private readonly ParticleSystem system;
-            internal MainModule(ParticleSystem system) { this.system = system; }
-            public bool loop { get => system.loop; set => system.loop = value; }
-            public float duration { get => system.duration; set => system.duration = value; }
-            public MinMaxCurve startLifetime { get => system.startLifetime; set => system.startLifetime = value; }
-            public MinMaxCurve startSpeed { get => system.startSpeed; set => system.startSpeed = value; }
-            public MinMaxCurve startSize { get => system.startSize; set => system.startSize = value; }
-            public MinMaxCurve gravityModifier { get => system.gravityModifier; set => system.gravityModifier = value; }
-            public MinMaxGradient startColor { get => system.startColor; set => system.startColor = value; }
-            public int maxParticles { get => system.maxParticles; set => system.maxParticles = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => system.simulationSpace; set => system.simulationSpace = value; }
-        }
-
-        public struct EmissionModule
-        {
-            private readonly ParticleSystem system;
-            internal EmissionModule(ParticleSystem system) { this.system = system; }
-            public bool enabled { get => system.emissionEnabled; set => system.emissionEnabled = value; }
-        }
-
-        public struct ShapeModule
-        {
-            private readonly ParticleSystem system;
-            internal ShapeModule(ParticleSystem system) { this.system = system; }
-            public ParticleSystemShapeType shapeType { get => system.shapeType; set => system.shapeType = value; }
-            public float radius { get => system.shapeRadius; set => system.shapeRadius = value; }
-        }
-
-        public struct ColorOverLifetimeModule
-        {
-            private readonly ParticleSystem system;
-            internal ColorOverLifetimeModule(ParticleSystem system) { this.system = system; }
-            public bool enabled { get => system.colorOverLifetimeEnabled; set => system.colorOverLifetimeEnabled = value; }
-            public MinMaxGradient color { get => system.lifetimeColor; set => system.lifetimeColor = value; }
+            public bool loop = true, enabled;
+            public float duration = 5f, radius = 1f;
+            public MinMaxCurve startLifetime = new MinMaxCurve(5f), startSpeed = new MinMaxCurve(5f), startSize, gravityModifier;
+            public MinMaxGradient startColor, color;
+            public int maxParticles = 1000;
+            public ParticleSystemSimulationSpace simulationSpace;
+            public ParticleSystemShapeType shapeType;
         }
 
         private struct Particle { public Vector3 position, velocity; public float age, lifetime, gravity; }
 
-        private bool loop = true, emissionEnabled = true, colorOverLifetimeEnabled, playing, paused;
-        private float duration = 5f, shapeRadius = 1f, playTime, syncedAt;
-        private MinMaxCurve startLifetime = new MinMaxCurve(5f), startSpeed = new MinMaxCurve(5f), startSize = new MinMaxCurve(1f), gravityModifier;
-        private MinMaxGradient startColor = new MinMaxGradient(Color.white, Color.white), lifetimeColor;
-        private int maxParticles = 1000;
-        private ParticleSystemSimulationSpace simulationSpace;
-        private ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
+        private bool playing, paused;
+        private float playTime, syncedAt;
+        private readonly Settings settings = new Settings();
         private readonly List<Particle> particles = new List<Particle>();
 
-        public MainModule main => new MainModule(this);
-        public EmissionModule emission => new EmissionModule(this);
-        public ShapeModule shape => new ShapeModule(this);
-        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public Settings main => settings;
+        public Settings emission => settings;
+        public Settings shape => settings;
+        public Settings colorOverLifetime => settings;
         public bool isPlaying { get { Sync(); return playing && !paused; } }
-        public int particleCount { get { Sync(); return particles.Count; } }
 
         private IEnumerable<ParticleSystem> Systems(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play(bool withChildren = true) { foreach (var s in Systems(withChildren)) { s.Sync(); if (!s.playing) s.playTime = 0f; s.playing = true; s.paused = false; } }
-        public void Pause(bool withChildren = true) { foreach (var s in Systems(withChildren)) { s.Sync(); s.paused = s.playing; } }
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
-        {
-            foreach (var s in Systems(withChildren))
-            {
-                s.Sync(); s.playing = s.paused = false;
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.particles.Clear();
-            }
-        }
+        public void Pause(bool withChildren) { foreach (var s in Systems(withChildren)) { s.Sync(); s.paused = s.playing; } }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { foreach (var s in Systems(withChildren)) { s.Sync(); s.playing = s.paused = false; s.particles.Clear(); } }
         // Spawns particles on the shape, flying outwards at the start speed.
         public void Emit(int count)
         {
             Sync();
-            for (int i = 0; i < count && particles.Count < maxParticles; i++)
+            for (int i = 0; i < count && particles.Count < settings.maxParticles; i++)
             {
                 Vector3 direction;
                 do direction = new Vector3(Random.Range(-1f, 1f), Random.Range(-1f, 1f), Random.Range(-1f, 1f)); while (direction.sqrMagnitude > 1f || direction.sqrMagnitude < 1e-4f);
-                Vector3 offset = shapeType == ParticleSystemShapeType.Sphere ? direction * shapeRadius : Vector3.zero;
                 particles.Add(new Particle
                 {
-                    position = (simulationSpace == ParticleSystemSimulationSpace.World ? transform.position : Vector3.zero) + offset,
-                    velocity = direction.normalized * startSpeed.Pick(),
-                    lifetime = startLifetime.Pick(),
-                    gravity = gravityModifier.Pick(),
+                    position = transform.position + direction * settings.radius,
+                    velocity = direction.normalized * settings.startSpeed.Pick(),
+                    lifetime = settings.startLifetime.Pick(),
+                    gravity = settings.gravityModifier.Pick(),
                 });
             }
         }
@@ -278,7 +221,7 @@ namespace UnityEngine
                 p.age += delta;
                 if (p.age >= p.lifetime) particles.RemoveAt(i); else particles[i] = p;
             }
-            if (!loop && playTime >= duration && particles.Count == 0) playing = false;
+            if (!settings.loop && playTime >= settings.duration && particles.Count == 0) playing = false;
         }
     }
 }
@@ -298,7 +241,6 @@ namespace UnityEngine.Playables
     public class PlayableDirector : Behaviour
     {
         public PlayState state { get; private set; }
-        public void Play() => state = PlayState.Playing;
         public void Pause() => state = PlayState.Paused;
         public void Resume() => state = PlayState.Playing;
     }

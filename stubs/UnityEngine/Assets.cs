@@ -8,16 +8,14 @@
 //   <asset path> | GameObject | <node> | <node> ... [| clips: <name>=<seconds> <name>=<seconds> ...]
 // A prefab's root object is named after the asset file (no extension). Each node adds one object:
 //   <name> [< <parent name>] [@ x,y,z] [: <Component> <Component> ...]
-// The parent (an earlier node of the line) defaults to the root, and the name "." stands for the root itself.
-// x,y,z is the local position. Components are found by type name in the loaded assemblies. A Renderer gets a blank
-// material (<name>_mat: a blank _MainTex on a shader declaring _MainTex _Color _BumpMap). A SkinnedMeshRenderer's
-// bones are the prefab's objects without a renderer (the first is the root bone); its mesh has no triangles, just one
-// vertex at each bone skinned to it, so posing and baking show the rig. A MeshFilter gets an empty mesh. The clips
-// (name and length, no keyframes) go into the prefab's Animation, which is added to the root when no node lists one.
-// LoadAsset takes the full asset path or the file name without extension. Prefabs live under an inactive holder
-// object, so they never run scripts themselves; Instantiate makes live copies.
+// The parent (an earlier node of the line) defaults to the root. x,y,z is the local position. Components are
+// UnityEngine types, by name. A Renderer gets a blank material (<name>_mat: a blank _MainTex on a shader declaring
+// _MainTex _Color _BumpMap). A SkinnedMeshRenderer's bones are the prefab's objects without a renderer (the first is
+// the root bone); its mesh has no triangles, just one vertex at each bone, fully weighted to it, so posing and
+// baking show the rig. A MeshFilter gets an empty mesh. The clips (name and length, no keyframes) go into an
+// Animation added to the root. LoadAsset takes the full asset path. Prefabs live under an inactive holder object,
+// so they never run scripts themselves; Instantiate makes live copies.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -28,7 +26,7 @@ namespace UnityEngine
 {
     public class AssetBundle : Object
     {
-        private readonly List<(string path, Object asset)> assets = new List<(string, Object)>();
+        private readonly Dictionary<string, Object> assets = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
         public static AssetBundle LoadFromFile(string path)
         {
@@ -52,24 +50,26 @@ namespace UnityEngine
                         asset = new Shader { name = assetName, properties = fields.Length > 2 ? fields[2].Split(' ', StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>() };
                         break;
                     case "GameObject":
-                        if (!holder)
-                        {
-                            holder = new GameObject("AssetBundle " + bundle.name);
-                            holder.SetActive(false);
-                            DontDestroyOnLoad(holder);
-                        }
+                        if (!holder) holder = Holder("AssetBundle " + bundle.name);
                         asset = Prefab(assetName, fields.Skip(2).ToArray(), holder.transform);
                         break;
                     default: throw new InvalidDataException(path + ": unknown asset type " + fields[1]);
                 }
-                bundle.assets.Add((fields[0], asset));
+                bundle.assets.Add(fields[0], asset);
             }
             return bundle;
         }
 
-        public T LoadAsset<T>(string name) where T : Object =>
-            assets.Where(a => string.Equals(a.path, name, StringComparison.OrdinalIgnoreCase) || string.Equals(Path.GetFileNameWithoutExtension(a.path), name, StringComparison.OrdinalIgnoreCase))
-                .Select(a => a.asset as T).FirstOrDefault(a => a != null);
+        public T LoadAsset<T>(string name) where T : Object => assets.GetValueOrDefault(name) as T;
+
+        // An inactive object kept across scene loads, for prefabs that must not run scripts.
+        internal static GameObject Holder(string name)
+        {
+            var holder = new GameObject(name);
+            holder.SetActive(false);
+            DontDestroyOnLoad(holder);
+            return holder;
+        }
 
         private static Shader blankShader;
 
@@ -77,7 +77,7 @@ namespace UnityEngine
         {
             var root = new GameObject(name);
             root.transform.SetParent(holder, false);
-            var nodes = new Dictionary<string, GameObject> { ["."] = root };
+            var nodes = new Dictionary<string, GameObject>();
             var skinned = new List<SkinnedMeshRenderer>();
             var clips = new List<AnimationClip>();
             foreach (string field in fields)
@@ -88,27 +88,19 @@ namespace UnityEngine
                         clips.Add(new AnimationClip { name = clip.Split('=')[0], length = float.Parse(clip.Split('=')[1], CultureInfo.InvariantCulture) });
                     continue;
                 }
-                string[] parts = field.Split(':');
-                string head = parts[0];
-                Vector3? position = null;
-                if (head.Contains('@'))
+                string[] parts = field.Split(':'), at = parts[0].Split('@'), names = at[0].Split('<');
+                string nodeName = names[0].Trim();
+                GameObject node = nodes[nodeName] = new GameObject(nodeName);
+                node.transform.SetParent(names.Length > 1 ? nodes[names[1].Trim()].transform : root.transform, false);
+                if (at.Length > 1)
                 {
-                    float[] xyz = head.Substring(head.IndexOf('@') + 1).Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-                    position = new Vector3(xyz[0], xyz[1], xyz[2]);
-                    head = head.Substring(0, head.IndexOf('@'));
+                    float[] xyz = at[1].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    node.transform.localPosition = new Vector3(xyz[0], xyz[1], xyz[2]);
                 }
-                string parent = head.Contains('<') ? head.Substring(head.IndexOf('<') + 1).Trim() : ".";
-                string nodeName = (head.Contains('<') ? head.Substring(0, head.IndexOf('<')) : head).Trim();
-                if (!nodes.TryGetValue(nodeName, out GameObject node))
-                {
-                    node = nodes[nodeName] = new GameObject(nodeName);
-                    node.transform.SetParent(nodes[parent].transform, false);
-                }
-                if (position.HasValue) node.transform.localPosition = position.Value;
                 if (parts.Length < 2) continue;
                 foreach (string typeName in parts[1].Split(' ', StringSplitOptions.RemoveEmptyEntries))
                 {
-                    Component component = node.AddComponent(FindType(typeName));
+                    Component component = node.AddComponent(typeof(Component).Assembly.GetType("UnityEngine." + typeName, true));
                     if (component is Renderer renderer)
                     {
                         if (!blankShader) blankShader = new Shader { name = "Placeholder/Lit", properties = new[] { "_MainTex", "_Color", "_BumpMap" } };
@@ -118,46 +110,31 @@ namespace UnityEngine
                     if (component is MeshFilter filter) filter.sharedMesh = new Mesh { name = nodeName };
                 }
             }
-            Transform[] bones = nodes.Values.Where(n => n != root && !n.GetComponent<Renderer>()).Select(n => n.transform).ToArray();
+            Transform[] bones = nodes.Values.Where(n => !n.GetComponent<Renderer>()).Select(n => n.transform).ToArray();
             foreach (SkinnedMeshRenderer skin in skinned)
             {
                 skin.bones = bones; skin.rootBone = bones.FirstOrDefault();
-                // One vertex at each bone, fully weighted to it; the bind pose takes the mesh's space to the bone's.
-                Transform space = skin.transform;
-                skin.sharedMesh.vertices = bones.Select(bone => space.InverseTransformPoint(bone.position)).ToArray();
+                skin.sharedMesh.vertices = bones.Select(bone => skin.transform.InverseTransformPoint(bone.position)).ToArray();
                 skin.sharedMesh.boneWeights = bones.Select((bone, i) => new BoneWeight { boneIndex0 = i, weight0 = 1f }).ToArray();
-                skin.sharedMesh.bindposes = bones.Select(bone => Inverse(bone) * Matrix4x4.TRS(space.position, space.rotation, space.lossyScale)).ToArray();
                 skin.sharedMesh.RecalculateBounds();
             }
             if (clips.Count > 0)
             {
-                Animation animation = root.GetComponentInChildren<Animation>(true) ?? root.AddComponent<Animation>();
-                foreach (AnimationClip clip in clips) animation.AddClip(clip, clip.name);
+                Animation animation = root.AddComponent<Animation>();
+                foreach (AnimationClip clip in clips) animation.AddClip(clip);
             }
             return root;
         }
-
-        private static Matrix4x4 Inverse(Transform t) =>
-            Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(1f / t.lossyScale.x, 1f / t.lossyScale.y, 1f / t.lossyScale.z)) *
-            Matrix4x4.TRS(Vector3.zero, Quaternion.Inverse(t.rotation), Vector3.one) * Matrix4x4.TRS(-t.position, Quaternion.identity, Vector3.one);
-
-        private static Type FindType(string name) =>
-            AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
-                .FirstOrDefault(t => (t.Name == name || t.FullName == name) && typeof(Component).IsAssignableFrom(t))
-            ?? throw new InvalidDataException("No component type named " + name);
     }
 }
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
 {
     // Loads finish at once: yielding the handle waits for nothing.
-    public struct AsyncOperationHandle<TObject> : IEnumerator
+    public struct AsyncOperationHandle<TObject>
     {
         internal AsyncOperationHandle(TObject result) { Result = result; }
         public TObject Result { get; }
-        object IEnumerator.Current => null;
-        bool IEnumerator.MoveNext() => false;
-        void IEnumerator.Reset() { }
     }
 }
 
@@ -172,11 +149,10 @@ namespace UnityEngine.AddressableAssets
         private static GameObject holder;
         private static Shader gameShader;
 
-        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
+        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(string key)
         {
-            string path = key.ToString();
-            if (!loaded.TryGetValue(path, out Object asset) || !asset)
-                loaded[path] = asset = Make(path);
+            if (!loaded.TryGetValue(key, out Object asset) || !asset)
+                loaded[key] = asset = Make(key);
             return new AsyncOperationHandle<TObject>(asset is TObject result ? result : default);
         }
 
@@ -189,12 +165,7 @@ namespace UnityEngine.AddressableAssets
                 return new Material(gameShader) { name = name };
             }
             if (key.EndsWith("Body.prefab", StringComparison.Ordinal)) return RoR2.BodyFactory.Create(key);
-            if (!holder)
-            {
-                holder = new GameObject("Addressables");
-                holder.SetActive(false);
-                Object.DontDestroyOnLoad(holder);
-            }
+            if (!holder) holder = AssetBundle.Holder("Addressables");
             var prefab = new GameObject(name);
             prefab.transform.SetParent(holder.transform, false);
             return prefab;

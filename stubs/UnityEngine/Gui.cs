@@ -6,22 +6,15 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    // EngineHost.Step calls BeginFrame before OnGUI: after a Step, Gui and Camera hold the frame just drawn,
-    // LastGui and LastCamera the one before it.
+    // EngineHost.Step calls BeginFrame before OnGUI: after a Step, Gui and Camera hold the frame just drawn.
     public static class FrameRecord
     {
-        public static List<string> Gui = new List<string>(), Camera = new List<string>(), LastGui = new List<string>(), LastCamera = new List<string>();
-        public static void BeginFrame()
-        {
-            (LastGui, Gui) = (Gui, LastGui);
-            (LastCamera, Camera) = (Camera, LastCamera);
-            Gui.Clear();
-            Camera.Clear();
-        }
+        public static readonly List<string> Gui = new List<string>(), Camera = new List<string>();
+        public static void BeginFrame() { Gui.Clear(); Camera.Clear(); }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum TextAnchor { MiddleLeft = 3, MiddleCenter, MiddleRight }
+    public enum ScaleMode { StretchToFill, ScaleToFit = 2 }
 
     public class GUIStyleState
     {
@@ -54,16 +47,14 @@ namespace UnityEngine
         public static GUISkin skin { get; } = new GUISkin();
         public static void Label(Rect position, string text, GUIStyle style) =>
             FrameRecord.Gui.Add("Label " + Where(position) + " \"" + text + "\" " + style.alignment + " " + style.fontSize + "px " + Rgba(Multiply(style.normal.textColor, color)));
-        public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) =>
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode = ScaleMode.StretchToFill) =>
             FrameRecord.Gui.Add("Texture " + Where(position) + " " + (image ? image.name : "none") + " " + scaleMode + " " + Rgba(color));
-        public static void Box(Rect position, string text) => FrameRecord.Gui.Add("Box " + Where(position) + " \"" + text + "\" " + Rgba(color));
         private static Color Multiply(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         private static string Where(Rect r) => string.Format(CultureInfo.InvariantCulture, "[{0:0} {1:0} {2:0}x{3:0}]", r.x, r.y, r.width, r.height);
         private static string Rgba(Color c) => string.Format(CultureInfo.InvariantCulture, "rgba({0:0.##},{1:0.##},{2:0.##},{3:0.##})", c.r, c.g, c.b, c.a);
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public class Canvas : Behaviour
     {
@@ -75,22 +66,20 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Vector2 sizeDelta = new Vector2(100f, 100f), pivot = new Vector2(.5f, .5f);
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
         // Bottom left, top left, top right, bottom right, in world space.
         public void GetWorldCorners(Vector3[] corners)
         {
-            Rect r = rect;
-            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
-            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
-            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
-            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
+            float left = -pivot.x * sizeDelta.x, bottom = -pivot.y * sizeDelta.y, right = left + sizeDelta.x, top = bottom + sizeDelta.y;
+            corners[0] = TransformPoint(new Vector3(left, bottom, 0f));
+            corners[1] = TransformPoint(new Vector3(left, top, 0f));
+            corners[2] = TransformPoint(new Vector3(right, top, 0f));
+            corners[3] = TransformPoint(new Vector3(right, bottom, 0f));
         }
     }
 
     public static class RectTransformUtility
     {
-        // Overlay canvases (no camera) are laid out in screen pixels already.
-        public static Vector2 WorldToScreenPoint(Camera camera, Vector3 worldPoint) =>
-            camera ? (Vector2)camera.WorldToScreenPoint(worldPoint) : new Vector2(worldPoint.x, worldPoint.y);
+        // Canvases here are overlays only (see RenderMode), laid out in screen pixels already.
+        public static Vector2 WorldToScreenPoint(Camera camera, Vector3 worldPoint) => new Vector2(worldPoint.x, worldPoint.y);
     }
 }
