@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's physics queries: sphere, capsule and box colliders with layers, exact ray hits, sweeps by
+// Stand-in for the Unity engine's physics queries: capsule and box colliders with layers, exact ray hits, sweeps by
 // conservative stepping on signed distance, overlaps; RaycastHit, LayerMask, Rigidbody (a holder; no dynamics).
 using System.Collections.Generic;
 
@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public class Rigidbody : Component
@@ -31,7 +30,6 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
         public Vector3 center;
         internal abstract float Distance(Vector3 p);
         internal abstract Vector3 Surface(Vector3 p);
@@ -47,20 +45,6 @@ namespace UnityEngine
             t = -b - Mathf.Sqrt(Mathf.Max(disc, 0f));
             return cc > 0f && disc >= 0f && t >= 0f;
         }
-    }
-
-    public class SphereCollider : Collider
-    {
-        public float radius = 0.5f;
-        float R => radius * Mathf.Max(Scale.x, Scale.y, Scale.z);
-        internal override float Distance(Vector3 p) => (p - WorldCenter).magnitude - R;
-        internal override Vector3 Surface(Vector3 p) { var c = WorldCenter; return c + (p - c).normalized * R; }
-        internal override bool Ray(Vector3 o, Vector3 d, float inflate, out float t, out Vector3 normal)
-        {
-            var c = WorldCenter; bool hit = RaySphere(o, d, c, R + inflate, out t);
-            normal = (o + d * t - c).normalized; return hit;
-        }
-        public override Bounds bounds => new Bounds(WorldCenter, Vector3.one * (2f * R));
     }
 
     public class CapsuleCollider : Collider
@@ -158,14 +142,14 @@ namespace UnityEngine
 
     public static class Physics
     {
-        const int DefaultRaycastLayers = ~(1 << 2);
         internal static readonly List<Collider> all = new List<Collider>();
 
-        static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
+        // No collider is a trigger, so the trigger choice changes nothing.
+        static IEnumerable<Collider> Candidates(int mask)
         {
             all.RemoveAll(c => !c);
             foreach (var c in all.ToArray())
-                if (c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore))
+                if (c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0)
                     yield return c;
         }
 
@@ -189,7 +173,7 @@ namespace UnityEngine
         static bool Sweep(Collider c, Vector3 a, Vector3 b, float radius, Vector3 dir, float max, out RaycastHit hit, out bool overlap)
         {
             hit = default; overlap = false;
-            if ((b - a).sqrMagnitude < 1E-10f && c is not BoxCollider || radius == 0f && (b - a).sqrMagnitude < 1E-10f)
+            if ((b - a).sqrMagnitude < 1E-10f && (radius == 0f || c is not BoxCollider))
             {
                 if (!c.Ray(a, dir, radius, out float t, out var n) || t > max)
                 {
@@ -216,18 +200,18 @@ namespace UnityEngine
             return false;
         }
 
-        static List<RaycastHit> Cast(Vector3 a, Vector3 b, float radius, Vector3 dir, float max, int mask, QueryTriggerInteraction q, bool all)
+        static List<RaycastHit> Cast(Vector3 a, Vector3 b, float radius, Vector3 dir, float max, int mask, bool all)
         {
             var hits = new List<RaycastHit>();
             dir = dir.normalized;
             var reach = new Bounds(a, Vector3.zero);
-            if (!float.IsInfinity(max)) { reach.Encapsulate(b); reach.Encapsulate(a + dir * max); reach.Encapsulate(b + dir * max); reach.extents += Vector3.one * radius; }
-            foreach (var c in Candidates(mask, q))
+            reach.Encapsulate(b); reach.Encapsulate(a + dir * max); reach.Encapsulate(b + dir * max); reach.extents += Vector3.one * radius;
+            foreach (var c in Candidates(mask))
             {
                 Bounds cb = c.bounds; Vector3 lo = Vector3.Max(reach.min, cb.min), hi = Vector3.Min(reach.max, cb.max);
-                if (!float.IsInfinity(max) && (lo.x > hi.x || lo.y > hi.y || lo.z > hi.z)) continue;
+                if (lo.x > hi.x || lo.y > hi.y || lo.z > hi.z) continue;
                 if (Sweep(c, a, b, radius, dir, max, out var hit, out bool overlap)) hits.Add(hit);
-                else if (overlap && all) hits.Add(new RaycastHit { distance = 0f, point = Vector3.zero, normal = -dir, collider = c });
+                else if (overlap && all) hits.Add(new RaycastHit { normal = -dir, collider = c });
             }
             hits.Sort((x, y) => x.distance.CompareTo(y.distance));
             return hits;
@@ -235,31 +219,31 @@ namespace UnityEngine
 
         static bool First(List<RaycastHit> hits, out RaycastHit hit) { hit = hits.Count > 0 ? hits[0] : default; return hits.Count > 0; }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(origin, origin, 0f, direction, maxDistance, layerMask, q, false), out hitInfo);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q)
+            => First(Cast(origin, origin, 0f, direction, maxDistance, layerMask, false), out hitInfo);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q)
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray.origin, ray.origin, 0f, ray.direction, maxDistance, layerMask, q, false).ToArray();
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q)
+            => Cast(ray.origin, ray.origin, 0f, ray.direction, maxDistance, layerMask, false).ToArray();
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
             => Raycast(start, end - start, out _, (end - start).magnitude, layerMask, q);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(origin, origin, radius, direction, maxDistance, layerMask, q, false), out hitInfo);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => Cast(ray.origin, ray.origin, radius, ray.direction, maxDistance, layerMask, q, true).ToArray();
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-            => First(Cast(point1, point2, radius, direction, maxDistance, layerMask, q, false), out hitInfo);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q)
+            => First(Cast(origin, origin, radius, direction, maxDistance, layerMask, false), out hitInfo);
+        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance, int layerMask, QueryTriggerInteraction q)
+            => Cast(ray.origin, ray.origin, radius, ray.direction, maxDistance, layerMask, true).ToArray();
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction q)
+            => First(Cast(point1, point2, radius, direction, maxDistance, layerMask, false), out hitInfo);
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q)
             => OverlapSphere(position, radius, layerMask, q).Length > 0;
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q)
         {
-            foreach (var c in Candidates(layerMask, q)) if (SegmentDistance(c, start, end, out _) <= radius) return true;
+            foreach (var c in Candidates(layerMask)) if (SegmentDistance(c, start, end, out _) <= radius) return true;
             return false;
         }
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction q)
         {
             var found = new List<Collider>();
-            foreach (var c in Candidates(layerMask, q)) if (c.Distance(position) <= radius) found.Add(c);
+            foreach (var c in Candidates(layerMask)) if (c.Distance(position) <= radius) found.Add(c);
             return found.ToArray();
         }
     }
