@@ -36,17 +36,15 @@ namespace UnityEngine
 
         static Object Clone(Object original, Transform parent, bool place, Vector3 position, Quaternion rotation)
         {
-            if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
-            GameObject source = original is GameObject g ? g : original is Component c ? c.gameObject : null;
-            if (source == null)
+            if (original is not GameObject source)
             {
-                // Only meshes get here; a mesh's setters store fresh arrays, so the copy may share the old ones.
+                // Callers copy game objects and meshes; a mesh's setters store fresh arrays, so the copy may share the old ones.
                 var copy = (Object)original.MemberwiseClone();
                 copy.id = ++nextId;
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
-            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var map = new Dictionary<Object, Object>();
             GameObject root = CopyTree(source, map);
             root.name = source.name + "(Clone)";
             foreach (var pair in map)
@@ -56,7 +54,7 @@ namespace UnityEngine
             if (place) { rt.localPosition = position; rt.localRotation = rotation; }
             if (parent) rt.SetParent(parent, false);
             if (root.activeInHierarchy) EngineHost.Activate(root);
-            return map[original];
+            return root;
         }
 
         static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
@@ -116,7 +114,7 @@ namespace UnityEngine
                     try { return Activator.CreateInstance(value.GetType(), value); } catch (MissingMethodException) { return value; }
                 default:
                     var type = value.GetType();
-                    if (!type.IsValueType || type.IsPrimitive || type.IsEnum || !NeedsRemap(type)) return value;
+                    if (!type.IsValueType || !NeedsRemap(type)) return value;
                     foreach (var f in Fields(type)) f.SetValue(value, Remap(f.GetValue(value), map));
                     return value;
             }
@@ -256,7 +254,6 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == parent) return;
-            for (var a = p; a != null; a = a.parent) if (a == this) throw new InvalidOperationException("Cannot parent a transform to its own child.");
             bool was = gameObject.activeInHierarchy;
             parent?.children.Remove(this);
             parent = p;

@@ -145,17 +145,17 @@ namespace UnityEngine
                 if (!b.started && b.onEnabled && b) { b.started = true; Send(b, "Start"); }
         }
 
-        internal static MethodInfo Method(Type type, string name)
+        static MethodInfo Method(Type type, string name)
         {
             if (messages.TryGetValue((type, name), out var m)) return m;
             int argc = name == "OnRenderImage" ? 2 : 0;
             for (var t = type; m == null && t != typeof(MonoBehaviour); t = t.BaseType)
                 foreach (var candidate in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (candidate.Name == name && !candidate.IsGenericMethod && candidate.GetParameters().Length == argc) { m = candidate; break; }
+                    if (candidate.Name == name && candidate.GetParameters().Length == argc) { m = candidate; break; }
             return messages[(type, name)] = m;
         }
 
-        internal static void Send(MonoBehaviour target, string message, params object[] args)
+        static void Send(MonoBehaviour target, string message, params object[] args)
         {
             var m = Method(target.GetType(), message);
             if (m == null) return;
@@ -218,7 +218,6 @@ namespace UnityEngine
                     go.transform.parent?.children.Remove(go.transform);
                     Kill(go);
                     break;
-                case Transform: break;
                 case Component c:
                     if (c is MonoBehaviour b) { Disable(b); if (b.awoken) Send(b, "OnDestroy"); behaviours.Remove(b); }
                     c.gameObject.components.Remove(c);

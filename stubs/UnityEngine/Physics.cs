@@ -50,13 +50,13 @@ namespace UnityEngine
     public class CapsuleCollider : Collider
     {
         public float radius = 0.5f, height = 2f;
-        public int direction = 1;
+        // Along the local y axis: no caller turns a capsule another way.
         void Shape(out Vector3 a, out Vector3 b, out float r)
         {
-            var s = Scale; var axis = Vector3.zero; axis[direction] = 1f;
-            r = radius * Mathf.Max(direction == 0 ? 0f : s.x, direction == 1 ? 0f : s.y, direction == 2 ? 0f : s.z);
-            float half = Mathf.Max(height * s[direction] * 0.5f - r, 0f);
-            Vector3 c = WorldCenter, w = transform.rotation * axis * half;
+            var s = Scale;
+            r = radius * Mathf.Max(s.x, s.z);
+            float half = Mathf.Max(height * s.y * 0.5f - r, 0f);
+            Vector3 c = WorldCenter, w = transform.rotation * Vector3.up * half;
             a = c + w; b = c - w;
         }
         internal static Vector3 OnSegment(Vector3 p, Vector3 a, Vector3 b)
