@@ -57,7 +57,9 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        Space = 32, A = 97, B, C, D, F = 102, G, R = 114, S, V = 118, W, X, LeftShift = 304, Mouse0 = 323, Mouse1
+        // Every letter and digit, so a move key set in the .cfg can be any of them.
+        Space = 32, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z, LeftShift = 304, Mouse0 = 323, Mouse1
     }
 
     public static class Input
