@@ -52,6 +52,11 @@ public class ExRollerTests
         Assert.Contains("Road Roller host protection released.", log);
         Assert.IsNotType<DioRoadRoller>(Game.Weapon().state);
         Assert.Equal(0, model.invisibilityCount);
+        // A rig without a left upper arm lies down and punches without it.
+        Transform Bone(string name, Transform parent) { var t = new GameObject(name).transform; t.SetParent(parent, false); t.localPosition = Vector3.up * .3f; return t; }
+        Transform rig = new GameObject("Rig").transform, pelvis = Bone("pelvis", rig), spine = Bone("spine", pelvis), upper = Bone("r upperarm", spine), lower = Bone("r forearm", upper);
+        DioPoseSolver.RollerPunch(rig, pelvis, spine, new Transform[2], new Transform[2], new Transform[2], new[] { null, upper }, new[] { Bone("l forearm", spine), lower }, new[] { Bone("l hand", spine), Bone("r hand", lower) }, Vector3.zero, Vector3.right, Vector3.forward, 1f, null);
+        UnityEngine.Object.Destroy(rig.gameObject);
     }
 
     [Fact]

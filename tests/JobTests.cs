@@ -41,5 +41,9 @@ public class JobTests
         Assert.Contains("M1 begin step=4", log);
         Assert.Contains("M1 contact step=4", log);
         Assert.True(enemy.healthComponent.health < before);
+        // A tap, let go before contact, still swings the whole punch.
+        Game.Begin();
+        Assert.Contains("M1 contact step=1", Game.Logged("press Mouse0", "wait 1.2"));
+        Assert.True(Host.Enemies[0].healthComponent.health < 2000f);
     }
 }

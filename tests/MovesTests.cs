@@ -45,5 +45,11 @@ public class MovesTests
         Assert.Equal(Host.Player.healthComponent.fullHealth, Host.Player.healthComponent.health);
         Assert.IsNotType<DioBloodDrain>(Game.Weapon().state);
         Assert.Contains("\"10s\"", Game.Cooldown("Blood drain"));
+        // A client authority can't see the server's catch, so it holds the state for a catch's whole 1.8 s.
+        Game.Begin();
+        UnityEngine.Networking.NetworkServer.active = false;
+        try { Game.Run("press B", "wait 1.6"); Assert.IsType<DioBloodDrain>(Game.Weapon().state); Game.Run("wait 0.3"); }
+        finally { UnityEngine.Networking.NetworkServer.active = true; }
+        Assert.IsNotType<DioBloodDrain>(Game.Weapon().state);
     }
 }

@@ -616,8 +616,9 @@ public sealed class DioBloodDrain : BaseSkillState
             // Health is topped up on the catch and again after the last tick.
             if (ticks == 6) HealToFull();
         }
-        // With a victim the state lasts 1.5 s from the catch; a miss ends it at 1.1 s.
-        if (isAuthority && ((hold && fixedAge >= caughtAt + 1.5f) || (!hold && fixedAge >= 1.1f)))
+        // With a victim the state lasts 1.5 s from the catch; a miss ends it at 1.1 s. A client
+        // authority never sees the server's catch, so it waits out a catch at .3 s: 1.8 s.
+        if (isAuthority && ((hold && fixedAge >= caughtAt + 1.5f) || (!hold && fixedAge >= (NetworkServer.active ? 1.1f : 1.8f))))
             outer.SetNextStateToMain();
     }
 

@@ -92,8 +92,9 @@ namespace EyesOfHeavenDio
                 });
                 if (ticks == 6) HealToFull();
             }
-            // The hold lasts 1.5 s after a catch. A miss ends at 1.1 s.
-            if (isAuthority && (hold && fixedAge >= caughtAt + 1.5f || !hold && fixedAge >= 1.1f))
+            // The hold lasts 1.5 s after a catch. A miss ends at 1.1 s. A client authority never
+            // sees the server's catch, so it waits out a catch at 0.3 s: 1.8 s.
+            if (isAuthority && (hold && fixedAge >= caughtAt + 1.5f || !hold && fixedAge >= (NetworkServer.active ? 1.1f : 1.8f)))
                 outer.SetNextStateToMain();
         }
 

@@ -84,8 +84,8 @@ public static class DioPoseSolver
         spine.rotation = Quaternion.AngleAxis(punch * 13f, Vector3.up) *
             Quaternion.AngleAxis((76f + Mathf.Abs(punch) * 7f) * ramp, right) * spine.rotation;
         // Keep the lowered body in its fully laid-down posture, close enough to the
-        // surface for the stretched arms to reach it.
-        if (ramp > 0.99f)
+        // surface for the stretched arms to reach it. A rig missing an arm bone skips this.
+        if (ramp > 0.99f && upper[0] && upper[1] && lower[0] && lower[1] && hands[0] && hands[1])
         {
             float armLength = 0f; var shoulders = Vector3.zero;
             for (int i = 0; i < 2; i++)

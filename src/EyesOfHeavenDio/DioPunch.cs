@@ -111,12 +111,6 @@ namespace EyesOfHeavenDio
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            // Letting go of the button ends the punch at once on the authority.
-            if (isAuthority && inputBank && !inputBank.skill1.down)
-            {
-                outer.SetNextStateToMain();
-                return;
-            }
             if (targeted) standPrimary.Tick(Time.fixedDeltaTime);
             // During a hit pause swingAge is frozen. The clock, contact and chain checks are
             // skipped until it runs out.

@@ -138,11 +138,12 @@ internal sealed class StandPrimaryController : MonoBehaviour
     internal bool Begin(HurtBox locked, Vector3 aim, float windup)
     {
         // Set even when the target is rejected, so a failed start still counts as a targeted
-        // action until the return finishes.
+        // action until the return finishes; with no return to make it clears at once.
         TargetedAction = true;
         if (!ValidTarget(locked))
         {
             Release();
+            if (!Returning) TargetedAction = false;
             return false;
         }
         // A fighter that is not shown appears at its home spot from rest instead of flying from a
