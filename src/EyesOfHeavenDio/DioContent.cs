@@ -24,7 +24,7 @@ private static DioVoiceCaptions instance;
 private readonly List<Line>lines=new();
 private GUIStyle style;
 private void Awake(){instance=this;}
-internal static string Text(string cue,float seconds)=>cue.StartsWith("za-warudo-voice-",StringComparison.Ordinal)?"The World!":cue.StartsWith("voice-muda",StringComparison.Ordinal)?"Useless, useless, useless!":cue=="voice-wryy"?"WRYYY!":cue=="shift-punch-voice"?"Die!":cue=="barrage"?"Useless, useless, useless!":cue=="blood-drain-voice"?"This is the greatest high!":cue=="road-roller-voice"?(seconds<2.5f?"It's a road roller!":seconds<6.07f?"It's too late! You can't escape!":seconds<11.559999f?"Useless! Useless! Useless!":"I'll smash you flat!"):cue=="death-voice"?"[DIO's dying cries]":null;
+internal static string Text(string cue,float seconds)=>cue.StartsWith("za-warudo-voice-",StringComparison.Ordinal)?"The World!":cue.StartsWith("voice-muda",StringComparison.Ordinal)?"Useless, useless, useless!":cue=="voice-wryy"?"WRYYY!":cue=="shift-punch-voice"?"Die!":cue=="barrage"?"Useless, useless, useless!":cue=="blood-drain-voice"?"This is the greatest high!":cue=="road-roller-voice"?(seconds<2.5f?"It's a road roller!":seconds<DioSpecialMath.RollerVoicePunchStart?"It's too late! You can't escape!":seconds<11.559999f?"Useless! Useless! Useless!":"I'll smash you flat!"):cue=="death-voice"?"[DIO's dying cries]":null;
 internal static void Show(GameObject owner,DioAudioPlayback audio,string cue,float duration)
 {
 // Cues with no caption text are ignored.

@@ -165,7 +165,7 @@ namespace EyesOfHeavenDio
                     if (!impactFeedback)
                     {
                         impactFeedback = true;
-                        DioFeedback.Impact(center + facing * (targeted ? 1.3f : 3f), step == 4 ? 1.5f : 0.8f, false);
+                        DioFeedback.Impact(center + facing * (targeted ? StandPrimaryRules.Standoff : 3f), step == 4 ? 1.5f : 0.8f, false);
                         // Targeted punches get no hit pause. Untargeted ones pause 0.045 s, or
                         // 0.10 s on the last step.
                         pauseRemaining = targeted ? 0f : step == 4 ? 0.10f : 0.045f;

@@ -52,7 +52,7 @@ internal sealed class StandPrimaryController : MonoBehaviour
         owner.GetComponent<StandPrimaryController>() ?? owner.AddComponent<StandPrimaryController>();
     /// <summary>
     /// Accepts only a live hurtbox on another body whose team is neither the owner's, Neutral nor
-    /// -1. It must also be within Range of the owner's core with no world geometry in between.
+    /// None. It must also be within Range of the owner's core with no world geometry in between.
     /// </summary>
     internal bool ValidTarget(HurtBox candidate)
     {
@@ -63,7 +63,7 @@ internal sealed class StandPrimaryController : MonoBehaviour
             !health.body || !health.body.teamComponent || !body.teamComponent)
             return false;
         TeamIndex team = health.body.teamComponent.teamIndex;
-        if (team == body.teamComponent.teamIndex || team == TeamIndex.Neutral || (int)team == -1)
+        if (team == body.teamComponent.teamIndex || team == TeamIndex.Neutral || team == TeamIndex.None)
             return false;
         Vector3 point = candidate.transform.position;
         return StandPrimaryRules.InRange((point - body.corePosition).sqrMagnitude) &&
@@ -243,7 +243,7 @@ internal sealed class StandPrimaryController : MonoBehaviour
             Returning = true;
             // Holding primary or running continuously delays the trip home by 0.18 s, so a quick
             // follow-up can reuse the fighter in place. The target is still remembered for 0.85 s.
-            returnStarts = Time.time + (PrimaryHeld || continuous ? 0.18f : 0f);
+            returnStarts = Time.time + (PrimaryHeld || continuous ? StandPrimaryRules.ComboGrace : 0f);
             retainUntil = Time.time + 0.85f;
         }
         Active = false;
