@@ -131,7 +131,7 @@ public sealed class DioBarrageTargetMessage : INetMessage, ISerializableObject
 public static class DioDashCollision
 {
     // Steps up onto adjacent ground and stops before movement that would be blocked.
-    public static Vector3 Move(Vector3 from, Vector3 desired, Vector3 center, float radius, float half,
+    public static Vector3 Move(Vector3 from, Vector3 desired, Vector3 center, float radius, float halfHeight,
         float feetOffset, int mask)
     {
         // Walks the path in steps of at most 0.3 units, e.g. a 1.0 unit move takes ceil(3.33) = 4
@@ -140,8 +140,8 @@ public static class DioDashCollision
         Vector3 safe = from;
         // Capsule is shrunk 0.03 so touching a surface doesn't count as blocked, but never below
         // 0.1.
-        float shell = Mathf.Max(0.1f, radius - 0.03f);
-        Vector3 axis = Vector3.up * (half - radius);
+        float castRadius = Mathf.Max(0.1f, radius - 0.03f);
+        Vector3 axis = Vector3.up * (halfHeight - radius);
         for (int i = 1; i <= steps; i++)
         {
             Vector3 candidate = Vector3.Lerp(from, desired, (float)i / steps);
@@ -149,14 +149,14 @@ public static class DioDashCollision
             // with normal.y over .5 (under about 60 degrees of slope) lifts the candidate, plus
             // .08 clearance over the feet offset.
             if (Physics.Raycast(new Vector3(candidate.x, Mathf.Max(candidate.y, safe.y) + 1.5f, candidate.z),
-                    Vector3.down, out RaycastHit raised, 4f, mask, QueryTriggerInteraction.Ignore) &&
-                raised.normal.y > .5f) candidate.y = Mathf.Max(candidate.y, raised.point.y + feetOffset + .08f);
+                    Vector3.down, out RaycastHit ground, 4f, mask, QueryTriggerInteraction.Ignore) &&
+                ground.normal.y > .5f) candidate.y = Mathf.Max(candidate.y, ground.point.y + feetOffset + .08f);
             Vector3 delta = candidate - safe;
             // && binds tighter than ||: the sweep runs only for a nonzero step, but the overlap
             // test at the candidate always runs.
-            if (delta.sqrMagnitude > 1e-6f && Physics.CapsuleCast(safe + center + axis, safe + center - axis, shell,
+            if (delta.sqrMagnitude > 1e-6f && Physics.CapsuleCast(safe + center + axis, safe + center - axis, castRadius,
                     delta.normalized, out RaycastHit _, delta.magnitude, mask, QueryTriggerInteraction.Ignore) ||
-                Physics.CheckCapsule(candidate + center + axis, candidate + center - axis, shell, mask,
+                Physics.CheckCapsule(candidate + center + axis, candidate + center - axis, castRadius, mask,
                     QueryTriggerInteraction.Ignore)) break;
             safe = candidate;
         }
@@ -234,16 +234,16 @@ public sealed class DioDrainPose : MonoBehaviour
             // LateUpdate returns early and normal animation keeps running.
             if (contact) animation.enabled = false;
         }
-        foreach (SkinnedMeshRenderer r in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
-            if (r.name.EndsWith(" body"))
+        foreach (SkinnedMeshRenderer renderer in root.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            if (renderer.name.EndsWith(" body"))
             {
-                space = r.transform;
+                space = renderer.transform;
                 break;
             }
-        foreach (Transform x in root.GetComponentsInChildren<Transform>(true))
-            if (x.name.EndsWith(" l hand"))
+        foreach (Transform bone in root.GetComponentsInChildren<Transform>(true))
+            if (bone.name.EndsWith(" l hand"))
             {
-                hand = x;
+                hand = bone;
                 break;
             }
         // Applies the pose right away so the first frame already shows the grab.
@@ -368,22 +368,21 @@ public sealed class DioExtraMoves : MonoBehaviour
         foreach (HUD hud in HUD.readOnlyInstanceList)
         {
             if (!hud || hud.targetBodyObject != gameObject || !hud.healthBar) continue;
-            RectTransform owned = hud.healthBar.transform as RectTransform;
-            if (!owned) continue;
-            Canvas canvas = owned.GetComponentInParent<Canvas>();
+            RectTransform healthRect = hud.healthBar.transform as RectTransform;
+            if (!healthRect) continue;
+            Canvas canvas = healthRect.GetComponentInParent<Canvas>();
             // Overlay canvases need a null camera for WorldToScreenPoint.
             Camera camera = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
-            owned.GetWorldCorners(healthCorners);
-            float left = float.PositiveInfinity, top = float.NegativeInfinity;
+            healthRect.GetWorldCorners(healthCorners);
+            float top = float.NegativeInfinity;
             foreach (Vector3 c in healthCorners)
             {
                 Vector2 p = RectTransformUtility.WorldToScreenPoint(camera, c);
-                left = Mathf.Min(left, p.x);
                 top = Mathf.Max(top, p.y);
             }
-            // Screen-point y grows upward; `below` becomes the highest edge of the bar and its
+            // Screen-point y grows upward; `topEdge` becomes the highest edge of the bar and its
             // buffs.
-            float below = top;
+            float topEdge = top;
             // Include the buff strip; it lives outside the health bar.
             if (hud.buffDisplay)
             {
@@ -392,12 +391,12 @@ public sealed class DioExtraMoves : MonoBehaviour
                 {
                     buff.GetWorldCorners(healthCorners);
                     foreach (Vector3 c in healthCorners)
-                        below = Mathf.Max(below, RectTransformUtility.WorldToScreenPoint(camera, c).y);
+                        topEdge = Mathf.Max(topEdge, RectTransformUtility.WorldToScreenPoint(camera, c).y);
                 }
             }
             // Converts to GUI coordinates, which grow downward, leaving 54 units of gap under that
             // edge.
-            anchor = new Vector2(16f * scale, Screen.height - below - 54f * scale);
+            anchor = new Vector2(16f * scale, Screen.height - topEdge - 54f * scale);
             break;
         }
         // Row 0 sits 5 × 34 = 170 scaled units above the anchor; this floor keeps it at least 34
@@ -437,7 +436,7 @@ public sealed class DioExtraMoves : MonoBehaviour
 
 public sealed class DioBarrage : BaseSkillState
 {
-    LocalStandCombat.StandPrimaryController stand;
+    StandPrimaryController stand;
     DioVisualDriver visual;
     DioAudioPlayback barrageAudio;
     float nextVoice;
@@ -447,7 +446,7 @@ public sealed class DioBarrage : BaseSkillState
     public override void OnEnter()
     {
         base.OnEnter();
-        stand = LocalStandCombat.StandPrimaryController.Of(gameObject);
+        stand = StandPrimaryController.Of(gameObject);
         stand.BeginContinuous(GetAimRay(), isAuthority);
         visual = GetComponent<DioVisualDriver>();
         if (visual) visual.SustainBarrage(GetAimRay());
@@ -604,14 +603,14 @@ public sealed class DioBloodDrain : BaseSkillState
         if (NetworkServer.active && hold && hold.Victim && hold.Victim.healthComponent.alive &&
             fixedAge >= nextDrain && ticks < 6)
         {
-            CharacterBody body = hold.Victim;
+            CharacterBody victim = hold.Victim;
             ticks++;
             nextDrain += .25f;
-            DioFeedback.Impact(body.corePosition, .65f, true);
-            body.healthComponent.TakeDamage(new DamageInfo
+            DioFeedback.Impact(victim.corePosition, .65f, true);
+            victim.healthComponent.TakeDamage(new DamageInfo
             {
                 attacker = gameObject, inflictor = gameObject, damage = damageStat, crit = crit,
-                procCoefficient = .2f, position = body.corePosition
+                procCoefficient = .2f, position = victim.corePosition
             });
             // Health is topped up on the catch and again after the last tick.
             if (ticks == 6) HealToFull();
@@ -640,7 +639,7 @@ public sealed class DioBloodDrain : BaseSkillState
         {
             // Release runs before Destroy so the victim is let go this frame.
             hold.Release();
-            UnityEngine.Object.Destroy(hold);
+            Destroy(hold);
         }
         base.OnExit();
     }

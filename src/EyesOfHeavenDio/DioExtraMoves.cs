@@ -95,13 +95,13 @@ namespace EyesOfHeavenDio
                 // Overlay canvases need a null camera for WorldToScreenPoint.
                 var camera = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
                 healthRect.GetWorldCorners(healthCorners);
-                var bottom = float.NegativeInfinity;
+                var top = float.NegativeInfinity;
                 foreach (var corner in healthCorners)
                 {
                     var screen = RectTransformUtility.WorldToScreenPoint(camera, corner);
-                    bottom = Mathf.Max(bottom, screen.y);
+                    top = Mathf.Max(top, screen.y);
                 }
-                var buffBottom = bottom;
+                var topEdge = top;
                 if (candidate.buffDisplay)
                 {
                     // Only active buff icons are collected, so the panel height follows the buffs
@@ -111,12 +111,12 @@ namespace EyesOfHeavenDio
                     {
                         buffRect.GetWorldCorners(healthCorners);
                         foreach (var corner in healthCorners)
-                            buffBottom = Mathf.Max(buffBottom, RectTransformUtility.WorldToScreenPoint(camera, corner).y);
+                            topEdge = Mathf.Max(topEdge, RectTransformUtility.WorldToScreenPoint(camera, corner).y);
                     }
                 }
                 // Converts to GUI coordinates, where y runs downward, unlike the screen point's
                 // upward y.
-                anchor = new Vector2(16f * scale, Screen.height - buffBottom - 54f * scale);
+                anchor = new Vector2(16f * scale, Screen.height - topEdge - 54f * scale);
                 break;
             }
             // Keeps room for the five rows drawn above the anchor: 5×34 + 34 = 204 at scale 1,
@@ -151,8 +151,8 @@ namespace EyesOfHeavenDio
             var shownKey = ExtraGamepad.RecentlyUsed ? ExtraGamepad.Label(DioPlugin.GamepadMoves[row].Value) : key.ToString();
             GUI.Label(new Rect(x + 38f * scale, y, 231f * scale, 32f * scale), shownKey + "  " + name, moveStyle);
             cooldownStyle.normal.textColor = ready > Time.time ? new Color(1f, 0.45f, 0.45f) : new Color(0.85f, 0.9f, 0.85f);
-            var time = new Rect(x + 270f * scale, y, 52f * scale, 32f * scale);
-            GUI.Label(time, status ?? (ready > Time.time ? $"{Mathf.CeilToInt(ready - Time.time)}s" : "READY"), cooldownStyle);
+            var cooldownRect = new Rect(x + 270f * scale, y, 52f * scale, 32f * scale);
+            GUI.Label(cooldownRect, status ?? (ready > Time.time ? $"{Mathf.CeilToInt(ready - Time.time)}s" : "READY"), cooldownStyle);
         }
     }
 }
