@@ -240,8 +240,8 @@ internal sealed class DioAudioRelay : MonoBehaviour
             playback = null;
             return true;
         }
-        LocalModAudio.AudioSequence sequences = message.ServerEvent ? serverSequence : ownerSequence;
-        if (!sequences.Accept(message.Sequence))
+        LocalModAudio.AudioSequence sequence = message.ServerEvent ? serverSequence : ownerSequence;
+        if (!sequence.Accept(message.Sequence))
             return false;
         // Without a local client, the sequence is still recorded so it can be relayed, but nothing
         // plays.

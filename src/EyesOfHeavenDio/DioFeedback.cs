@@ -64,13 +64,13 @@ namespace EyesOfHeavenDio {
         /// when the clip is unknown or playback fails to start; the temporary object is then destroyed.
         /// </summary>
         internal static DioAudioPlayback PlayLocal(GameObject owner,string cue,float gain) { if(cue==null||!clips.TryGetValue(cue,out PcmClip clip))return null;
-            RoR2.CharacterBody body=owner?owner.GetComponent<RoR2.CharacterBody>():null; bool own=DioInput.IsLocal(body),mate=false; float distance=float.NaN;
+            RoR2.CharacterBody body=owner?owner.GetComponent<RoR2.CharacterBody>():null; bool own=DioInput.IsLocal(body),teammate=false; float distance=float.NaN;
             if(body) foreach(var user in RoR2.LocalUserManager.readOnlyLocalUsersList){ var listener=user.cachedBody; if(!listener)continue; float d=Vector3.Distance(listener.transform.position,body.transform.position);
-                if(float.IsNaN(distance)||d<distance){distance=d;mate=listener.teamComponent&&body.teamComponent&&listener.teamComponent.teamIndex==body.teamComponent.teamIndex;} }
+                if(float.IsNaN(distance)||d<distance){distance=d;teammate=listener.teamComponent&&body.teamComponent&&listener.teamComponent.teamIndex==body.teamComponent.teamIndex;} }
             // Listener gain (own body, teammate by distance, others silent) times the voice or
             // effects level and the master volume, clamped to 0..1. Own cues play even when muted,
             // since moves time themselves by their playback; silent cues of other bodies are skipped.
-            float volume=Mathf.Clamp01(gain*LocalModAudio.AudioMixRules.ListenerGain(own,mate,distance,DioPlugin.PartyVolume.Value)
+            float volume=Mathf.Clamp01(gain*LocalModAudio.AudioMixRules.ListenerGain(own,teammate,distance,DioPlugin.PartyVolume.Value)
                 *(LocalModAudio.AudioMixRules.Voice(cue)?DioPlugin.VoiceVolume.Value:DioPlugin.SfxVolume.Value)*DioPlugin.SoundVolume.Value);
             if(volume<=0f&&!own)return null;
             var go=new GameObject("DioSound_"+cue); var playback=go.AddComponent<DioAudioPlayback>();
@@ -91,7 +91,7 @@ namespace EyesOfHeavenDio {
         /// </summary>
         internal static void ExTransition(RoR2.CharacterBody owner, bool ending) { if(!owner||!owner.hasEffectiveAuthority)return;
             foreach(var rig in UnityEngine.Object.FindObjectsOfType<RoR2.CameraRigController>()) {
-                if(rig.targetBody==owner && rig.localUserViewer!=null && rig.sceneCam) { var p=rig.sceneCam.GetComponent<DioScreenPulse>(); if(!p)p=rig.sceneCam.gameObject.AddComponent<DioScreenPulse>(); p.TriggerEx(ending); } } }
+                if(rig.targetBody==owner && rig.localUserViewer!=null && rig.sceneCam) { var pulse=rig.sceneCam.GetComponent<DioScreenPulse>(); if(!pulse)pulse=rig.sceneCam.gameObject.AddComponent<DioScreenPulse>(); pulse.TriggerEx(ending); } } }
         internal static void Rings(Vector3 origin) { if(!RingShader)return; var go=new GameObject("DioTimeRipple");go.transform.position=origin;go.AddComponent<DioTimeRings>(); }
         /// <summary>
         /// Marked so the time stop treats it as a roller effect.

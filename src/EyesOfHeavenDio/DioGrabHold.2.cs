@@ -64,13 +64,13 @@ namespace EyesOfHeavenDio
             Suspend();
 
             // Keep the victim in front of the captor, never inside terrain.
-            LayerIndex laserLayer = LayerIndex.world;
+            LayerIndex worldLayer = LayerIndex.world;
             Vector3 from = captor.corePosition;
             float radius = Mathf.Max(.4f, Victim.radius);
             // Holds the victim at least 0.75 beyond its own radius and clear of the captor: with
             // both radii 0.5, desired is max(1.25, 1.1) = 1.25.
             float desired = Mathf.Max(radius + .75f, captor.radius + radius + .1f);
-            if (Physics.SphereCast(from, radius, direction, out var wall, desired, laserLayer.mask, QueryTriggerInteraction.Ignore))
+            if (Physics.SphereCast(from, radius, direction, out var wall, desired, worldLayer.mask, QueryTriggerInteraction.Ignore))
                 desired = Mathf.Max(0f, wall.distance - .1f);
             // Adds the offset from core to transform so the core, not the feet, lands at the held
             // point.
@@ -80,7 +80,7 @@ namespace EyesOfHeavenDio
             Vector3 travel = destination - Victim.transform.position;
             // A second sweep from the victim's current core keeps the move itself from passing
             // through terrain.
-            if (travel.sqrMagnitude > .0001f && Physics.SphereCast(Victim.corePosition, radius, travel.normalized, out var hit, travel.magnitude, laserLayer.mask, QueryTriggerInteraction.Ignore))
+            if (travel.sqrMagnitude > .0001f && Physics.SphereCast(Victim.corePosition, radius, travel.normalized, out var hit, travel.magnitude, worldLayer.mask, QueryTriggerInteraction.Ignore))
                 destination = Victim.transform.position + travel.normalized * Mathf.Max(0f, hit.distance - .1f);
             // Stationary holds ignore all of the above and pin the victim at where it stood when
             // grabbed.
@@ -100,10 +100,10 @@ namespace EyesOfHeavenDio
         public void Release()
         {
             if (released) return; released = true;
-            var actions = restore.ToArray(); System.Action all = () => { foreach (var action in actions) action(); };
+            var actions = restore.ToArray(); System.Action restoreAll = () => { foreach (var action in actions) action(); };
             // If the time-stop system takes the restore actions, they run when time resumes;
             // otherwise they run now.
-            if (!DioTimeWorld.RestoreAfterStop(gameObject, all)) all();
+            if (!DioTimeWorld.RestoreAfterStop(gameObject, restoreAll)) restoreAll();
             restore.Clear(); paused.Clear();
         }
         void OnDisable() { Release(); }

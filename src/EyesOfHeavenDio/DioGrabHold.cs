@@ -99,11 +99,11 @@ namespace EyesOfHeavenDio {
             // The actions are copied because the list is cleared below, while the deferred action
             // may run later.
             System.Action[] actions = restore.ToArray();
-            System.Action body = () => {
+            System.Action restoreAll = () => {
                 foreach (var action in actions) action();
             };
             // When RestoreAfterStop returns false, the components are re-enabled at once.
-            if (!DioTimeWorld.RestoreAfterStop(gameObject, body)) body();
+            if (!DioTimeWorld.RestoreAfterStop(gameObject, restoreAll)) restoreAll();
             restore.Clear(); paused.Clear();
         }
         void OnDisable() { Release(); }

@@ -21,12 +21,12 @@ namespace EyesOfHeavenDio
         {
             // Both values are read before the server check so the stream is consumed in full
             // either way.
-            bool value = reader.ReadBoolean(); float remaining = reader.ReadSingle();
+            bool active = reader.ReadBoolean(); float remaining = reader.ReadSingle();
             if (NetworkServer.active) return;
-            stopped = value; ends = Time.time + Mathf.Clamp(remaining, 0f, 15f);
+            stopped = active; ends = Time.time + Mathf.Clamp(remaining, 0f, 15f);
             // Only the client that owns this body plays the screen and sound transition.
             if (!body || !DioInput.IsLocal(body)) return;
-            if (value) { presented = true; resumePlayed = false; DioFeedback.MainTimeTransition(false, true, remaining, false, body); }
+            if (active) { presented = true; resumePlayed = false; DioFeedback.MainTimeTransition(false, true, remaining, false, body); }
             else if (presented) { DioFeedback.MainTimeTransition(true, true, 15f, true); presented = false; }
         }
         void Update()

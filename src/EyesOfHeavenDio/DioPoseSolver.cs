@@ -30,10 +30,10 @@ public static class DioPoseSolver
     public static void LimitStandTurn(Transform root, Transform pelvis, Quaternion rest)
     {
         if (!pelvis) return;
-        var standForward = root.rotation * rest;
+        var restRotation = root.rotation * rest;
         // Lets the pelvis keep its current turn only within 30 degrees of the rest orientation
         // carried by the root.
-        pelvis.rotation = Quaternion.RotateTowards(standForward, pelvis.rotation, 30f);
+        pelvis.rotation = Quaternion.RotateTowards(restRotation, pelvis.rotation, 30f);
     }
 
     public static void AimPunchBody(Transform root, Transform space, Transform left, Transform right,
@@ -76,11 +76,11 @@ public static class DioPoseSolver
         // of 0.15, so it swings once every 0.3 after the ramp.
         float ramp = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(phase / 0.25f));
         float punch = Mathf.Sin((phase - 0.25f) * Mathf.PI / 0.15f) * ramp;
-        var position = VisualPosition(space, pelvis);
+        var pelvisPosition = VisualPosition(space, pelvis);
         // Moves the root so the pelvis lands just behind the surface point, dropping from 1.12 to
         // 0.68 above it as the ramp completes.
         root.position += surface - forward * 0.18f + right * punch * 0.065f +
-            Vector3.up * (Mathf.Lerp(1.12f, 0.68f, ramp) - Mathf.Abs(punch) * 0.035f) - position;
+            Vector3.up * (Mathf.Lerp(1.12f, 0.68f, ramp) - Mathf.Abs(punch) * 0.035f) - pelvisPosition;
         spine.rotation = Quaternion.AngleAxis(punch * 13f, Vector3.up) *
             Quaternion.AngleAxis((76f + Mathf.Abs(punch) * 7f) * ramp, right) * spine.rotation;
         // Keep the lowered body in its fully laid-down posture, close enough to the
@@ -101,18 +101,18 @@ public static class DioPoseSolver
         // Plant the legs and the stretched arms on the surface.
         for (int side = 0; side < 2; side++)
         {
-            float s = side == 0 ? -1 : 1;
+            float sign = side == 0 ? -1 : 1;
             // The leg solve rotates thigh and calf only, but the foot inherits their turn; its
             // world rotation is restored afterwards.
-            var feetRotation = feet[side] ? feet[side].rotation : Quaternion.identity;
-            Arm(thighs[side], calves[side], feet[side], surface + right * s * 0.38f - forward * 0.25f +
+            var footRotation = feet[side] ? feet[side].rotation : Quaternion.identity;
+            Arm(thighs[side], calves[side], feet[side], surface + right * sign * 0.38f - forward * 0.25f +
                 Vector3.up * 0.24f, forward, right, space);
-            if (feet[side]) feet[side].rotation = feetRotation;
+            if (feet[side]) feet[side].rotation = footRotation;
             // The arms rise in turn with the punch rhythm; the finisher keeps them down.
             float raise = finisher ? 0f :
                 phase < 0.25f ? 0.45f : Mathf.Max(0f, Mathf.Sin((phase - 0.25f) * Mathf.PI / 0.15f + side * Mathf.PI)) * 0.42f;
-            var target = surface + right * s * 0.28f + forward * 0.55f + Vector3.up * (0.13f + raise);
-            Arm(upper[side], lower[side], hands[side], target, right * s - forward * 0.2f, forward, space);
+            var target = surface + right * sign * 0.28f + forward * 0.55f + Vector3.up * (0.13f + raise);
+            Arm(upper[side], lower[side], hands[side], target, right * sign - forward * 0.2f, forward, space);
         }
     }
 
@@ -138,16 +138,16 @@ public static class DioPoseSolver
         root.position += surface + Vector3.up * (armLength * 0.9f + 0.08f) - shoulder;
         // Hands are placed about shoulder width apart, at most 60 centimetres.
         float width = Mathf.Clamp(Vector3.Distance(VisualPosition(visualSpace, upper[0]), VisualPosition(visualSpace, upper[1])) * 0.55f, 0.18f, 0.6f);
-        var targets = surface;
+        var handTarget = surface;
         for (int side = 0; side < 2; side++)
         {
             float sign = side == 0 ? -1f : 1f;
-            targets = surface + right * sign * width + forward * 0.04f + Vector3.up * 0.08f;
-            Arm(upper[side], lower[side], hands[side], targets, right * sign, forward, visualSpace);
+            handTarget = surface + right * sign * width + forward * 0.04f + Vector3.up * 0.08f;
+            Arm(upper[side], lower[side], hands[side], handTarget, right * sign, forward, visualSpace);
         }
         // Returns the last hand target set in the loop, the right hand, or the surface point when
         // any arm bone is missing.
-        return targets;
+        return handTarget;
     }
 
     /// <summary>Bones are on the scaled visual body. Convert to root space.</summary>

@@ -26,7 +26,7 @@ public sealed class DioVisualDriver : MonoBehaviour
     public void SustainBarrage(Ray aim)
     {
         RefreshSkin();
-        independentClip = null;
+        independentState = null;
         actionUntil = 0f;
         // Callers must keep calling this, because the spirit hides 0.25 s after the last call.
         worldUntil = Time.time + 0.25f;
@@ -59,15 +59,15 @@ public sealed class DioVisualDriver : MonoBehaviour
     }
     public void EndPunch()
     {
-        punchAiming=false;EndBarrageAim();independentClip=null;
+        punchAiming=false;EndBarrageAim();independentState=null;
         if (standPrimary && standPrimary.TargetedAction) worldUntil=0f;
     }
     public void StandPunch(float duration,int step)
     {
         RefreshSkin();
         if (DioPlugin.SmoothPoses.Value && standBlend!=null) standBlend.Begin(Mathf.Min(0.16f,duration*0.22f));
-        foreach (var transform in worldRoot.GetComponentsInChildren<Transform>(true))
-            if (transform.name.EndsWith(" pelvis")) { punchPelvis=transform;break; }
+        foreach (var bone in worldRoot.GetComponentsInChildren<Transform>(true))
+            if (bone.name.EndsWith(" pelvis")) { punchPelvis=bone;break; }
         // Sample the rest clip at time 0 first, so the stored pelvis rotation comes from the
         // neutral pose, relative to the spirit root.
         var rest=FindClip(worldAnimation,"_bas_s_nut");if (rest!=null) worldAnimation[rest].clip.SampleAnimation(worldAnimation.gameObject,0f);
@@ -83,13 +83,13 @@ public sealed class DioVisualDriver : MonoBehaviour
         var punch=step<2?step+2:step;
         StandPunch(duration,punch);
         var clip=FindClip(worldAnimation,"_atk_l"+(punch+1));
-        independentClip=clip==null?null:worldAnimation[clip];
-        if (independentClip!=null)
+        independentState=clip==null?null:worldAnimation[clip];
+        if (independentState!=null)
         {
             // Frozen and clamped because LateUpdate sets this clip's time from the primary's age
             // instead of letting it play.
-            independentClip.speed=0f;
-            independentClip.wrapMode=WrapMode.ClampForever;
+            independentState.speed=0f;
+            independentState.wrapMode=WrapMode.ClampForever;
         }
         primaryDuration=duration;
         primaryPrevious=primaryAge=0f;
@@ -129,12 +129,12 @@ public sealed class DioVisualDriver : MonoBehaviour
                     barrageSpace=renderer.transform;
                     break;
                 }
-            foreach (var transform in worldRoot.GetComponentsInChildren<Transform>(true))
+            foreach (var bone in worldRoot.GetComponentsInChildren<Transform>(true))
             {
-                if (transform.name.EndsWith(" l upperarm")) barrageLeft=transform;
-                if (transform.name.EndsWith(" r upperarm")) barrageRight=transform;
-                if (transform.name.EndsWith(" l hand")) punchLeft=transform;
-                if (transform.name.EndsWith(" r hand")) punchRight=transform;
+                if (bone.name.EndsWith(" l upperarm")) barrageLeft=bone;
+                if (bone.name.EndsWith(" r upperarm")) barrageRight=bone;
+                if (bone.name.EndsWith(" l hand")) punchLeft=bone;
+                if (bone.name.EndsWith(" r hand")) punchRight=bone;
             }
         }
         barrageAiming=true;
@@ -292,7 +292,7 @@ public sealed class DioVisualDriver : MonoBehaviour
     public void Action(string suffix,float duration,bool summon=false,bool loop=false)
     {
         RefreshSkin();
-        independentClip=null;returnPose=false;
+        independentState=null;returnPose=false;
         if (standPrimary) standPrimary.Cancel();
         if (!dioAnimation)return;
         RestoreActionSpeed();
@@ -311,15 +311,15 @@ public sealed class DioVisualDriver : MonoBehaviour
     void LateUpdate()
     {
         if (!body || !dioAnimation)return;
-        if (independentClip!=null)
+        if (independentState!=null)
         {
             // Fraction of the current fixed step already elapsed; for example, 0.01 s into a 0.02
             // s step gives 0.5. It blends the previous and current primary ages so the pose moves
             // smoothly between physics ticks.
             var partial = Mathf.Clamp01((Time.time-Time.fixedTime)/Mathf.Max(0.001f,Time.fixedDeltaTime));
             var progress = Mathf.Clamp01(Mathf.Lerp(primaryPrevious, primaryAge, partial) / Mathf.Max(0.01f, primaryDuration));
-            independentClip.time=progress*independentClip.length;
-            independentClip.clip.SampleAnimation(worldAnimation.gameObject,independentClip.time);
+            independentState.time=progress*independentState.length;
+            independentState.clip.SampleAnimation(worldAnimation.gameObject,independentState.time);
         }
         // Set returnPose once so the rest loop is not restarted every frame while the spirit
         // returns.
@@ -338,8 +338,8 @@ public sealed class DioVisualDriver : MonoBehaviour
         foreach (var renderer in hiddenRenderers) if (renderer) renderer.enabled=false;
         if (guarding)
         {
-            var anchor=GetComponent<DioStandGuard>();
-            var forward=anchor?anchor.Facing:transform.forward;
+            var guard=GetComponent<DioStandGuard>();
+            var forward=guard?guard.Facing:transform.forward;
             worldRoot.SetActive(!SuppressStand);
             worldRoot.transform.position=body.footPosition+forward*1.3f+Vector3.up*0.1f;
             worldRoot.transform.rotation=Quaternion.LookRotation(forward,Vector3.up);
@@ -347,8 +347,8 @@ public sealed class DioVisualDriver : MonoBehaviour
             {
                 // Shift the spirit so the midpoint of its hands sits 1.6 units in front of the
                 // body's core and 0.25 units above it.
-                var current=(DioPoseSolver.VisualPosition(guardSpace,guardLeft)+DioPoseSolver.VisualPosition(guardSpace,guardRight))*0.5f;
-                worldRoot.transform.position+=body.corePosition+forward*1.6f+Vector3.up*0.25f-current;
+                var handsCenter=(DioPoseSolver.VisualPosition(guardSpace,guardLeft)+DioPoseSolver.VisualPosition(guardSpace,guardRight))*0.5f;
+                worldRoot.transform.position+=body.corePosition+forward*1.6f+Vector3.up*0.25f-handsCenter;
             }
             // Guarding skips aiming and locomotion; its infinite action time would stop locomotion
             // anyway.
@@ -422,7 +422,7 @@ public sealed class DioVisualDriver : MonoBehaviour
     Quaternion punchRestRotation;
     bool punchAiming;float punchAlignment;
     LocalStandCombat.StandPrimaryController standPrimary;
-    AnimationState independentClip;
+    AnimationState independentState;
     float primaryPrevious,primaryAge,primaryDuration;
     bool returnPose;
     bool sustainedBarrage,barragePunching;

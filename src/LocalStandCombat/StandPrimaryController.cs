@@ -232,8 +232,8 @@ internal sealed class StandPrimaryController : MonoBehaviour
             return false;
         // Uses the engaged hurtbox when it belongs to this health component, otherwise the body's
         // main hurtbox.
-        HurtBox visual = target && target.healthComponent == health ? target : health.body.mainHurtBox;
-        return Arrived && ValidTarget(visual) && !Physics.Linecast(Position, visual.transform.position,
+        HurtBox hurtBox = target && target.healthComponent == health ? target : health.body.mainHurtBox;
+        return Arrived && ValidTarget(hurtBox) && !Physics.Linecast(Position, hurtBox.transform.position,
             LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
     }
     internal void Release()
@@ -367,9 +367,9 @@ internal sealed class StandPrimaryController : MonoBehaviour
         if (indicator != null)
         {
             // The marker shows the engaged target while active, otherwise the one under the aim.
-            HurtBox visible = Active ? target : tracking;
-            indicator.targetTransform = visible ? visible.transform : null;
-            indicator.active = ValidTarget(visible);
+            HurtBox marked = Active ? target : tracking;
+            indicator.targetTransform = marked ? marked.transform : null;
+            indicator.active = ValidTarget(marked);
         }
     }
     private void OnDisable()
