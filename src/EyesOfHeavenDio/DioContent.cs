@@ -137,7 +137,7 @@ public static bool Held(ushort current,ushort mask)=>mask!=0&&(current&mask)==ma
 /// A mask without R3 is also suppressed while R3 is held, which keeps R3 chords from firing their
 /// plain counterparts.
 /// </summary>
-public static bool Pressed(ushort current,ushort previous,ushort mask)=>(current&(64|128))==(64|128)&&mask!=(64|128)?false:(Held(current,mask)&&(!Held(previous,mask))&&((mask&128)!=0||(current&128)==0));
+public static bool Pressed(ushort current,ushort previous,ushort mask)=>!((current&(64|128))==(64|128)&&mask!=(64|128))&&Held(current,mask)&&!Held(previous,mask)&&((mask&128)!=0||(current&128)==0);
 }
 
 public sealed class DioComboTracker:MonoBehaviour
@@ -173,7 +173,7 @@ var ray=GetAimRay();
 DioFeedback.Sound(gameObject,"swing",1);GetComponent<DioAttackVoice>()?.Play();
 float distance=120;
 // The knife range stops at the first wall, up to 120 m.
-if(Physics.Raycast(ray,out RaycastHit world,120,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))distance=world.distance;
+if(Physics.Raycast(ray,out RaycastHit wallHit,distance,LayerIndex.world.mask,QueryTriggerInteraction.Ignore))distance=wallHit.distance;
 foreach(var hit in Physics.RaycastAll(ray,distance,LayerIndex.entityPrecise.mask,QueryTriggerInteraction.Collide))
 {
 var hurtBox=hit.collider.GetComponent<HurtBox>();
@@ -189,13 +189,13 @@ for(int i=0;i<15;i++)
 Vector2 spread=UnityEngine.Random.insideUnitCircle;
 // Each knife spawns in a small fan in front of the caster, no deeper than 30% of the target
 // distance, so knives do not spawn past a close target.
-Vector3 end=ray.origin+rotation*new Vector3(spread.x*1.1f,spread.y*.7f,Mathf.Min(UnityEngine.Random.Range(.7f,1.6f),distance*.3f));
-var blocked=Physics.Raycast(ray.origin,(end-ray.origin).normalized,out RaycastHit wall,Vector3.Distance(ray.origin,end),LayerIndex.world.mask,QueryTriggerInteraction.Ignore);
+Vector3 spawn=ray.origin+rotation*new Vector3(spread.x*1.1f,spread.y*.7f,Mathf.Min(UnityEngine.Random.Range(.7f,1.6f),distance*.3f));
+var blocked=Physics.Raycast(ray.origin,(spawn-ray.origin).normalized,out RaycastHit wall,Vector3.Distance(ray.origin,spawn),LayerIndex.world.mask,QueryTriggerInteraction.Ignore);
 // A knife that would spawn inside a wall is moved back to 0.2 m short of it.
-if(blocked)end=ray.origin+(end-ray.origin).normalized*Mathf.Max(0,wall.distance-.2f);
+if(blocked)spawn=ray.origin+(spawn-ray.origin).normalized*Mathf.Max(0,wall.distance-.2f);
 Vector2 converge=UnityEngine.Random.insideUnitCircle*.55f;
 Vector3 aim=target+rotation*new Vector3(converge.x,converge.y,0);
-DioKnife.Launch(gameObject,end,(aim-end).normalized,damageStat*1.8f,RollCrit());
+DioKnife.Launch(gameObject,spawn,(aim-spawn).normalized,damageStat*1.8f,RollCrit());
 }
 }
 public override void FixedUpdate()

@@ -9,8 +9,8 @@ namespace EyesOfHeavenDio {
     textures[name]=texture;sprites[name]=Sprite.Create(texture,new Rect(0,0,texture.width,texture.height),new Vector2(.5f,.5f),100);sprites[name].name="Dio"+name+"Icon";}
    DioPlugin.Log.LogInfo("DIO UI loaded: 2 portraits and 10 custom skill icons.");
   }
-  internal static Texture2D Texture(string name){Texture2D value;return textures.TryGetValue(name,out value)?value:null;}
-  internal static Sprite Icon(string name){Sprite value;return sprites.TryGetValue(name,out value)?value:null;}
+  internal static Texture2D Texture(string name){return textures.TryGetValue(name,out Texture2D value)?value:null;}
+  internal static Sprite Icon(string name){return sprites.TryGetValue(name,out Sprite value)?value:null;}
   /// <summary>
   /// Only four skill states have icons; any other state throws, so new skills must be added here.
   /// </summary>

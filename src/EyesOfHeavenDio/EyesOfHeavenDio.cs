@@ -229,23 +229,23 @@ namespace EyesOfHeavenDio
                     // Walks up from the bone toward rootBone and stops before it. The bone counts
                     // when its own name or any ancestor's name contains "thigh", or "upperarm"
                     // when armsOnly is set, ignoring case.
-                    bool LegBone(int index)
+                    bool MatchingBone(int index)
                     {
                         for (Transform bone = bones[index]; bone && bone != source.rootBone; bone = bone.parent)
                             if (bone.name.IndexOf(armsOnly ? "upperarm" : "thigh", StringComparison.OrdinalIgnoreCase) >= 0) return true;
                         return false;
                     }
-                    bool LegVertex(int vertex)
+                    bool MatchingVertex(int vertex)
                     {
                         BoneWeight weight = weights[vertex];
                         // A vertex counts when at least half of its skin weight comes from
                         // matching bones. For weights 0.3 and 0.2 on matching bones and 0.5 on
                         // another bone, the sum is 0.5 and the vertex is kept.
-                        return (LegBone(weight.boneIndex0) ? weight.weight0 : 0) + (LegBone(weight.boneIndex1) ? weight.weight1 : 0) + (LegBone(weight.boneIndex2) ? weight.weight2 : 0) + (LegBone(weight.boneIndex3) ? weight.weight3 : 0) >= .5f;
+                        return (MatchingBone(weight.boneIndex0) ? weight.weight0 : 0) + (MatchingBone(weight.boneIndex1) ? weight.weight1 : 0) + (MatchingBone(weight.boneIndex2) ? weight.weight2 : 0) + (MatchingBone(weight.boneIndex3) ? weight.weight3 : 0) >= .5f;
                     }
                     var kept = new List<int>();
                     for (int c = 0; c < triangles.Length; c += 3)
-                        if (LegVertex(triangles[c]) && LegVertex(triangles[c + 1]) && LegVertex(triangles[c + 2])) { kept.Add(triangles[c]); kept.Add(triangles[c + 1]); kept.Add(triangles[c + 2]); }
+                        if (MatchingVertex(triangles[c]) && MatchingVertex(triangles[c + 1]) && MatchingVertex(triangles[c + 2])) { kept.Add(triangles[c]); kept.Add(triangles[c + 1]); kept.Add(triangles[c + 2]); }
                     triangles = kept.ToArray();
                 }
                 section.SetTriangles(triangles, 0);
