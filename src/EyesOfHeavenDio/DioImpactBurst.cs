@@ -12,7 +12,7 @@ namespace EyesOfHeavenDio {
         /// Ray directions step by 137.5 and 73 degrees per index to scatter them around the sphere;
         /// even rays are longer.
         /// </summary>
-        private void Start() { material=new Material(DioFeedback.RingShader);rays=new LineRenderer[12];for(int i=0;i<rays.Length;i++){var ray=new GameObject("ImpactRay");ray.transform.SetParent(transform,false);rays[i]=ray.AddComponent<LineRenderer>();rays[i].sharedMaterial=material;rays[i].useWorldSpace=false;rays[i].positionCount=2;Vector3 d=Quaternion.Euler(i*137.5f,i*73f,0)*Vector3.forward;rays[i].SetPosition(0,d*.15f);rays[i].SetPosition(1,d*(i%2==0?2f:1.2f));rays[i].startWidth=.18f;rays[i].endWidth=0f;}}
+        private void Start() { material=new Material(DioFeedback.RingShader);rays=new LineRenderer[12];for(int i=0;i<rays.Length;i++){var ray=new GameObject("ImpactRay");ray.transform.SetParent(transform,false);rays[i]=ray.AddComponent<LineRenderer>();rays[i].sharedMaterial=material;rays[i].useWorldSpace=false;rays[i].positionCount=2;Vector3 direction=Quaternion.Euler(i*137.5f,i*73f,0)*Vector3.forward;rays[i].SetPosition(0,direction*.15f);rays[i].SetPosition(1,direction*(i%2==0?2f:1.2f));rays[i].startWidth=.18f;rays[i].endWidth=0f;}}
         /// <summary>
         /// Frozen while a time stop is active unless the object carries the exemption component.
         /// </summary>
@@ -36,9 +36,9 @@ namespace EyesOfHeavenDio {
     public sealed class DioScreenPulse : MonoBehaviour { 
         private Material material; private Material overlayMaterial; private float started=-100f,overlayStarted=-100f;
         private bool overlayEnding, mainGrey; private float mainGreyEnds=float.PositiveInfinity, overlaySpeed=1f, exGreyUntil=-100f;
-        private RoR2.CharacterBody mainOwner; private bool trackedOwner;
+        private CharacterBody mainOwner; private bool trackedOwner;
         public void Trigger() { started=Time.time; enabled=true; } 
-        public void TriggerMain(bool ending,float seconds=15f,bool replay=true,RoR2.CharacterBody owner=null) {
+        public void TriggerMain(bool ending,float seconds=15f,bool replay=true,CharacterBody owner=null) {
             if(owner) { mainOwner=owner; trackedOwner=true; }
             overlaySpeed=1f; exGreyUntil=-100f;
             // Grey lasts through the resume animation (19/24 s) when ending, or the clamped
@@ -56,7 +56,7 @@ namespace EyesOfHeavenDio {
         /// Leaving a run clears all state; an owner's death ends the grey early; the component
         /// disables itself only once ripple, overlay and grey are all finished.
         /// </summary>
-        private void Update(){if(!RoR2.Run.instance){mainGrey=false;exGreyUntil=-100f;overlayStarted=-100f;started=-100f;} if(mainGrey&&!overlayEnding&&trackedOwner&&(!mainOwner||!mainOwner.healthComponent||!mainOwner.healthComponent.alive))TriggerMain(true,15f,true,null); if(mainGrey&&Time.time>=mainGreyEnds){if(!overlayEnding)TriggerMain(true); else mainGrey=false;} if(Time.time-started>.65f&&Time.time-overlayStarted>=(overlayEnding?19f:20f)/(24f*overlaySpeed)&&Time.time>=exGreyUntil&&!mainGrey)enabled=false;} 
+        private void Update(){if(!Run.instance){mainGrey=false;exGreyUntil=-100f;overlayStarted=-100f;started=-100f;} if(mainGrey&&!overlayEnding&&trackedOwner&&(!mainOwner||!mainOwner.healthComponent||!mainOwner.healthComponent.alive))TriggerMain(true,15f,true,null); if(mainGrey&&Time.time>=mainGreyEnds){if(!overlayEnding)TriggerMain(true); else mainGrey=false;} if(Time.time-started>.65f&&Time.time-overlayStarted>=(overlayEnding?19f:20f)/(24f*overlaySpeed)&&Time.time>=exGreyUntil&&!mainGrey)enabled=false;} 
         private void OnRenderImage(RenderTexture source,RenderTexture destination) { int frame=Mathf.FloorToInt((Time.time-overlayStarted)*24f*overlaySpeed);bool overlay=frame>=0&&frame<(overlayEnding?19:20);
             if((overlay||mainGrey||Time.time<exGreyUntil)&&DioFeedback.TimeOverlayShader){ if(!overlayMaterial)overlayMaterial=new Material(DioFeedback.TimeOverlayShader);
                 var sheet=overlayEnding?DioFeedback.ResumeAtlas:DioFeedback.StopAtlas;
@@ -68,6 +68,6 @@ namespace EyesOfHeavenDio {
                     overlayMaterial.SetVector("_FrameRect",new Vector4((frame%5)/5f+.5f/sheet.width,1f-((frame/5)+1)/4f+.5f/sheet.height,.2f-1f/sheet.width,.25f-1f/sheet.height));
                 }
                 Graphics.Blit(source,destination,overlayMaterial);return;} 
-            float p=Time.time-started; if(p>.65f||!DioFeedback.RippleShader){Graphics.Blit(source,destination);return;} 
-            if(!material)material=new Material(DioFeedback.RippleShader);material.SetFloat("_Progress",Mathf.Clamp01(p/.65f));material.SetFloat("_Stopped",DioTimeWorld.Active?1:0);Graphics.Blit(source,destination,material); }
+            float elapsed=Time.time-started; if(elapsed>.65f||!DioFeedback.RippleShader){Graphics.Blit(source,destination);return;} 
+            if(!material)material=new Material(DioFeedback.RippleShader);material.SetFloat("_Progress",Mathf.Clamp01(elapsed/.65f));material.SetFloat("_Stopped",DioTimeWorld.Active?1:0);Graphics.Blit(source,destination,material); }
         private void OnDestroy(){ if(material) Destroy(material);if(overlayMaterial)Destroy(overlayMaterial); } } }

@@ -90,11 +90,11 @@ namespace EyesOfHeavenDio
                 {
                     // Moves toward the hover point at 65 units per second; if the step would leave
                     // clear space or pass through world geometry, the knife is dropped.
-                    Vector3 staged = Vector3.MoveTowards(transform.position, stagePoint, 65f * Time.fixedDeltaTime);
-                    if (!DioSpecialGeometry.ClearKnife(staged) || Physics.Linecast(
-                        transform.position, staged, LayerIndex.world.mask))
+                    Vector3 next = Vector3.MoveTowards(transform.position, stagePoint, 65f * Time.fixedDeltaTime);
+                    if (!DioSpecialGeometry.ClearKnife(next) || Physics.Linecast(
+                        transform.position, next, LayerIndex.world.mask))
                     { Destroy(gameObject); return; }
-                    transform.position = staged;
+                    transform.position = next;
                     transform.rotation = Util.QuaternionSafeLookRotation(
                         exTarget.corePosition + targetOffset - transform.position);
                     return;

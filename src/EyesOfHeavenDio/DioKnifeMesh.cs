@@ -10,9 +10,9 @@ namespace EyesOfHeavenDio {
             // Every triangle gets its own three vertices. RecalculateNormals then shades each face
             // flat, and face colours don't blend across edges.
             void Face(Vector3 a, Vector3 b, Vector3 c, Color color) {
-                int root = vertices.Count;
+                int first = vertices.Count;
                 vertices.Add(a); vertices.Add(b); vertices.Add(c); colors.Add(color); colors.Add(color); colors.Add(color);
-                triangles.Add(root); triangles.Add(root + 1); triangles.Add(root + 2);
+                triangles.Add(first); triangles.Add(first + 1); triangles.Add(first + 2);
             }
             void Box(Vector3 center, Vector3 half, Color color) {
                 var pts = new Vector3[8];
@@ -21,18 +21,18 @@ namespace EyesOfHeavenDio {
                 for (int index = 0; index < 8; index++) pts[index] = center + new Vector3((index & 1) == 0 ? -half.x : half.x, (index & 2) == 0 ? -half.y : half.y, (index & 4) == 0 ? -half.z : half.z);
                 // Twelve triangles, two for each side of the box, as index triples into the
                 // corners.
-                int[] f = { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3 };
-                for (int index = 0; index < f.Length; index += 3) Face(pts[f[index]], pts[f[index + 1]], pts[f[index + 2]], color);
+                int[] faces = { 0, 2, 3, 0, 3, 1, 4, 5, 7, 4, 7, 6, 0, 4, 6, 0, 6, 2, 1, 3, 7, 1, 7, 5, 0, 1, 5, 0, 5, 4, 2, 6, 7, 2, 7, 3 };
+                for (int index = 0; index < faces.Length; index += 3) Face(pts[faces[index]], pts[faces[index + 1]], pts[faces[index + 2]], color);
             }
             // The blade points along +Z with its tip at 0.65. Four faces meet at the tip, and the
             // last two close the base.
-            var tip = new Vector3(0f, 0f, 0.65f); var topGuard = new Vector3(-0.09f, 0f, 0.08f); var topShoulder = new Vector3(0.09f, 0f, 0.08f); var topSpine = new Vector3(0f, 0.035f, 0.12f); var bottomSpine = new Vector3(0f, -0.035f, 0.12f);
-            Face(tip, topGuard, topSpine, new Color(0.80f, 0.85f, 0.90f));
-            Face(tip, topSpine, topShoulder, Color.white);
-            Face(tip, bottomSpine, topGuard, new Color(0.50f, 0.58f, 0.65f));
-            Face(tip, topShoulder, bottomSpine, new Color(0.70f, 0.75f, 0.80f));
-            Face(topGuard, bottomSpine, topSpine, Color.gray);
-            Face(topShoulder, topSpine, bottomSpine, Color.gray);
+            var tip = new Vector3(0f, 0f, 0.65f); var left = new Vector3(-0.09f, 0f, 0.08f); var right = new Vector3(0.09f, 0f, 0.08f); var top = new Vector3(0f, 0.035f, 0.12f); var bottom = new Vector3(0f, -0.035f, 0.12f);
+            Face(tip, left, top, new Color(0.80f, 0.85f, 0.90f));
+            Face(tip, top, right, Color.white);
+            Face(tip, bottom, left, new Color(0.50f, 0.58f, 0.65f));
+            Face(tip, right, bottom, new Color(0.70f, 0.75f, 0.80f));
+            Face(left, bottom, top, Color.gray);
+            Face(right, top, bottom, Color.gray);
             Box(new Vector3(0f, 0f, 0.065f), new Vector3(0.14f, 0.04f, 0.025f), new Color(0.70f, 0.72f, 0.75f));
             Box(new Vector3(0f, 0f, -0.105f), new Vector3(0.047f, 0.038f, 0.14f), new Color(0.12f, 0.09f, 0.07f));
             // Five thin grip rings from z −0.22 to −0.02 in steps of 0.05.

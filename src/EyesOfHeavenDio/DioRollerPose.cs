@@ -30,8 +30,8 @@ public sealed class DioRollerPose : MonoBehaviour
     /// </summary>
     private readonly Dictionary<Transform, Quaternion> fists = new();
     private Transform visualSpace;
-    private Vector3 position;
-    private Quaternion rotation;
+    private Vector3 savedPosition;
+    private Quaternion savedRotation;
     private GameObject arms, companion;
     private bool savedSuppress, restored;
     private Transform pelvis, spine;
@@ -43,8 +43,8 @@ public sealed class DioRollerPose : MonoBehaviour
         driver = GetComponent<DioVisualDriver>();
         // The placement saved here is the base that LateUpdate rebuilds each frame and that
         // Restore puts back.
-        position = driver.dioRoot.transform.localPosition;
-        rotation = driver.dioRoot.transform.localRotation;
+        savedPosition = driver.dioRoot.transform.localPosition;
+        savedRotation = driver.dioRoot.transform.localRotation;
         foreach (var mesh in driver.dioRoot.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             if (mesh.name.EndsWith(" body")) { visualSpace = mesh.transform; break; }
         savedSuppress = driver.SuppressStand;
@@ -90,7 +90,7 @@ public sealed class DioRollerPose : MonoBehaviour
         go.name = handsOnly ? "RoadRollerStandHands" : "RoadRollerEscapeStand";
         driver.SummonFeedback(transform.position + Vector3.up);
         // The hands-only copy skins just its arms; the escape copy shows the whole Stand.
-        foreach (var solver in go.GetComponentsInChildren<DioCpuSkinning>(true)) solver.armsOnly = handsOnly;
+        foreach (var skinning in go.GetComponentsInChildren<DioCpuSkinning>(true)) skinning.armsOnly = handsOnly;
         go.AddComponent<DioStandLegPose>().Bind(driver.dioRoot.transform);
         return go;
     }
@@ -101,9 +101,9 @@ public sealed class DioRollerPose : MonoBehaviour
         if (!driver || restored) return;
         var root = driver.dioRoot.transform;
         // Raise and invert the root for the handstand; other modes keep the saved placement.
-        root.localPosition = position + (Mode == 0 ? Vector3.up * 2.3f : Vector3.zero);
-        root.localRotation = rotation * Quaternion.Euler(Mode == 0 ? 180 : 0, 0, 0);
-        if (Mode == 0) DioPoseSolver.Handstand(root, rotation, upper, lower, hands,
+        root.localPosition = savedPosition + (Mode == 0 ? Vector3.up * 2.3f : Vector3.zero);
+        root.localRotation = savedRotation * Quaternion.Euler(Mode == 0 ? 180 : 0, 0, 0);
+        if (Mode == 0) DioPoseSolver.Handstand(root, savedRotation, upper, lower, hands,
             transform.position, transform.right, transform.forward, visualSpace);
         if (Mode == 1)
         {
@@ -143,8 +143,8 @@ public sealed class DioRollerPose : MonoBehaviour
         restored = true;
         if (driver)
         {
-            driver.dioRoot.transform.localPosition = position;
-            driver.dioRoot.transform.localRotation = rotation;
+            driver.dioRoot.transform.localPosition = savedPosition;
+            driver.dioRoot.transform.localRotation = savedRotation;
             driver.SuppressStand = savedSuppress;
         }
         if (arms) Destroy(arms);

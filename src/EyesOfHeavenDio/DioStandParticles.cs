@@ -16,7 +16,7 @@ namespace EyesOfHeavenDio {
    // Emission is turned off because the burst is fired once through Emit below, giving 22 impact
    // sparks or 32 summon sparks.
    var emission=particles.emission;emission.enabled=false;var shape=particles.shape;shape.shapeType=ParticleSystemShapeType.Sphere;shape.radius=impact?.12f:.7f;
-   var color=particles.colorOverLifetime;color.enabled=true;var gradient=new Gradient();gradient.SetKeys(new[]{new GradientColorKey(Color.white,0),new GradientColorKey(new Color(1,.7f,.2f),1)},new[]{new GradientAlphaKey(1,0),new GradientAlphaKey(0,1)});color.color=gradient;
+   var colorOverLifetime=particles.colorOverLifetime;colorOverLifetime.enabled=true;var gradient=new Gradient();gradient.SetKeys(new[]{new GradientColorKey(Color.white,0),new GradientColorKey(new Color(1,.7f,.2f),1)},new[]{new GradientAlphaKey(1,0),new GradientAlphaKey(0,1)});colorOverLifetime.color=gradient;
    material=new Material(DioFeedback.RingShader);var renderer=GetComponent<ParticleSystemRenderer>();renderer.sharedMaterial=material;renderer.renderMode=ParticleSystemRenderMode.Stretch;renderer.lengthScale=1.5f;renderer.velocityScale=.08f;particles.Play();particles.Emit(impact?22:32);
   }
   /// <summary>

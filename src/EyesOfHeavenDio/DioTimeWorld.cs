@@ -91,7 +91,7 @@ namespace EyesOfHeavenDio {
    if(family<0||family==1)foreach(var particle in FindObjectsOfType<ParticleSystem>())if(!captured.Contains(particle)&&particle.isPlaying&&!IsExempt(particle)){captured.Add(particle);particle.Pause(false);restore.Add(()=>{if(particle)particle.Play(false);});}
    if(family<0||family==2)foreach(var effect in FindObjectsOfType<VisualEffect>())if(!captured.Contains(effect)&&!effect.pause&&!IsExempt(effect)){captured.Add(effect);effect.pause=true;restore.Add(()=>{if(effect)effect.pause=false;});}
    if(family<0||family==3)foreach(var animator in FindObjectsOfType<Animator>())if(!captured.Contains(animator)&&!IsExempt(animator)){captured.Add(animator);float speed=animator.speed;animator.speed=0f;restore.Add(()=>{if(animator)animator.speed=speed;});}
-   if(family<0||family==4)foreach(var animation in FindObjectsOfType<Animation>())if(!captured.Contains(animation)&&!IsExempt(animation)){captured.Add(animation);foreach(AnimationState state in animation){AnimationState saved=state;float speed=state.speed;state.speed=0f;restore.Add(()=>{if(animation)saved.speed=speed;});}}
+   if(family<0||family==4)foreach(var animation in FindObjectsOfType<Animation>())if(!captured.Contains(animation)&&!IsExempt(animation)){captured.Add(animation);foreach(AnimationState state in animation){float speed=state.speed;state.speed=0f;restore.Add(()=>{if(animation)state.speed=speed;});}}
    // Disabling the timer is read before the pause and the age written back, so the countdown
    // continues from the same point.
    if(family<0||family==5)foreach(var timer in FindObjectsOfType<DestroyOnTimer>())if(!captured.Contains(timer)&&timer.enabled&&!IsExempt(timer)){float age=timer.GetAge();Pause(timer);timerAge?.SetValue(timer,age);}
@@ -111,7 +111,7 @@ namespace EyesOfHeavenDio {
    // Effect families are rescanned one every 0.05 seconds, cycling through all eight about every
    // 0.4 seconds.
    if(Time.time>=ends){Resume();return;}if(Time.time>=nextScan){nextScan=Time.time+.05f;ScanEffects(effectFamily);effectFamily=(effectFamily+1)%8;}}
-  void LateUpdate(){foreach(var pose in positions){if(pose.Key&&(pose.Key.position!=pose.Value.position||pose.Key.rotation!=pose.Value.rotation))pose.Key.SetPositionAndRotation(pose.Value.position,pose.Value.rotation);}}
+  void LateUpdate(){foreach(var entry in positions){if(entry.Key&&(entry.Key.position!=entry.Value.position||entry.Key.rotation!=entry.Value.rotation))entry.Key.SetPositionAndRotation(entry.Value.position,entry.Value.rotation);}}
   /// <summary>
   /// Restores run newest first, and a failing restore is only logged so the rest still run; the
   /// Active check makes repeated calls harmless.
