@@ -1,20 +1,12 @@
-using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using BepInEx;
-using BepInEx.Configuration;
 using EntityStates;
 using LocalStandCombat;
-using KinematicCharacterController;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
 using RoR2;
-using RoR2.CharacterAI;
 using RoR2.UI;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.Rendering;
 namespace EyesOfHeavenDio;
 
 /// <summary>

@@ -1,19 +1,10 @@
-using BepInEx;
-using BepInEx.Logging;
 using EntityStates;
 using RoR2;
-using RoR2.ContentManagement;
-using RoR2.Skills;
-using RoR2.UI;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace EyesOfHeavenDio;
 

@@ -1,17 +1,7 @@
 using System;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
-using HarmonyLib;
-using KinematicCharacterController;
-using R2API.Networking;
-using R2API.Networking.Interfaces;
+using System.Linq;
 using RoR2;
-using RoR2.Skills;
-using RoR2.Projectile;
 using UnityEngine;
-using UnityEngine.AddressableAssets;
-using UnityEngine.Networking;
 
 namespace EyesOfHeavenDio;
 
@@ -74,12 +64,12 @@ public sealed class DioVisualDiagnostics : MonoBehaviour
             Mesh mesh = new Mesh();
             renderer.BakeMesh(mesh);
             // World-space vertices give the posed extent to set beside renderer.bounds.
-            Vector3[] vertices = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(mesh.vertices, v => renderer.transform.TransformPoint(v)));
+            Vector3[] vertices = mesh.vertices.Select(v => renderer.transform.TransformPoint(v)).ToArray();
             // An empty mesh leaves default bounds at the origin.
             Bounds actual = vertices.Length == 0 ? default : new Bounds(vertices[0], Vector3.zero);
             foreach (Vector3 vertex in vertices) actual.Encapsulate(vertex);
             DioPlugin.Log.LogInfo("RENDER " + renderer.name + " active=" + renderer.gameObject.activeInHierarchy + " enabled=" + renderer.enabled + " layer=" + renderer.gameObject.layer + " bounds=" + renderer.bounds + " actual=" + actual + " material=" + renderer.sharedMaterial?.name + " shader=" + renderer.sharedMaterial?.shader?.name + " supported=" + renderer.sharedMaterial?.shader?.isSupported);
-            UnityEngine.Object.Destroy(mesh);
+            Destroy(mesh);
         }
         foreach (Camera camera in Camera.allCameras) DioPlugin.Log.LogInfo("CAMERA " + camera.name + " mask=" + camera.cullingMask);
         foreach (MeshRenderer renderer in GetComponentsInChildren<MeshRenderer>(true))

@@ -1,8 +1,6 @@
-using BepInEx;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 namespace EyesOfHeavenDio {
     internal static class DioFeedback {

@@ -2,7 +2,6 @@ using System;
 using HarmonyLib;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace EyesOfHeavenDio {
     [BepInEx.BepInPlugin(Id, "Eyes of Heaven DIO — Prototype", "3.7.0")]

@@ -1,7 +1,5 @@
 using UnityEngine;
-using UnityEngine.Networking;
 using RoR2;
-using EntityStates;
 namespace EyesOfHeavenDio {
     /// <summary>
     /// Short flash of 12 rays that grows from 0.4 to 1.5 times Size over 0.22 s while fading out.

@@ -1,11 +1,6 @@
 using System.Collections;
-using System.Collections.Generic;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
 using EntityStates;
-using KinematicCharacterController;
 using RoR2;
 using RoR2.ContentManagement;
 using RoR2.Skills;

@@ -3,7 +3,6 @@ using LocalStandCombat;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using BepInEx.Logging;
 
 namespace EyesOfHeavenDio
 {

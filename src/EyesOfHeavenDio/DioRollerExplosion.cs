@@ -1,4 +1,3 @@
-using RoR2;
 using UnityEngine;
 
 namespace EyesOfHeavenDio;

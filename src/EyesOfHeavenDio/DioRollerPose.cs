@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using RoR2;
 using UnityEngine;
 
 namespace EyesOfHeavenDio;

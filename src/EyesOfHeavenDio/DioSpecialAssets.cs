@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using RoR2;
 using UnityEngine;
 
 namespace EyesOfHeavenDio;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Diagnostics;
-using KinematicCharacterController;
 using RoR2;
 using RoR2.CharacterAI;
 using RoR2.Projectile;

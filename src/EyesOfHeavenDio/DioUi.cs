@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Reflection; using RoR2; using UnityEngine; using UnityEngine.AddressableAssets; using UnityEngine.Networking;
+using System; using System.Collections.Generic; using UnityEngine;
 namespace EyesOfHeavenDio {
  internal static class DioUi {
   static readonly Dictionary<string,Texture2D> textures=new Dictionary<string,Texture2D>();static readonly Dictionary<string,Sprite> sprites=new Dictionary<string,Sprite>();

@@ -1,7 +1,6 @@
 using RoR2;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace EyesOfHeavenDio;
 

@@ -1,13 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using BepInEx;
-using KinematicCharacterController;
 using RoR2;
-using RoR2.ContentManagement;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace EyesOfHeavenDio
 {
