@@ -3,6 +3,7 @@
 // camera rig, then turns input lines into the player's keys, pad and aim while frames run.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -24,8 +25,8 @@ public static class Host
     public static CharacterBody Player;
     public static GameObject Display;
     static int skin;
-    public static readonly System.Collections.Generic.List<CharacterBody> Enemies = new();
-    static readonly System.Collections.Generic.List<GameObject> stage = new();
+    public static readonly List<CharacterBody> Enemies = new();
+    static readonly List<GameObject> stage = new();
     [DllImport("xinput1_4.dll")] static extern void StandInSetPad(ushort buttons, byte leftTrigger, byte rightTrigger);
 
     // The loader's part: the plug-in folder through the chainloader; the game's part: content loading.
@@ -93,26 +94,26 @@ public static class Host
     }
 
     static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
-    static float F(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+    static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
 
     // One input line; false on quit.
     public static bool Do(string line, bool paced)
     {
-        string[] w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (w.Length == 0) return true;
-        switch (w[0])
+        string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return true;
+        switch (words[0])
         {
-            case "down": Input.SetKey(Key(w[1]), true); Steps(Frame, paced); break;
-            case "up": Input.SetKey(Key(w[1]), false); Steps(Frame, paced); break;
-            case "press": Input.SetKey(Key(w[1]), true); Steps(Frame, paced); Input.SetKey(Key(w[1]), false); Steps(Frame, paced); break;
-            case "pad": int mask = int.Parse(w[1]); StandInSetPad((ushort)(mask & ~(1024 | 2048)), (byte)((mask & 1024) != 0 ? 255 : 0), (byte)((mask & 2048) != 0 ? 255 : 0)); Steps(Frame, paced); break;
-            case "aim": Player.inputBank.aimDirection = new Vector3(F(w[1]), F(w[2]), F(w[3])); Steps(Frame, paced); break;
-            case "wait": Steps(F(w[1]), paced); break;
+            case "down": Input.SetKey(Key(words[1]), true); Steps(Frame, paced); break;
+            case "up": Input.SetKey(Key(words[1]), false); Steps(Frame, paced); break;
+            case "press": Input.SetKey(Key(words[1]), true); Steps(Frame, paced); Input.SetKey(Key(words[1]), false); Steps(Frame, paced); break;
+            case "pad": int mask = int.Parse(words[1]); StandInSetPad((ushort)(mask & ~(1024 | 2048)), (byte)((mask & 1024) != 0 ? 255 : 0), (byte)((mask & 2048) != 0 ? 255 : 0)); Steps(Frame, paced); break;
+            case "aim": Player.inputBank.aimDirection = new Vector3(Number(words[1]), Number(words[2]), Number(words[3])); Steps(Frame, paced); break;
+            case "wait": Steps(Number(words[1]), paced); break;
             case "status": Console.WriteLine(Status()); break;
             case "gui": Console.WriteLine(string.Join("\n", FrameRecord.Gui.Concat(FrameRecord.Camera).Select(l => "gui: " + l))); break;
-            case "hurt": Hurt(F(w[1])); break;
-            case "spawn": Spawn(F(w[1]), F(w[2])); Steps(Frame, paced); break;
-            case "level": Player.level = F(w[1]); Steps(Frame, paced); break;
+            case "hurt": Hurt(Number(words[1])); break;
+            case "spawn": Spawn(Number(words[1]), Number(words[2])); Steps(Frame, paced); break;
+            case "level": Player.level = Number(words[1]); Steps(Frame, paced); break;
             case "select": Select(); Steps(Frame, paced); break;
             case "quit": return false;
             default: Console.WriteLine("unknown input: " + line); break;

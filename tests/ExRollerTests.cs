@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using EyesOfHeavenDio;
 using RoR2;
 using UnityEngine;

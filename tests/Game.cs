@@ -1,6 +1,7 @@
 // Boots the plug-in once per test process the way the start does (chainloader, content), then gives each test a fresh run, unpaced.
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -36,8 +37,8 @@ static class Game
         return log.ToString();
     }
 
-    public static RoR2.EntityStateMachine Weapon(RoR2.CharacterBody body = null) => System.Linq.Enumerable.First((body ?? Host.Player).GetComponents<RoR2.EntityStateMachine>(), m => m.customName == "Weapon");
+    public static RoR2.EntityStateMachine Weapon(RoR2.CharacterBody body = null) => (body ?? Host.Player).GetComponents<RoR2.EntityStateMachine>().First(m => m.customName == "Weapon");
 
     // The move panel's cooldown cell of a row: the label after the row's name.
-    public static string Cooldown(string move) => System.Linq.Enumerable.First(System.Linq.Enumerable.Skip(System.Linq.Enumerable.SkipWhile(UnityEngine.FrameRecord.Gui, l => !l.Contains(move)), 1));
+    public static string Cooldown(string move) => UnityEngine.FrameRecord.Gui.SkipWhile(l => !l.Contains(move)).Skip(1).First();
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using EyesOfHeavenDio;
@@ -34,7 +36,7 @@ static class SoundClips
     // The clips leave with each test, so the other tests run without sound, as the start does without an Audio folder.
     public static void Unload()
     {
-        ((System.Collections.IDictionary)typeof(DioFeedback).GetField("clips", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        ((IDictionary)typeof(DioFeedback).GetField("clips", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
         if (Directory.Exists(Audio)) Directory.Delete(Audio, true);
         made = false;
     }

@@ -25,7 +25,7 @@ public class WorldTests
         Game.Begin();
         Host.Player.baseCrit = 0f;
         Assert.Equal(15, Throw().Length);
-        Assert.InRange(Game.Weapon(Host.Player).state.fixedAge / DioPlugin.MoveDuration(.75f, Host.Player.attackSpeed), .45f, .5f);
+        Assert.InRange(Game.Weapon().state.fixedAge / DioPlugin.MoveDuration(.75f, Host.Player.attackSpeed), .45f, .5f);
         Game.Run("wait 1");
         Assert.Empty(Knives());
         Assert.Equal(2000f - 15 * 1.8f * Host.Player.damage, Host.Enemies[0].healthComponent.health, 2);

@@ -6,7 +6,7 @@ using EyesOfHeavenDio;
 using RoR2;
 using Xunit;
 
-public class JobTests
+public class PluginTests
 {
     [Fact]
     public void LoadWritesEverySettingWithItsDescriptionAndMigratesOnce()
