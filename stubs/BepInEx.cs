@@ -108,7 +108,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
         internal override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        internal override string Describe() => "# Acceptable value range: From " + ConfigFile.Write(MinValue) + " to " + ConfigFile.Write(MaxValue);
+        internal override string Describe() => "# Acceptable value range: From " + ConfigFile.Format(MinValue) + " to " + ConfigFile.Format(MaxValue);
     }
 
     public abstract class ConfigEntryBase
@@ -168,7 +168,7 @@ namespace BepInEx.Configuration
             ConfigEntry<T> created = new ConfigEntry<T>(defaultValue) { File = this, Section = section, Key = key, Description = configDescription };
             if (stored.Remove((section, key), out string text))
             {
-                try { created.Boxed = Read(text, typeof(T)); }
+                try { created.Boxed = Parse(text, typeof(T)); }
                 catch (Exception bad) when (bad is FormatException || bad is ArgumentException || bad is OverflowException) { } // unreadable: default
             }
             entries.Add(created);
@@ -176,9 +176,9 @@ namespace BepInEx.Configuration
             return created;
         }
 
-        internal static string Write(object value) => value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
+        internal static string Format(object value) => value is bool flag ? (flag ? "true" : "false") : Convert.ToString(value, CultureInfo.InvariantCulture);
 
-        static object Read(string text, Type type) =>
+        static object Parse(string text, Type type) =>
             type.IsEnum ? Enum.Parse(type, text, true) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
 
         internal void Save()
@@ -190,9 +190,9 @@ namespace BepInEx.Configuration
                 file.Append($"\n[{section.Key}]\n");
                 foreach (ConfigEntryBase entry in section)
                 {
-                    file.Append($"\n## {entry.Description.Description}\n# Setting type: {entry.SettingType.Name}\n# Default value: {Write(entry.Default)}\n");
+                    file.Append($"\n## {entry.Description.Description}\n# Setting type: {entry.SettingType.Name}\n# Default value: {Format(entry.Default)}\n");
                     if (entry.Description.AcceptableValues != null) file.Append(entry.Description.AcceptableValues.Describe()).Append('\n');
-                    file.Append($"{entry.Key} = {Write(entry.Boxed)}\n");
+                    file.Append($"{entry.Key} = {Format(entry.Boxed)}\n");
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));

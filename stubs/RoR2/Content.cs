@@ -97,7 +97,7 @@ namespace RoR2
             var body = new GameObject(name);
             body.transform.SetParent(holder.transform, false);
             body.AddComponent<NetworkIdentity>();
-            var stats = body.AddComponent<CharacterBody>();
+            var characterBody = body.AddComponent<CharacterBody>();
             var health = body.AddComponent<HealthComponent>();
             body.AddComponent<TeamComponent>();
             body.AddComponent<InputBankTest>();
@@ -126,8 +126,8 @@ namespace RoR2
             box.transform.localPosition = new Vector3(0f, 1f, 0f);
             var shape = box.AddComponent<CapsuleCollider>();
             shape.radius = .5f; shape.height = 2f;
-            stats.mainHurtBox = box.AddComponent<HurtBox>();
-            stats.mainHurtBox.healthComponent = health;
+            characterBody.mainHurtBox = box.AddComponent<HurtBox>();
+            characterBody.mainHurtBox.healthComponent = health;
             return body;
         }
     }

@@ -63,7 +63,7 @@ namespace UnityEngine
             map[source] = go;
             Transform st = source.transform, t = go.transform;
             map[st] = t;
-            t.lp = st.lp; t.lr = st.lr; t.ls = st.ls;
+            t.localPosition_ = st.localPosition_; t.localRotation_ = st.localRotation_; t.localScale_ = st.localScale_;
             foreach (var c in source.components)
             {
                 if (c is Transform || !c) continue;
@@ -242,8 +242,8 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        internal Vector3 lp, ls = Vector3.one;
-        internal Quaternion lr = Quaternion.identity;
+        internal Vector3 localPosition_, localScale_ = Vector3.one;
+        internal Quaternion localRotation_ = Quaternion.identity;
         internal readonly List<Transform> children = new List<Transform>();
 
         public Transform parent { get; internal set; }
@@ -263,35 +263,34 @@ namespace UnityEngine
         }
         static float Div(float a, float b) => b == 0f ? a : a / b;
 
-        public Vector3 localPosition { get => lp; set => lp = value; }
-        public Quaternion localRotation { get => lr; set => lr = Quaternion.Normalize(value); }
-        public Vector3 localScale { get => ls; set => ls = value; }
+        public Vector3 localPosition { get => localPosition_; set => localPosition_ = value; }
+        public Quaternion localRotation { get => localRotation_; set => localRotation_ = Quaternion.Normalize(value); }
+        public Vector3 localScale { get => localScale_; set => localScale_ = value; }
         public Vector3 position
         {
-            get => parent != null ? parent.TransformPoint(lp) : lp;
-            set => lp = parent != null ? parent.InverseTransformPoint(value) : value;
+            get => parent != null ? parent.TransformPoint(localPosition_) : localPosition_;
+            set => localPosition_ = parent != null ? parent.InverseTransformPoint(value) : value;
         }
         public Quaternion rotation
         {
-            get => parent != null ? parent.rotation * lr : lr;
+            get => parent != null ? parent.rotation * localRotation_ : localRotation_;
             set => localRotation = parent != null ? Quaternion.Inverse(parent.rotation) * value : value;
         }
-        public Vector3 lossyScale => parent != null ? Vector3.Scale(parent.lossyScale, ls) : ls;
+        public Vector3 lossyScale => parent != null ? Vector3.Scale(parent.lossyScale, localScale_) : localScale_;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            p = lr * Vector3.Scale(ls, p) + lp;
+            p = localRotation_ * Vector3.Scale(localScale_, p) + localPosition_;
             return parent != null ? parent.TransformPoint(p) : p;
         }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (parent != null) p = parent.InverseTransformPoint(p);
-            p = Quaternion.Inverse(lr) * (p - lp);
-            return new Vector3(Div(p.x, ls.x), Div(p.y, ls.y), Div(p.z, ls.z));
+            p = Quaternion.Inverse(localRotation_) * (p - localPosition_);
+            return new Vector3(Div(p.x, localScale_.x), Div(p.y, localScale_.y), Div(p.z, localScale_.z));
         }
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 }

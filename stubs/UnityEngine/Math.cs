@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's math types: Mathf, Vector2/3/4, Quaternion, Matrix4x4, Color, Rect, Bounds, Ray, Pose, Random (real math).
+// Stand-in for the Unity engine's math types: Mathf, Vector2/3/4, Quaternion, Color, Rect, Bounds, Ray, Pose, Random (real math).
 using System;
 
 namespace UnityEngine
@@ -8,7 +8,6 @@ namespace UnityEngine
         public const float PI = MathF.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI;
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
-        public static float Tan(float f) => MathF.Tan(f);
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Abs(float f) => MathF.Abs(f);
         public static int Abs(int i) => Math.Abs(i);
@@ -26,10 +25,8 @@ namespace UnityEngine
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static float MoveTowards(float current, float target, float maxDelta) => Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
         public static float SmoothStep(float from, float to, float t) { t = Clamp01(t); t = -2f * t * t * t + 3f * t * t; return to * t + from * (1f - t); }
-        public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
     }
 
     public struct Vector2
@@ -178,18 +175,6 @@ namespace UnityEngine
         }
     }
 
-    // Affine only (no caller needs the bottom row): the three basis columns and the translation.
-    public struct Matrix4x4
-    {
-        Vector3 x, y, z, p;
-        public static Matrix4x4 TRS(Vector3 p, Quaternion q, Vector3 s) =>
-            new Matrix4x4 { x = q * new Vector3(s.x, 0f, 0f), y = q * new Vector3(0f, s.y, 0f), z = q * new Vector3(0f, 0f, s.z), p = p };
-        public Vector3 MultiplyPoint3x4(Vector3 v) => MultiplyVector(v) + p;
-        public Vector3 MultiplyVector(Vector3 v) => x * v.x + y * v.y + z * v.z;
-        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b) =>
-            new Matrix4x4 { x = a.MultiplyVector(b.x), y = a.MultiplyVector(b.y), z = a.MultiplyVector(b.z), p = a.MultiplyPoint3x4(b.p) };
-    }
-
     public struct Color
     {
         public float r, g, b, a;
@@ -203,10 +188,6 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
     }
 
     public struct Bounds

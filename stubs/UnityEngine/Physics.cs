@@ -200,7 +200,7 @@ namespace UnityEngine
             return false;
         }
 
-        static List<RaycastHit> Cast(Vector3 a, Vector3 b, float radius, Vector3 dir, float max, int mask, bool all)
+        static List<RaycastHit> Cast(Vector3 a, Vector3 b, float radius, Vector3 dir, float max, int mask, bool withOverlaps)
         {
             var hits = new List<RaycastHit>();
             dir = dir.normalized;
@@ -211,7 +211,7 @@ namespace UnityEngine
                 Bounds cb = c.bounds; Vector3 lo = Vector3.Max(reach.min, cb.min), hi = Vector3.Min(reach.max, cb.max);
                 if (lo.x > hi.x || lo.y > hi.y || lo.z > hi.z) continue;
                 if (Sweep(c, a, b, radius, dir, max, out var hit, out bool overlap)) hits.Add(hit);
-                else if (overlap && all) hits.Add(new RaycastHit { normal = -dir, collider = c });
+                else if (overlap && withOverlaps) hits.Add(new RaycastHit { normal = -dir, collider = c });
             }
             hits.Sort((x, y) => x.distance.CompareTo(y.distance));
             return hits;

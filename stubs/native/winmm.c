@@ -24,7 +24,7 @@ typedef struct WaveHeader {
 } WaveHeader;
 typedef struct { uint32_t type, sample; } MmTime;  /* asked for in samples (TIME_SAMPLES) */
 
-enum { DONE = 1, NOERROR = 0 };
+enum { WHDR_DONE = 1, MMSYSERR_NOERROR = 0 };
 
 typedef struct {
     WaveFormat format;
@@ -51,7 +51,7 @@ static void Advance(Device *device) {
         device->played += (now - device->clock) * device->format.bytesPerSecond;
         if (device->played >= device->playing->length) {
             device->played = device->playing->length;
-            device->playing->flags |= DONE;
+            device->playing->flags |= WHDR_DONE;
             device->playing = NULL;
         }
     }
@@ -86,7 +86,7 @@ static void SaveWave(const WaveFormat *format, const WaveHeader *header) {
     if (!file) return;
     uint32_t riffSize = 36 + header->length, fmtSize = 16;
     fwrite("RIFF", 1, 4, file); fwrite(&riffSize, 4, 1, file); fwrite("WAVEfmt ", 1, 8, file);
-    fwrite(&fmtSize, 4, 1, file); fwrite(format, 1, 16, file);
+    fwrite(&fmtSize, 4, 1, file); fwrite(format, 1, fmtSize, file);
     fwrite("data", 1, 4, file); fwrite(&header->length, 4, 1, file);
     fwrite(header->data, 1, header->length, file);
     fclose(file);
@@ -99,10 +99,10 @@ uint32_t waveOutOpen(Device **result, uint32_t id, const WaveFormat *format, uin
     pthread_mutex_init(&device->lock, NULL);
     pthread_create(&device->ticker, NULL, Tick, device);
     *result = device;
-    return NOERROR;
+    return MMSYSERR_NOERROR;
 }
 
-uint32_t waveOutPrepareHeader(Device *device, WaveHeader *header, uint32_t size) { return NOERROR; }
+uint32_t waveOutPrepareHeader(Device *device, WaveHeader *header, uint32_t size) { return MMSYSERR_NOERROR; }
 
 uint32_t waveOutWrite(Device *device, WaveHeader *header, uint32_t size) {
     SaveWave(&device->format, header);
@@ -110,7 +110,7 @@ uint32_t waveOutWrite(Device *device, WaveHeader *header, uint32_t size) {
     Advance(device);
     device->playing = header;
     pthread_mutex_unlock(&device->lock);
-    return NOERROR;
+    return MMSYSERR_NOERROR;
 }
 
 uint32_t waveOutGetPosition(Device *device, MmTime *time, uint32_t size) {
@@ -118,7 +118,7 @@ uint32_t waveOutGetPosition(Device *device, MmTime *time, uint32_t size) {
     Advance(device);
     time->sample = (uint32_t)device->played / device->format.alignment;
     pthread_mutex_unlock(&device->lock);
-    return NOERROR;
+    return MMSYSERR_NOERROR;
 }
 
 static uint32_t SetPaused(Device *device, int paused) {
@@ -126,7 +126,7 @@ static uint32_t SetPaused(Device *device, int paused) {
     Advance(device);
     device->paused = paused;
     pthread_mutex_unlock(&device->lock);
-    return NOERROR;
+    return MMSYSERR_NOERROR;
 }
 
 uint32_t waveOutPause(Device *device) { return SetPaused(device, 1); }
@@ -134,13 +134,13 @@ uint32_t waveOutRestart(Device *device) { return SetPaused(device, 0); }
 
 uint32_t waveOutReset(Device *device) {
     pthread_mutex_lock(&device->lock);
-    if (device->playing) device->playing->flags |= DONE;
+    if (device->playing) device->playing->flags |= WHDR_DONE;
     device->playing = NULL;
     pthread_mutex_unlock(&device->lock);
-    return NOERROR;
+    return MMSYSERR_NOERROR;
 }
 
-uint32_t waveOutUnprepareHeader(Device *device, WaveHeader *header, uint32_t size) { return NOERROR; }
+uint32_t waveOutUnprepareHeader(Device *device, WaveHeader *header, uint32_t size) { return MMSYSERR_NOERROR; }
 
 uint32_t waveOutClose(Device *device) {
     pthread_mutex_lock(&device->lock);
@@ -149,5 +149,5 @@ uint32_t waveOutClose(Device *device) {
     pthread_join(device->ticker, NULL);
     pthread_mutex_destroy(&device->lock);
     free(device);
-    return NOERROR;
+    return MMSYSERR_NOERROR;
 }
