@@ -31,9 +31,9 @@ namespace EyesOfHeavenDio
             if(HoverStand)
             {
                 Bounds bounds=default;
-                // This local tracks whether any vertex has been seen yet. The field of the same
-                // name gates hovering.
-                bool ready=false;
+                // This local tracks whether any vertex has been seen yet; the ready field gates
+                // hovering.
+                bool any=false;
                 foreach(SkinnedMeshRenderer renderer in GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 {
                     Mesh mesh=new Mesh();
@@ -43,15 +43,15 @@ namespace EyesOfHeavenDio
                         // Vertices are taken into the parent's space because localPosition is
                         // adjusted in that space.
                         Vector3 point=transform.parent.InverseTransformPoint(renderer.transform.TransformPoint(vertex));
-                        if(!ready){bounds=new Bounds(point,Vector3.zero);ready=true;}
+                        if(!any){bounds=new Bounds(point,Vector3.zero);any=true;}
                         else bounds.Encapsulate(point);
                     }
                     Object.Destroy(mesh);
                 }
                 // Moves the bounds centre to (0.7, 0.55 + extents.y, -0.8), so the lowest point
                 // rests at height 0.55. For example, extents.y of 1 puts the centre at 1.55.
-                if(ready) transform.localPosition+=new Vector3(0.7f,0.55f+bounds.extents.y,-0.8f)-bounds.center;
-                hoverOrigin=transform.localPosition; this.ready=true;
+                if(any) transform.localPosition+=new Vector3(0.7f,0.55f+bounds.extents.y,-0.8f)-bounds.center;
+                hoverOrigin=transform.localPosition; ready=true;
             }
         }
 

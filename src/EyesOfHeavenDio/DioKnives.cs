@@ -62,16 +62,16 @@ namespace EyesOfHeavenDio
                 Vector3 spawnDelta = spawn - aim.origin;
                 // If geometry lies between the origin and the spawn, the spawn is pulled back 0.2
                 // before it.
-                if (Physics.Raycast(aim.origin, spawnDelta.normalized, out RaycastHit shelter,
+                if (Physics.Raycast(aim.origin, spawnDelta.normalized, out RaycastHit wallHit,
                     spawnDelta.magnitude, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
-                    spawn = aim.origin + spawnDelta.normalized * Mathf.Max(0f, shelter.distance - 0.2f);
+                    spawn = aim.origin + spawnDelta.normalized * Mathf.Max(0f, wallHit.distance - 0.2f);
                 }
                 // Each knife aims at its own point within 0.55 of the target, giving a tight group
                 // at contact.
                 Vector2 focus = Random.insideUnitCircle * 0.55f;
-                Vector3 final = targetPoint + basis * new Vector3(focus.x, focus.y, 0f);
-                DioKnife.Launch(gameObject, spawn, (final - spawn).normalized, damageStat * 1.8f, RollCrit());
+                Vector3 aimPoint = targetPoint + basis * new Vector3(focus.x, focus.y, 0f);
+                DioKnife.Launch(gameObject, spawn, (aimPoint - spawn).normalized, damageStat * 1.8f, RollCrit());
             }
         }
 

@@ -51,10 +51,10 @@ namespace EyesOfHeavenDio
         public void ExThrust(Ray ray, float duration)
         {
             Action("_bas_nut", duration, false, false);
-            string body = FindClip(dioAnimation, "_bas_nut");
+            string idle = FindClip(dioAnimation, "_bas_nut");
             // Freezes the body clip that Action just started, so it holds its first frame. The
             // state is not recorded in pausedStates, so RestoreActionSpeed leaves it at zero.
-            if (body != null) dioAnimation[body].speed = 0f;
+            if (idle != null) dioAnimation[idle].speed = 0f;
             Play(worldAnimation, "_atk_l3", duration, false);
             // The stand stays visible 0.15 s past the thrust.
             worldUntil = Time.time + duration + 0.15f;
@@ -137,7 +137,7 @@ namespace EyesOfHeavenDio
             Play(dioAnimation,"_grd_nut_lp",0f,true);
             Play(worldAnimation,"_grd_s_nut_lp",0f,true);
             worldRoot.SetActive(true);
-            SummonFeedback(base.transform.position+base.transform.forward*1.3f+Vector3.up);
+            SummonFeedback(transform.position+transform.forward*1.3f+Vector3.up);
         }
 
         public void EndGuard()
@@ -182,7 +182,7 @@ namespace EyesOfHeavenDio
 
         private void RestoreActionSpeed()
         {
-            foreach (KeyValuePair<AnimationState,float> state in pausedStates) state.Key.speed=state.Value;
+            foreach (KeyValuePair<AnimationState,float> entry in pausedStates) entry.Key.speed=entry.Value;
             pausedStates.Clear();
         }
         private Animation dioAnimation, worldAnimation;
@@ -258,7 +258,7 @@ namespace EyesOfHeavenDio
             actionUntil = Time.time + duration; current=null; Play(dioAnimation, suffix, loop?0f:duration, loop);
             if (summon)
             {
-                if (!worldRoot.activeSelf) SummonFeedback(base.transform.position + Vector3.up);
+                if (!worldRoot.activeSelf) SummonFeedback(transform.position + Vector3.up);
                 // The stand outlives the body action by 0.2 s.
                 worldUntil = actionUntil + 0.2f; worldRoot.SetActive(true);
                 Play(worldAnimation, suffix, loop?0f:duration, loop);
@@ -274,7 +274,7 @@ namespace EyesOfHeavenDio
             if (guarding)
             {
                 DioStandGuard guard = GetComponent<DioStandGuard>();
-                Vector3 facing=guard?guard.Facing:base.transform.forward;
+                Vector3 facing=guard?guard.Facing:transform.forward;
                 worldRoot.SetActive(!SuppressStand);
                 // The stand is first placed 1.3 ahead of the feet, then shifted so the midpoint of
                 // its hands sits 1.6 ahead of and 0.25 above the body core.
@@ -298,7 +298,7 @@ namespace EyesOfHeavenDio
                 DioPoseSolver.AimPunchBody(worldRoot.transform,barrageSpace,barrageLeft,barrageRight,barrageRay.origin+Vector3.up*0.45f,barrageRay.direction);
             }
             else if (barrageAiming && !SuppressStand) DioPoseSolver.AimStand(worldRoot.transform, barrageSpace, barrageLeft, barrageRight, barrageRay.origin, barrageRay.direction, standReach);
-            else if (worldRoot.activeSelf && !SuppressStand) DioPoseSolver.AimStand(worldRoot.transform, normalStandSpace, normalStandLeft, normalStandRight, body.corePosition+Vector3.up*0.45f, body.inputBank?body.inputBank.aimDirection:base.transform.forward, 2f);
+            else if (worldRoot.activeSelf && !SuppressStand) DioPoseSolver.AimStand(worldRoot.transform, normalStandSpace, normalStandLeft, normalStandRight, body.corePosition+Vector3.up*0.45f, body.inputBank?body.inputBank.aimDirection:transform.forward, 2f);
             // While an action runs, its body clip is not replaced.
             if (Time.time < actionUntil) return;
             // Airborne plays the jump loop. Speed above 1 m/s (sqrMagnitude above 1) plays the
