@@ -66,7 +66,7 @@ namespace EyesOfHeavenDio {
             SoundVolume = Config.Bind("Audio", "SoundVolume", 0.8f, new BepInEx.Configuration.ConfigDescription("DIO custom sound volume (Windows output, separate from Wwise game volume). 0 mutes custom sounds.", new BepInEx.Configuration.AcceptableValueRange<float>(0f, 1f)));
             DioFeedback.LoadAudio();
             DioGuardHooks.Install();
-            RoR2.RoR2Application.isModded = true;
+            RoR2Application.isModded = true;
             // The provider is removed again in OnDestroy.
             RoR2.ContentManagement.ContentManager.collectContentPackProviders += Collect;
             Logger.LogInfo("DIO build 3.7.0: held 25m Stand targeting, travelling barrages and controller chords. Loaded from " + typeof(DioPlugin).Assembly.Location);
